@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace NorvaFen.Views
+{
+    public partial class SettingsView : UserControl
+    {
+    }
+}
