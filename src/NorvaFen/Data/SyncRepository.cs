@@ -125,6 +125,22 @@ WHERE id<=@high AND status IN ('Pending','Retry');";
         return n;
     }
 
+    public void RecordPushAttempt(bool success, string message)
+    {
+        var now = DateTime.UtcNow.ToString("O");
+        using var c = Database.OpenConnection(); using var tx = Database.BeginWriteTransaction(c); using var cmd = c.CreateCommand();
+        cmd.Transaction = tx;
+        cmd.CommandText = success
+            ? @"UPDATE sync_state SET last_push_at=@now, last_success_at=@now, last_error=NULL, updated_at=@now WHERE scope_key='default';
+INSERT INTO sync_log(direction,level,message,created_at) VALUES('Push','Info',@message,@now);"
+            : @"UPDATE sync_state SET last_error=@message, updated_at=@now WHERE scope_key='default';
+INSERT INTO sync_log(direction,level,message,created_at) VALUES('Push','Error',@message,@now);";
+        cmd.Parameters.AddWithValue("@now", now);
+        cmd.Parameters.AddWithValue("@message", message ?? string.Empty);
+        cmd.ExecuteNonQuery();
+        tx.Commit();
+    }
+
     public void ValidateLocalQueue()
     {
         using var c = Database.OpenConnection(); using var cmd = c.CreateCommand();

@@ -6,6 +6,7 @@ namespace NorvaFen.Models
     public sealed class CloudSyncSettings
     {
         public bool Enabled { get; set; }
+        public string ServiceUrl { get; set; } = "https://norvafen-sync-api.example";
     }
 
     public sealed class CloudSyncSecrets
