@@ -126,7 +126,7 @@ namespace NorvaFen.Infrastructure
             }
             else
             {
-                try { syncDeviceId = new Services.NetworkIdentityService().EnsureDeviceIdentity()?.DeviceId; }
+                try { syncDeviceId = new NetworkIdentityService().EnsureDeviceIdentity()?.DeviceId; }
                 catch { syncDeviceId = null; }
             }
             cnn.CreateFunction("norvafen_event_id", (long _) => Guid.NewGuid().ToString("D"));
