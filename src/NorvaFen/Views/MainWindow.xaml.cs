@@ -182,8 +182,8 @@ public partial class MainWindow : Window
             if (Application.Current is App app)
             {
                 await app.PrepareGracefulShutdownAsync(
-                    waitForMaintenance: true,
-                    progress: (stage, detail) =>
+                    refreshEndOfDayBackup: true,
+                    reportStage: (stage, detail) =>
                     {
                         try { progressWindow?.SetStage(stage, detail); } catch { }
                     });
