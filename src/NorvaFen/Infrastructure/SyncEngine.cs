@@ -15,6 +15,4 @@ namespace NorvaFen.Infrastructure
         string Mode { get; }
         Task<SyncRunResult> RunOnceAsync(CancellationToken cancellationToken);
     }
-
-    public enum ReleaseGateSeverity { Pass, Warning, Failure }
 }
