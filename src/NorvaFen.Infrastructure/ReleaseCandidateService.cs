@@ -8,6 +8,7 @@ namespace NorvaFen.Infrastructure
     public enum ReleaseGateSeverity
     {
         Pass,
+        Passed = Pass,
         Warning,
         Failure
     }

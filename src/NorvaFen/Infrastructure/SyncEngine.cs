@@ -16,5 +16,4 @@ namespace NorvaFen.Infrastructure
         Task<SyncRunResult> RunOnceAsync(CancellationToken cancellationToken);
     }
 
-    public enum ReleaseGateSeverity { Pass, Warning, Failure }
 }
