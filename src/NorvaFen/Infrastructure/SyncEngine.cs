@@ -15,4 +15,5 @@ namespace NorvaFen.Infrastructure
         string Mode { get; }
         Task<SyncRunResult> RunOnceAsync(CancellationToken cancellationToken);
     }
+
 }
