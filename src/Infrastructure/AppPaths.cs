@@ -335,7 +335,7 @@ namespace NorvaFen.Infrastructure
                     "Secrets\\checkbox-secrets.dat — секрети CheckBox, зашифровані Windows DPAPI для поточного користувача." + Environment.NewLine +
                     "mini-t400-settings.ini — параметри COM/USB підключення апаратного РРО MINI-T400ME." + Environment.NewLine +
                     "network-device.ini — локальний DeviceId цього ПК для майбутньої мережевої синхронізації; файл не переноситься як ідентичність іншого касового пристрою." + Environment.NewLine +
-                    "cloud-sync-settings.ini — лише перемикач безпечної синхронізації з кабінетом директора; адреса сервісу та секрети сюди не записуються." + Environment.NewLine +
+                    "cloud-sync-settings.ini — перемикач безпечної синхронізації з кабінетом директора та адреса сервісу; секрети сюди не записуються." + Environment.NewLine +
                     "Secrets\\cloud-sync-secrets.dat — токен цього пристрою, зашифрований Windows DPAPI для поточного користувача і ПК." + Environment.NewLine +
                     "Secrets\\mini-t400-secrets.dat — паролі касира/звітів MINI-T400ME, зашифровані Windows DPAPI." + Environment.NewLine +
                     "Imports\\ClientShop — тимчасові файли для міграції з Client-Shop. Їх можна видаляти, коли імпорт не виконується." + Environment.NewLine +

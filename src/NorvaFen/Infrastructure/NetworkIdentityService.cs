@@ -232,7 +232,7 @@ LIMIT 1;";
             CloudSyncSettingsService cloudSettingsService = new CloudSyncSettingsService();
             bool cloudConfigured = cloudSettingsService.Load().Enabled && cloudSettingsService.IsEnrolled();
             sb.AppendLine("Transport=" + (cloudConfigured ? "ENABLED" : "DISABLED"));
-            sb.AppendLine("Service=https://norvafen-sync-api.example");
+            sb.AppendLine("Service=" + cloudSettingsService.Load().ServiceUrl);
 
             try
             {
