@@ -8,6 +8,7 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using NorvaFen.Infrastructure;
 using NorvaFen.Models;
+using NorvaFen.Security;
 
 namespace NorvaFen.Views
 {
@@ -151,6 +152,461 @@ namespace NorvaFen.Views
         private void LoadCloudSyncSettings()
         {
             CloudSyncEnabledCheckBox.IsChecked = _cloudSyncSettingsService.Load().Enabled;
+        }
+
+        // Резервні копії, мережева папка та Google Drive
+
+        private void OpenDataFolderButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            Process.Start("explorer.exe", AppPaths.DataDirectory);
+        }
+
+        private void OpenFolderButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            Process.Start("explorer.exe", AppPaths.BackupDirectory);
+        }
+
+        private async void CreateBackupButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                StatusText.Text = "Створення резервної копії…";
+                BackupInfo backup = await Task.Run(() => _backupService.CreateManualBackup());
+                RefreshBackups();
+                string remote = await _backupService.SyncPendingRemoteCopiesAsync();
+                StatusText.Text = "Резервну копію створено й перевірено: " + backup.FileName + " · " + remote;
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = "Помилка резервного копіювання.";
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося створити резервну копію.\n\n" + ex.Message, "Резервна копія", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private async void SaveAsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            SaveFileDialog dialog = new SaveFileDialog
+            {
+                Title = "Зберегти резервну копію NorvaFen",
+                Filter = "Архів NorvaFen (*.zip)|*.zip|Файл бази SQLite (*.db)|*.db",
+                DefaultExt = ".zip",
+                AddExtension = true,
+                FileName = "NorvaFen_MANUAL_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".zip"
+            };
+            if (dialog.ShowDialog() != true) return;
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                BackupInfo backup = await Task.Run(() => _backupService.CreateBackupAt(dialog.FileName));
+                RefreshBackups();
+                StatusText.Text = "Резервну копію збережено й перевірено: " + backup.FilePath;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося зберегти резервну копію.\n\n" + ex.Message, "Резервна копія", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private async void VerifyButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            BackupInfo backup = BackupsGrid.SelectedItem as BackupInfo;
+            if (backup == null)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Оберіть резервну копію у списку.", "Перевірка копії", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                string result = await Task.Run(() => _backupService.VerifyBackup(backup.FilePath));
+                bool ok = string.Equals(result, "ok", StringComparison.OrdinalIgnoreCase);
+                backup.IntegrityStatus = ok ? "Справна" : "Пошкоджена";
+                StatusText.Text = ok ? "Копія справна: " + backup.FileName : "Копія пошкоджена: " + backup.FileName + " · " + result;
+                MessageBox.Show(Window.GetWindow(this), ok ? "Копія справна.\n\n" + backup.FilePath : "Копія пошкоджена і не придатна для відновлення.\n\n" + result, "Перевірка копії", MessageBoxButton.OK, ok ? MessageBoxImage.Information : MessageBoxImage.Warning);
+            }
+            catch (Exception ex)
+            {
+                backup.IntegrityStatus = "Пошкоджена";
+                MessageBox.Show(Window.GetWindow(this), "Копію не вдалося перевірити.\n\n" + ex.Message, "Перевірка копії", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private void RestoreSelectedButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            BackupInfo backup = BackupsGrid.SelectedItem as BackupInfo;
+            if (backup == null)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Оберіть резервну копію у списку.", "Відновлення", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            RestoreBackup(backup.FilePath);
+        }
+
+        private void RestoreFromFileButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog
+            {
+                Title = "Оберіть резервну копію NorvaFen",
+                Filter = "Резервні копії NorvaFen (*.zip;*.db)|*.zip;*.db|Усі файли (*.*)|*.*",
+                InitialDirectory = AppPaths.BackupDirectory
+            };
+            if (dialog.ShowDialog() != true) return;
+            RestoreBackup(dialog.FileName);
+        }
+
+        private async void RestoreBackup(string path)
+        {
+            MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Відновити базу з копії?\n\n" + path + "\n\nПоточна база буде замінена. Перед цим NorvaFen створить її резервну копію. Після відновлення перезапустіть програму.", "Відновлення", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+            if (answer != MessageBoxResult.Yes) return;
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                StatusText.Text = "Відновлення…";
+                BackupInfo safety = await Task.Run(() => _backupService.Restore(path));
+                RefreshBackups();
+                StatusText.Text = "Базу відновлено. Копія попереднього стану: " + safety.FileName;
+                MessageBox.Show(Window.GetWindow(this), "Базу відновлено.\n\nКопія стану перед відновленням:\n" + safety.FilePath + "\n\nПовністю закрийте та знову запустіть NorvaFen.", "Відновлення", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = "Відновлення не виконано.";
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося відновити базу.\n\n" + ex.Message, "Відновлення", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private void TestNetworkButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                string target = _backupService.TestNetworkPath(NetworkPathTextBox.Text);
+                NetworkStatusText.Text = "Папка доступна для запису: " + target;
+            }
+            catch (Exception ex)
+            {
+                NetworkStatusText.Text = "Папка недоступна: " + ex.Message;
+            }
+        }
+
+        private async void SaveNetworkButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                BackupSettings settings = _settingsService.Load();
+                settings.NetworkEnabled = NetworkEnabledCheckBox.IsChecked == true;
+                settings.NetworkPath = (NetworkPathTextBox.Text ?? string.Empty).Trim();
+                if (settings.NetworkEnabled) _backupService.TestNetworkPath(settings.NetworkPath);
+                _settingsService.Save(settings);
+                NetworkStatusText.Text = "Мережеві налаштування збережено. " + await Task.Run(() => _backupService.SyncPendingNetworkCopies());
+            }
+            catch (Exception ex)
+            {
+                NetworkStatusText.Text = "Налаштування не збережено: " + ex.Message;
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося зберегти мережеву папку.\n\n" + ex.Message, "Мережева папка", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private async void ImportGoogleCredentialsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog
+            {
+                Title = "Оберіть OAuth credentials.json (Desktop app)",
+                Filter = "JSON (*.json)|*.json|Усі файли (*.*)|*.*"
+            };
+            if (dialog.ShowDialog() != true) return;
+            try
+            {
+                _googleDrive.ImportCredentials(dialog.FileName);
+                await RefreshGoogleDriveStatusAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private async void ConnectGoogleButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                ConnectGoogleButton.IsEnabled = false;
+                GoogleDriveStatusText.Text = "Завершіть вхід Google у браузері…";
+                GoogleDriveBackupStatus status = await _googleDrive.ConnectAsync();
+                BackupSettings settings = _settingsService.Load();
+                settings.GoogleDriveEnabled = true;
+                _settingsService.Save(settings);
+                await RefreshGoogleDriveStatusAsync();
+                MessageBox.Show(Window.GetWindow(this), "Google Drive підключено" + (string.IsNullOrWhiteSpace(status.AccountEmail) ? "." : ": " + status.AccountEmail), "Google Drive", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                await RefreshGoogleDriveStatusAsync();
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося підключити Google Drive.\n\n" + ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                ConnectGoogleButton.IsEnabled = true;
+            }
+        }
+
+        private async void SyncGoogleButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                GoogleDriveStatusText.Text = "Відправлення копій у Google Drive…";
+                int transferred = await _backupService.SyncPendingGoogleDriveCopiesAsync();
+                await RefreshGoogleDriveStatusAsync();
+                StatusText.Text = transferred == 0 ? "Google Drive актуальний." : "Google Drive: передано " + transferred + ".";
+            }
+            catch (Exception ex)
+            {
+                await RefreshGoogleDriveStatusAsync();
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося відправити копії в Google Drive.\n\n" + ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private async void DownloadGoogleButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                StatusText.Text = "Завантаження найновішої копії з Google Drive…";
+                BackupInfo backup = await _backupService.DownloadLatestGoogleDriveBackupAsync();
+                RefreshBackups();
+                BackupsGrid.SelectedItem = Backups.FirstOrDefault(x => string.Equals(x.FilePath, backup.FilePath, StringComparison.OrdinalIgnoreCase));
+                StatusText.Text = "Завантажено й перевірено: " + backup.FileName + ". Щоб відновити базу з неї, натисніть «Відновити вибрану».";
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = "Копію з Google Drive не завантажено.";
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося завантажити копію з Google Drive.\n\n" + ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private async void OpenGoogleDriveButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                string url = await _googleDrive.GetFolderUrlAsync();
+                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private async void DisconnectGoogleButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Відключити Google Drive від NorvaFen?\n\nКопії, що вже є в Google Drive, залишаться там.", "Google Drive", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+            if (answer != MessageBoxResult.Yes) return;
+            try
+            {
+                await _googleDrive.DisconnectAsync();
+                BackupSettings settings = _settingsService.Load();
+                settings.GoogleDriveEnabled = false;
+                _settingsService.Save(settings);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            await RefreshGoogleDriveStatusAsync();
+        }
+        // Користувачі, очистка бази, міграція Client-Shop
+
+        private void UsersButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (_currentUser == null || !_currentUser.IsSuperAdmin) return;
+            new UsersWindow(_currentUser) { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
+        private void ResetDatabaseButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (_currentUser == null || !_currentUser.IsSuperAdmin) return;
+            MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Очистити робочу базу NorvaFen?\n\nТовари, продажі, закупівлі, борги та каса будуть видалені. Перед очисткою буде створено резервну копію PRE_RESET, з якої базу можна відновити.", "Очистка бази", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+            if (answer != MessageBoxResult.Yes) return;
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                BackupInfo backup = new DatabaseResetService().ResetToCleanDatabase(_currentUser);
+                RefreshBackups();
+                Mouse.OverrideCursor = null;
+                MessageBox.Show(Window.GetWindow(this), "Базу очищено.\n\nРезервна копія попередньої бази:\n" + backup.FilePath + "\n\nПовністю закрийте та знову запустіть NorvaFen.", "Очистка бази", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                Mouse.OverrideCursor = null;
+                MessageBox.Show(Window.GetWindow(this), ex.Message, "Очистка бази", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private void ClientShopImportButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!PermissionService.Has(_currentUser, "migration.clientshop") && (_currentUser == null || !_currentUser.IsSuperAdmin)) return;
+            new ClientShopImportWindow(_currentUser) { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
+        // Обслуговування
+
+        private async void CheckDatabaseHealthButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                CheckDatabaseHealthButton.IsEnabled = false;
+                DatabaseHealthStatusText.Text = "Перевірка бази…";
+                DatabaseHealthReport report = await Task.Run(() => _databaseHealthService.CheckWorkingDatabase(true));
+                DatabaseHealthStatusText.Text = report.ToDisplayText()
+                    + (string.IsNullOrWhiteSpace(report.ForeignKeySample) ? string.Empty : Environment.NewLine + report.ForeignKeySample);
+            }
+            catch (Exception ex)
+            {
+                DatabaseHealthStatusText.Text = "Не вдалося перевірити базу: " + ex.Message;
+            }
+            finally
+            {
+                CheckDatabaseHealthButton.IsEnabled = true;
+            }
+        }
+
+        private async void CheckBusinessLogicButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                CheckBusinessLogicButton.IsEnabled = false;
+                BusinessLogicAuditStatusText.Text = "Перевірка бізнес-логіки…";
+                BusinessLogicAuditReport report = await Task.Run(() => _businessLogicAuditService.CheckWorkingDatabase(true));
+                BusinessLogicAuditStatusText.Text = report.ToDisplayText()
+                    + string.Concat(report.Issues.Take(10).Select(x => Environment.NewLine + x))
+                    + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
+            }
+            catch (Exception ex)
+            {
+                BusinessLogicAuditStatusText.Text = "Не вдалося перевірити бізнес-логіку: " + ex.Message;
+            }
+            finally
+            {
+                CheckBusinessLogicButton.IsEnabled = true;
+            }
+        }
+
+        private async void RunAutomatedSelfTestButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                RunAutomatedSelfTestButton.IsEnabled = false;
+                AutomatedSelfTestStatusText.Text = "Self-test виконується в окремій тимчасовій базі…";
+                SelfTestReport report = await Task.Run(() => _selfTestService.Run());
+                AutomatedSelfTestStatusText.Text = report.ToDisplayText()
+                    + string.Concat(report.Cases.Where(x => !x.Passed).Select(x => Environment.NewLine + "FAIL · " + x.Name + " · " + x.Details))
+                    + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
+            }
+            catch (Exception ex)
+            {
+                AutomatedSelfTestStatusText.Text = "Self-test не виконано: " + ex.Message;
+            }
+            finally
+            {
+                LoadLicenseStatus();
+            }
+        }
+
+        private async void RepairAnomalousCostsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                RepairAnomalousCostsButton.IsEnabled = false;
+                CostIntegrityRepairStatusText.Text = "Аналіз собівартості…";
+                CostRepairAnalysis analysis = await Task.Run(() => _costIntegrityRepairService.Analyze());
+                CostIntegrityRepairStatusText.Text = analysis.ToShortText();
+                if (!analysis.HasRepairableValues) return;
+                string preview = string.Join(Environment.NewLine, analysis.PreviewRows.Take(15).Select(x => x.InternalCode + " · " + x.ProductName + ": " + x.CurrentCost.ToString("0.####") + " → " + x.SuggestedCost.ToString("0.####")));
+                MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), analysis.ToShortText() + Environment.NewLine + Environment.NewLine + preview + Environment.NewLine + Environment.NewLine + "Виправити собівартість? Перед виправленням буде створено резервну копію.", "Виправлення собівартості", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                if (answer != MessageBoxResult.Yes) return;
+                CostRepairResult result = await Task.Run(() => _costIntegrityRepairService.Repair(_currentUser.Id));
+                CostIntegrityRepairStatusText.Text = "Виправлено. Контроль історії продажів: " + (result.SalesHistoryVerified ? "PASS" : "FAIL")
+                    + (result.Backup == null ? string.Empty : Environment.NewLine + "Резервна копія: " + result.Backup.FilePath)
+                    + (string.IsNullOrWhiteSpace(result.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + result.ReportPath);
+                RefreshBackups();
+            }
+            catch (Exception ex)
+            {
+                CostIntegrityRepairStatusText.Text = "Не вдалося виправити собівартість: " + ex.Message;
+            }
+            finally
+            {
+                RepairAnomalousCostsButton.IsEnabled = true;
+            }
+        }
+
+        private async void RepairExtremeStockButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                DataRepairService repair = new DataRepairService();
+                int count = await Task.Run(() => repair.CountExtremeStockBalances());
+                if (count == 0)
+                {
+                    RepairStockStatusText.Text = "Аномальних залишків не знайдено.";
+                    return;
+                }
+                MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Знайдено товарів з аномальним залишком: " + count + ".\n\nВиправити? Перед виправленням буде створено резервну копію.", "Виправлення залишків", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                if (answer != MessageBoxResult.Yes) return;
+                StockRepairResult result = await Task.Run(() => repair.CapExtremeStockBalances(_currentUser.Id));
+                RepairStockStatusText.Text = "Виправлено товарів: " + result.CorrectedProducts
+                    + (result.Backup == null ? "." : ". Резервна копія: " + result.Backup.FilePath);
+                RefreshBackups();
+            }
+            catch (Exception ex)
+            {
+                RepairStockStatusText.Text = "Не вдалося виправити залишки: " + ex.Message;
+            }
+        }
+
+        private async void RunReleaseCandidateGateButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                RunReleaseCandidateGateButton.IsEnabled = false;
+                ReleaseCandidateStatusText.Text = "RC gate виконується…";
+                ReleaseCandidateReport report = await Task.Run(() => _releaseCandidateService.Run());
+                ReleaseCandidateStatusText.Text = report.ToDisplayText()
+                    + string.Concat(report.Checks.Where(x => x.SeverityText != "PASS").Select(x => Environment.NewLine + x.SeverityText + " · " + x.Name + " · " + x.Summary))
+                    + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
+            }
+            catch (Exception ex)
+            {
+                ReleaseCandidateStatusText.Text = "RC gate не виконано: " + ex.Message;
+            }
+            finally
+            {
+                LoadLicenseStatus();
+            }
         }
     }
 }
