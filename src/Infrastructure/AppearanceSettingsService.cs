@@ -129,6 +129,14 @@ namespace NorvaFen.Infrastructure
             SetBrush(r, "WarningTextBrush", _current.WarningTextColor);
             SetBrush(r, "InfoBrush", _current.InfoColor);
             SetBrush(r, "InfoTextBrush", _current.InfoTextColor);
+            SetBrush(r, "AppBackground", _current.BgColor);
+            SetBrush(r, "CardBackground", _current.PanelColor);
+            SetBrush(r, "SubtlePanel", _current.SubtlePanelColor);
+            SetBrush(r, "FieldBackground", _current.FieldColor);
+            SetBrush(r, "TextPrimary", _current.TextColor);
+            SetBrush(r, "TextSecondary", _current.MutedColor);
+            SetBrush(r, "Border", _current.BorderColor);
+            SetBrush(r, "InputBorder", _current.BorderColor);
             foreach (Window window in Application.Current.Windows.Cast<Window>().ToList()) ApplyToWindow(window);
         }
 
