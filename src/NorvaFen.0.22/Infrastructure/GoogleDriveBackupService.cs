@@ -67,6 +67,13 @@ namespace NorvaFen.Infrastructure
             public DateTime CreatedAt { get; set; }
         }
 
+        // NORVAFEN_GOOGLE_BASE_URL (напр. http://127.0.0.1:8080) замінює адреси Google для тестового стенду.
+        private static string Google(string address)
+        {
+            string overrideAddress = Environment.GetEnvironmentVariable("NORVAFEN_GOOGLE_BASE_URL");
+            return string.IsNullOrWhiteSpace(overrideAddress) ? address : overrideAddress.Trim().TrimEnd('/');
+        }
+
         public bool HasCredentials => File.Exists(AppPaths.GoogleDriveCredentialsPath);
         public bool HasToken => File.Exists(AppPaths.GoogleDriveTokenPath);
 
@@ -107,7 +114,7 @@ namespace NorvaFen.Infrastructure
                 string redirectUri = "http://127.0.0.1:" + port + "/";
 
                 string authUrl =
-                    "https://accounts.google.com/o/oauth2/v2/auth" +
+                    Google("https://accounts.google.com") + "/o/oauth2/v2/auth" +
                     "?client_id=" + Uri.EscapeDataString(credentials.ClientId) +
                     "&redirect_uri=" + Uri.EscapeDataString(redirectUri) +
                     "&response_type=code" +
@@ -225,7 +232,7 @@ namespace NorvaFen.Infrastructure
                         new KeyValuePair<string, string>("token", token.RefreshToken)
                     }))
                     {
-                        await client.PostAsync("https://oauth2.googleapis.com/revoke", content).ConfigureAwait(false);
+                        await client.PostAsync(Google("https://oauth2.googleapis.com") + "/revoke", content).ConfigureAwait(false);
                     }
                 }
                 catch (Exception ex)
@@ -342,7 +349,7 @@ namespace NorvaFen.Infrastructure
                 {
                     if (File.Exists(temp)) File.Delete(temp);
                     using (HttpClient client = CreateHttpClient(token.AccessToken))
-                    using (HttpResponseMessage response = await client.GetAsync("https://www.googleapis.com/drive/v3/files/" + Uri.EscapeDataString(latest.Id) + "?alt=media", HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
+                    using (HttpResponseMessage response = await client.GetAsync(Google("https://www.googleapis.com") + "/drive/v3/files/" + Uri.EscapeDataString(latest.Id) + "?alt=media", HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
                     {
                         await EnsureSuccess(response, "завантаження backup з Google Drive").ConfigureAwait(false);
                         using (Stream input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
@@ -387,7 +394,7 @@ namespace NorvaFen.Infrastructure
 
             using (HttpClient client = CreateHttpClient())
             using (var content = new FormUrlEncodedContent(fields))
-            using (HttpResponseMessage response = await client.PostAsync("https://oauth2.googleapis.com/token", content).ConfigureAwait(false))
+            using (HttpResponseMessage response = await client.PostAsync(Google("https://oauth2.googleapis.com") + "/token", content).ConfigureAwait(false))
             {
                 string body = await EnsureSuccess(response, "обмін коду Google OAuth").ConfigureAwait(false);
                 return ParseToken(body);
@@ -407,7 +414,7 @@ namespace NorvaFen.Infrastructure
 
             using (HttpClient client = CreateHttpClient())
             using (var content = new FormUrlEncodedContent(fields))
-            using (HttpResponseMessage response = await client.PostAsync("https://oauth2.googleapis.com/token", content).ConfigureAwait(false))
+            using (HttpResponseMessage response = await client.PostAsync(Google("https://oauth2.googleapis.com") + "/token", content).ConfigureAwait(false))
             {
                 string body = await EnsureSuccess(response, "оновлення Google OAuth token").ConfigureAwait(false);
                 OAuthToken fresh = ParseToken(body);
@@ -445,7 +452,7 @@ namespace NorvaFen.Infrastructure
         private async Task<string> GetAccountEmailAsync(string accessToken)
         {
             using (HttpClient client = CreateHttpClient(accessToken))
-            using (HttpResponseMessage response = await client.GetAsync("https://openidconnect.googleapis.com/v1/userinfo").ConfigureAwait(false))
+            using (HttpResponseMessage response = await client.GetAsync(Google("https://openidconnect.googleapis.com") + "/v1/userinfo").ConfigureAwait(false))
             {
                 string body = await EnsureSuccess(response, "отримання Google account").ConfigureAwait(false);
                 var data = _json.DeserializeObject(body) as Dictionary<string, object>;
@@ -458,7 +465,7 @@ namespace NorvaFen.Infrastructure
             using (HttpClient client = CreateHttpClient(accessToken))
             {
                 string query = "(name = '" + EscapeDriveQuery(FolderName) + "' or name = '" + EscapeDriveQuery(LegacyFolderName) + "') and mimeType = 'application/vnd.google-apps.folder' and trashed = false";
-                string url = "https://www.googleapis.com/drive/v3/files?q=" + Uri.EscapeDataString(query) + "&spaces=drive&pageSize=20&fields=files(id,name)";
+                string url = Google("https://www.googleapis.com") + "/drive/v3/files?q=" + Uri.EscapeDataString(query) + "&spaces=drive&pageSize=20&fields=files(id,name)";
                 using (HttpResponseMessage response = await client.GetAsync(url).ConfigureAwait(false))
                 {
                     string body = await EnsureSuccess(response, "пошук папки Google Drive").ConfigureAwait(false);
@@ -473,7 +480,7 @@ namespace NorvaFen.Infrastructure
                     ["mimeType"] = "application/vnd.google-apps.folder"
                 });
                 using (var content = new StringContent(metadata, Encoding.UTF8, "application/json"))
-                using (HttpResponseMessage response = await client.PostAsync("https://www.googleapis.com/drive/v3/files?fields=id,name", content).ConfigureAwait(false))
+                using (HttpResponseMessage response = await client.PostAsync(Google("https://www.googleapis.com") + "/drive/v3/files?fields=id,name", content).ConfigureAwait(false))
                 {
                     string body = await EnsureSuccess(response, "створення папки Google Drive").ConfigureAwait(false);
                     var data = _json.DeserializeObject(body) as Dictionary<string, object>;
@@ -491,7 +498,7 @@ namespace NorvaFen.Infrastructure
             do
             {
                 string query = "'" + EscapeDriveQuery(folderId) + "' in parents and trashed = false";
-                string url = "https://www.googleapis.com/drive/v3/files?q=" + Uri.EscapeDataString(query) +
+                string url = Google("https://www.googleapis.com") + "/drive/v3/files?q=" + Uri.EscapeDataString(query) +
                             "&spaces=drive&pageSize=200&orderBy=createdTime%20desc&fields=nextPageToken,files(id,name,size,createdTime)";
                 if (!string.IsNullOrWhiteSpace(pageToken)) url += "&pageToken=" + Uri.EscapeDataString(pageToken);
                 using (HttpClient client = CreateHttpClient(accessToken))
@@ -531,7 +538,7 @@ namespace NorvaFen.Infrastructure
                 binary.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
                 form.Add(meta);
                 form.Add(binary);
-                string url = "https://www.googleapis.com/upload/drive/v3/files?uploadType=multipart&fields=id,name,size,createdTime";
+                string url = Google("https://www.googleapis.com") + "/upload/drive/v3/files?uploadType=multipart&fields=id,name,size,createdTime";
                 using (HttpResponseMessage response = await client.PostAsync(url, form).ConfigureAwait(false))
                 {
                     string body = await EnsureSuccess(response, "відправлення backup у Google Drive").ConfigureAwait(false);
@@ -543,7 +550,7 @@ namespace NorvaFen.Infrastructure
         private async Task DeleteRemoteFileAsync(string accessToken, string fileId)
         {
             using (HttpClient client = CreateHttpClient(accessToken))
-            using (HttpResponseMessage response = await client.DeleteAsync("https://www.googleapis.com/drive/v3/files/" + Uri.EscapeDataString(fileId)).ConfigureAwait(false))
+            using (HttpResponseMessage response = await client.DeleteAsync(Google("https://www.googleapis.com") + "/drive/v3/files/" + Uri.EscapeDataString(fileId)).ConfigureAwait(false))
             {
                 if (!response.IsSuccessStatusCode)
                     await EnsureSuccess(response, "видалення старої копії Google Drive").ConfigureAwait(false);
