@@ -19,6 +19,7 @@ namespace NorvaFen.Views
         private async void SettingsView_OnLoaded(object sender, RoutedEventArgs e)
         {
             if (_loaded) return;
+            _loaded = true;
             DataFolderText.Text = AppPaths.DataDirectory;
             BackupsGrid.ItemsSource = Backups;
             LoadBackupSettings();
@@ -26,7 +27,6 @@ namespace NorvaFen.Views
             LoadFiscalSettings();
             LoadMiniT400Settings();
             LoadCloudSyncSettings();
-            _loaded = true;
             await RefreshGoogleDriveStatusAsync();
         }
 
@@ -174,8 +174,7 @@ namespace NorvaFen.Views
                 StatusText.Text = "Створення резервної копії…";
                 BackupInfo backup = await Task.Run(() => _backupService.CreateManualBackup());
                 RefreshBackups();
-                string remote = await _backupService.SyncPendingRemoteCopiesAsync();
-                StatusText.Text = "Резервну копію створено й перевірено: " + backup.FileName + " · " + remote;
+                StatusText.Text = "Резервну копію створено й перевірено: " + backup.FileName;
             }
             catch (Exception ex)
             {
@@ -395,7 +394,7 @@ namespace NorvaFen.Views
                 BackupInfo backup = await _backupService.DownloadLatestGoogleDriveBackupAsync();
                 RefreshBackups();
                 BackupsGrid.SelectedItem = Backups.FirstOrDefault(x => string.Equals(x.FilePath, backup.FilePath, StringComparison.OrdinalIgnoreCase));
-                StatusText.Text = "Завантажено й перевірено: " + backup.FileName + ". Щоб відновити базу з неї, натисніть «Відновити вибрану».";
+                StatusText.Text = "Завантажено й перевірено: " + backup.FileName + ". Щоб відновити з неї базу, залиште її вибраною у списку й натисніть «Відновити».";
             }
             catch (Exception ex)
             {
