@@ -26,7 +26,7 @@ namespace NorvaFen.Views
             RefreshBackups();
             LoadFiscalSettings();
             LoadMiniT400Settings();
-            LoadCloudSyncSettings();
+            LoadNetworkFoundation();
             await RefreshGoogleDriveStatusAsync();
         }
 
@@ -147,11 +147,6 @@ namespace NorvaFen.Views
             MiniT400TaxGroupComboBox.SelectedItem = settings.TaxGroup;
             MiniT400CashierNumberBox.Text = settings.CashierNumber.ToString();
             MiniT400DepartmentBox.Text = settings.Department.ToString();
-        }
-
-        private void LoadCloudSyncSettings()
-        {
-            CloudSyncEnabledCheckBox.IsChecked = _cloudSyncSettingsService.Load().Enabled;
         }
 
         // Резервні копії, мережева папка та Google Drive
