@@ -603,4 +603,65 @@ namespace NorvaFen.Views
             }
         }
     }
+
+        // Пакет перенесення між касою і складом
+
+        private async void CreateTransferPackageButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!PermissionService.Has(_currentUser, "data.transfer_export")) return;
+            SaveFileDialog dialog = new SaveFileDialog
+            {
+                Title = "Зберегти пакет перенесення NorvaFen",
+                Filter = "Пакет NorvaFen (*.zip)|*.zip",
+                DefaultExt = ".zip",
+                AddExtension = true,
+                FileName = "NorvaFen_TRANSFER_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".zip"
+            };
+            if (dialog.ShowDialog() != true) return;
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                TransferPackageStatusText.Text = "Створення пакета…";
+                BackupInfo package = await Task.Run(() => _transferPackageService.CreatePackage(dialog.FileName));
+                TransferPackageStatusText.Text = "Пакет створено й перевірено: " + package.FilePath;
+            }
+            catch (Exception ex)
+            {
+                TransferPackageStatusText.Text = "Пакет не створено: " + ex.Message;
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private async void ImportTransferPackageButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!PermissionService.Has(_currentUser, "data.transfer_restore")) return;
+            OpenFileDialog dialog = new OpenFileDialog
+            {
+                Title = "Відкрити пакет перенесення NorvaFen",
+                Filter = "Пакет NorvaFen (*.zip)|*.zip"
+            };
+            if (dialog.ShowDialog() != true) return;
+            MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Замінити робочу базу даними з пакета?\n\nПеред заміною буде створено страховочну копію поточної бази.", "Пакет перенесення", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+            if (answer != MessageBoxResult.Yes) return;
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                TransferPackageStatusText.Text = "Перевірка та імпорт пакета…";
+                BackupInfo safetyCopy = await Task.Run(() => _transferPackageService.ImportPackage(dialog.FileName));
+                RefreshBackups();
+                TransferPackageStatusText.Text = "Пакет імпортовано. Страховочна копія попередньої бази: " + safetyCopy.FilePath + ". Перезапустіть NorvaFen.";
+            }
+            catch (Exception ex)
+            {
+                TransferPackageStatusText.Text = "Пакет не імпортовано: " + ex.Message;
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
 }
