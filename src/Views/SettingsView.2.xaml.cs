@@ -602,7 +602,6 @@ namespace NorvaFen.Views
                 LoadLicenseStatus();
             }
         }
-    }
 
         // Пакет перенесення між касою і складом
 
@@ -663,5 +662,5 @@ namespace NorvaFen.Views
                 Mouse.OverrideCursor = null;
             }
         }
-
+    }
 }
