@@ -427,7 +427,7 @@ public partial class MainWindow : Window
                 break;
             case "Products":
                 PageTitle.Text = LocalizationService.T("Товари / Склад");
-                MainContent.Content = new ProductsView(_currentUser);
+                MainContent.Content = new TabControl { Items = { new TabItem { Header = LocalizationService.T("Товари"), Content = new ProductsView(_currentUser) }, new TabItem { Header = LocalizationService.T("Склад"), Content = new StockView(_currentUser) } } };
                 break;
             case "Purchases":
                 PageTitle.Text = LocalizationService.T("Закупівлі");

@@ -266,7 +266,7 @@ COALESCE((SELECT SUM(CAST(rp.amount AS REAL)) FROM sale_return_payments rp JOIN 
         static string SourceDisplay(string value){
             switch(value){
                 case "PurchaseSession": return "Закупівля";
-                case "ProductEdit": return "Редагування товару";
+                case "ProductEdited": return "Редагування товару";
                 default: return value??string.Empty;
             }
         }
