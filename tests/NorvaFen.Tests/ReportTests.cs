@@ -13,7 +13,7 @@ namespace NorvaFen.Tests
     {
         // Purchases are written only in Database's automated-test context (the licence gate), as SelfTestService does.
         private static IDisposable UseAutomatedTestDatabase() => (IDisposable)typeof(Database)
-            .GetMethod("UseAutomatedTestDatabaseForCurrentContext", BindingFlags.NonPublic | BindingFlags.Static)
+            .GetMethod("UseAutomatedTestDatabaseForCurrentContext", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
             .Invoke(null, new object[] { Database.EffectiveDatabasePath });
 
         private static Sale NewSale(Product product, decimal quantity, params Payment[] payments) => new Sale
