@@ -1,27 +1,19 @@
 using System;
-<<<<<<< HEAD
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-=======
-using System.Linq;
->>>>>>> products
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
 using NorvaFen.Infrastructure;
-<<<<<<< HEAD
 using NorvaFen.Models;
-=======
->>>>>>> products
 using NorvaFen.Security;
 
 namespace NorvaFen.Views
 {
     public partial class SettingsView : UserControl
     {
-<<<<<<< HEAD
         // Завантаження сторінки та спільні помічники
 
         private async void SettingsView_OnLoaded(object sender, RoutedEventArgs e)
@@ -664,7 +656,13 @@ namespace NorvaFen.Views
             catch (Exception ex)
             {
                 TransferPackageStatusText.Text = "Пакет не імпортовано: " + ex.Message;
-=======
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
         // Імпорт товарів з Excel
 
         private async void ImportProductsExcelButton_OnClick(object sender, RoutedEventArgs e)
@@ -720,15 +718,11 @@ namespace NorvaFen.Views
             {
                 ProductExcelStatusText.Text = "Помилка імпорту.";
                 MessageBox.Show(Window.GetWindow(this), "Не вдалося імпортувати товари.\n\n" + ex.Message, "Excel → Товари", MessageBoxButton.OK, MessageBoxImage.Error);
->>>>>>> products
             }
             finally
             {
                 Mouse.OverrideCursor = null;
-<<<<<<< HEAD
-=======
                 ImportProductsExcelButton.IsEnabled = PermissionService.Has(_currentUser, "products.excel_import");
->>>>>>> products
             }
         }
     }
