@@ -33,6 +33,9 @@ namespace NorvaFen.Tests
             Assert.True(settings.IsEnrolled());
             string token = settings.LoadSecrets().DeviceToken;
             Assert.DoesNotContain(token, Encoding.UTF8.GetString(File.ReadAllBytes(AppPaths.CloudSyncSecretsPath)));
+            string report = File.ReadAllText(new NetworkIdentityService().WriteFoundationReport());
+            Assert.Contains("Transport=ENABLED", report);
+            Assert.Contains("Service=http://127.0.0.1:" + server.Address, report);
         }
 
         [Fact]
