@@ -1312,7 +1312,7 @@ namespace NorvaFen.Views
                         StatusText.Text = "Продаж " + sale.Number + " збережено. Передаю чек у MINI-T400ME…";
                         try
                         {
-                            miniT400Result = await Task.Run(() => _miniT400Service.FiscalizeSale(sale.Id, allowAmbiguousResend: true)).ConfigureAwait(true);
+                            miniT400Result = await Task.Run(() => _miniT400Service.FiscalizeSale(sale.Id, force: true)).ConfigureAwait(true);
                         }
                         catch (Exception ex)
                         {
