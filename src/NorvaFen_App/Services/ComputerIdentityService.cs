@@ -34,7 +34,7 @@ namespace NorvaFen.Infrastructure
             if (source == null) source = Try(() => "machine-id:" + ReadFirstLine("/var/lib/dbus/machine-id"));
             if (source == null) source = "name:" + (Try(() => Environment.MachineName) ?? "NorvaFen");
 
-            using (var sha = SHA256.Create())
+            using (var sha = new SHA256CryptoServiceProvider())
             {
                 byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(source.ToUpperInvariant()));
                 string hex = string.Concat(hash.Take(10).Select(b => b.ToString("X2")));
