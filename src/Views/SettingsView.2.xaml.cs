@@ -1,8 +1,729 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using Microsoft.Win32;
+using NorvaFen.Infrastructure;
+using NorvaFen.Models;
+using NorvaFen.Security;
 
 namespace NorvaFen.Views
 {
     public partial class SettingsView : UserControl
     {
+        // Завантаження сторінки та спільні помічники
+
+        private async void SettingsView_OnLoaded(object sender, RoutedEventArgs e)
+        {
+            if (_loaded) return;
+            _loaded = true;
+            DataFolderText.Text = AppPaths.DataDirectory;
+            BackupsGrid.ItemsSource = Backups;
+            LoadBackupSettings();
+            RefreshBackups();
+            LoadFiscalSettings();
+            LoadMiniT400Settings();
+            LoadNetworkFoundation();
+            await RefreshGoogleDriveStatusAsync();
+        }
+
+        private void UserControl_OnPreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.F5) return;
+            e.Handled = true;
+            RefreshBackups();
+            _ = RefreshGoogleDriveStatusAsync();
+        }
+
+        private void SelectComboItemByTag(ComboBox box, string tag)
+        {
+            if (box == null) return;
+            foreach (object entry in box.Items)
+            {
+                ComboBoxItem item = entry as ComboBoxItem;
+                if (item != null && string.Equals(Convert.ToString(item.Tag), tag, StringComparison.OrdinalIgnoreCase))
+                {
+                    box.SelectedItem = item;
+                    return;
+                }
+            }
+        }
+
+        private string SelectedTag(ComboBox box, string fallback)
+        {
+            string tag = Convert.ToString((box?.SelectedItem as ComboBoxItem)?.Tag);
+            return string.IsNullOrWhiteSpace(tag) ? fallback : tag;
+        }
+
+        private string ThemeDisplay(string theme)
+        {
+            if (string.Equals(theme, "Dark", StringComparison.OrdinalIgnoreCase)) return "темна тема";
+            if (string.Equals(theme, "Contrast", StringComparison.OrdinalIgnoreCase)) return "контрастна тема";
+            return "світла тема";
+        }
+
+        private void LoadBackupSettings()
+        {
+            BackupSettings settings = _settingsService.Load();
+            NetworkEnabledCheckBox.IsChecked = settings.NetworkEnabled;
+            NetworkPathTextBox.Text = settings.NetworkPath ?? string.Empty;
+            NetworkStatusText.Text = settings.NetworkEnabled
+                ? "Мережеве дублювання увімкнено: " + settings.NetworkPath
+                : "Мережеве дублювання вимкнено.";
+        }
+
+        private void RefreshBackups()
+        {
+            try
+            {
+                Backups.Clear();
+                foreach (BackupInfo backup in _backupService.GetBackups()) Backups.Add(backup);
+                BackupInfo automatic = Backups.FirstOrDefault(x => x.FileName.StartsWith("NorvaFen_AUTO_", StringComparison.OrdinalIgnoreCase)
+                                                              || x.FileName.StartsWith("NorvaFen_EOD_", StringComparison.OrdinalIgnoreCase));
+                AutomaticBackupStatusText.Text = (automatic == null
+                        ? "Автоматичних копій ще немає. Вона з’явиться під час наступного запуску або закриття NorvaFen."
+                        : "Остання автоматична копія: " + automatic.CreatedAt.ToString("dd.MM.yyyy HH:mm") + " · " + automatic.SizeText + ".")
+                    + " Усього копій у папці: " + Backups.Count + ". " + AppPaths.BackupDirectory;
+                StatusText.Text = "Копій: " + Backups.Count + ".";
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = "Не вдалося прочитати список резервних копій: " + ex.Message;
+            }
+        }
+
+        private async Task RefreshGoogleDriveStatusAsync()
+        {
+            try
+            {
+                GoogleDriveStatusText.Text = "Перевірка Google Drive…";
+                GoogleDriveBackupStatus status = await _googleDrive.GetStatusAsync();
+                BackupSettings settings = _settingsService.Load();
+                GoogleDriveStatusText.Text = status.Message
+                    + (string.IsNullOrWhiteSpace(status.AccountEmail) ? string.Empty : " · " + status.AccountEmail)
+                    + (status.Connected ? " · копій у Drive: " + status.RemoteBackupCount : string.Empty)
+                    + (status.LastBackupAt.HasValue ? " · остання: " + status.LastBackupAt.Value.ToString("dd.MM.yyyy HH:mm") : string.Empty)
+                    + (settings.GoogleDriveEnabled ? " · автоматичне дублювання увімкнено." : " · автоматичне дублювання вимкнено.");
+            }
+            catch (Exception ex)
+            {
+                GoogleDriveStatusText.Text = "Не вдалося перевірити Google Drive: " + ex.Message;
+            }
+        }
+
+        private void LoadFiscalSettings()
+        {
+            CheckBoxSettings settings = _checkBoxSettingsService.Load();
+            FiscalEnabledCheckBox.IsChecked = settings.Enabled;
+            AutoFiscalizeSalesCheckBox.IsChecked = settings.AutoFiscalizeSales;
+            RetryPendingSalesCheckBox.IsChecked = settings.RetryPendingSales;
+            LinkCashAndFiscalShiftsCheckBox.IsChecked = settings.LinkCashAndFiscalShifts;
+            SelectComboItemByTag(FiscalEnvironmentComboBox, settings.Environment);
+            SelectComboItemByTag(FiscalAuthModeComboBox, settings.AuthMode);
+            FiscalCashierLoginBox.Text = settings.CashierLogin ?? string.Empty;
+        }
+
+        private void LoadMiniT400Settings()
+        {
+            MiniT400Settings settings = _miniT400SettingsService.Load();
+            MiniT400EnabledCheckBox.IsChecked = settings.Enabled;
+            MiniT400FiscalizeSalesCheckBox.IsChecked = settings.FiscalizeSales;
+            MiniT400DisableQuantityCheckBox.IsChecked = settings.DisableRroQuantityAccounting;
+            MiniT400VerifyProductWritesCheckBox.IsChecked = settings.VerifyProductWrites;
+            MiniT400PortComboBox.ItemsSource = MiniT400ProtocolClient.GetPortNames()
+                .Concat(string.IsNullOrWhiteSpace(settings.PortName) ? new string[0] : new[] { settings.PortName })
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            MiniT400PortComboBox.SelectedItem = settings.PortName;
+            MiniT400BaudComboBox.ItemsSource = MiniT400SettingsService.GetSupportedBaudRates();
+            MiniT400BaudComboBox.SelectedItem = settings.BaudRate;
+            MiniT400ParityComboBox.ItemsSource = new[] { "None", "Even", "Odd", "Mark", "Space" };
+            MiniT400ParityComboBox.SelectedItem = MiniT400SettingsService.NormalizeParity(settings.Parity);
+            MiniT400StopBitsComboBox.ItemsSource = new[] { 1, 2 };
+            MiniT400StopBitsComboBox.SelectedItem = settings.StopBits == 2 ? 2 : 1;
+            MiniT400TaxGroupComboBox.ItemsSource = new[] { 0, 1, 2, 3, 4, 5 };
+            MiniT400TaxGroupComboBox.SelectedItem = settings.TaxGroup;
+            MiniT400CashierNumberBox.Text = settings.CashierNumber.ToString();
+            MiniT400DepartmentBox.Text = settings.Department.ToString();
+        }
+
+        // Резервні копії, мережева папка та Google Drive
+
+        private void OpenDataFolderButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            Process.Start("explorer.exe", AppPaths.DataDirectory);
+        }
+
+        private void OpenFolderButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            Process.Start("explorer.exe", AppPaths.BackupDirectory);
+        }
+
+        private async void CreateBackupButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                StatusText.Text = "Створення резервної копії…";
+                BackupInfo backup = await Task.Run(() => _backupService.CreateManualBackup());
+                RefreshBackups();
+                StatusText.Text = "Резервну копію створено й перевірено: " + backup.FileName;
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = "Помилка резервного копіювання.";
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося створити резервну копію.\n\n" + ex.Message, "Резервна копія", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private async void SaveAsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            SaveFileDialog dialog = new SaveFileDialog
+            {
+                Title = "Зберегти резервну копію NorvaFen",
+                Filter = "Архів NorvaFen (*.zip)|*.zip|Файл бази SQLite (*.db)|*.db",
+                DefaultExt = ".zip",
+                AddExtension = true,
+                FileName = "NorvaFen_MANUAL_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".zip"
+            };
+            if (dialog.ShowDialog() != true) return;
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                BackupInfo backup = await Task.Run(() => _backupService.CreateBackupAt(dialog.FileName));
+                RefreshBackups();
+                StatusText.Text = "Резервну копію збережено й перевірено: " + backup.FilePath;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося зберегти резервну копію.\n\n" + ex.Message, "Резервна копія", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private async void VerifyButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            BackupInfo backup = BackupsGrid.SelectedItem as BackupInfo;
+            if (backup == null)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Оберіть резервну копію у списку.", "Перевірка копії", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                string result = await Task.Run(() => _backupService.VerifyBackup(backup.FilePath));
+                bool ok = string.Equals(result, "ok", StringComparison.OrdinalIgnoreCase);
+                backup.IntegrityStatus = ok ? "Справна" : "Пошкоджена";
+                StatusText.Text = ok ? "Копія справна: " + backup.FileName : "Копія пошкоджена: " + backup.FileName + " · " + result;
+                MessageBox.Show(Window.GetWindow(this), ok ? "Копія справна.\n\n" + backup.FilePath : "Копія пошкоджена і не придатна для відновлення.\n\n" + result, "Перевірка копії", MessageBoxButton.OK, ok ? MessageBoxImage.Information : MessageBoxImage.Warning);
+            }
+            catch (Exception ex)
+            {
+                backup.IntegrityStatus = "Пошкоджена";
+                MessageBox.Show(Window.GetWindow(this), "Копію не вдалося перевірити.\n\n" + ex.Message, "Перевірка копії", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private void RestoreSelectedButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            BackupInfo backup = BackupsGrid.SelectedItem as BackupInfo;
+            if (backup == null)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Оберіть резервну копію у списку.", "Відновлення", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            RestoreBackup(backup.FilePath);
+        }
+
+        private void RestoreFromFileButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog
+            {
+                Title = "Оберіть резервну копію NorvaFen",
+                Filter = "Резервні копії NorvaFen (*.zip;*.db)|*.zip;*.db|Усі файли (*.*)|*.*",
+                InitialDirectory = AppPaths.BackupDirectory
+            };
+            if (dialog.ShowDialog() != true) return;
+            RestoreBackup(dialog.FileName);
+        }
+
+        private async void RestoreBackup(string path)
+        {
+            MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Відновити базу з копії?\n\n" + path + "\n\nПоточна база буде замінена. Перед цим NorvaFen створить її резервну копію. Після відновлення перезапустіть програму.", "Відновлення", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+            if (answer != MessageBoxResult.Yes) return;
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                StatusText.Text = "Відновлення…";
+                BackupInfo safety = await Task.Run(() => _backupService.Restore(path));
+                RefreshBackups();
+                StatusText.Text = "Базу відновлено. Копія попереднього стану: " + safety.FileName;
+                MessageBox.Show(Window.GetWindow(this), "Базу відновлено.\n\nКопія стану перед відновленням:\n" + safety.FilePath + "\n\nПовністю закрийте та знову запустіть NorvaFen.", "Відновлення", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = "Відновлення не виконано.";
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося відновити базу.\n\n" + ex.Message, "Відновлення", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private void TestNetworkButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                string target = _backupService.TestNetworkPath(NetworkPathTextBox.Text);
+                NetworkStatusText.Text = "Папка доступна для запису: " + target;
+            }
+            catch (Exception ex)
+            {
+                NetworkStatusText.Text = "Папка недоступна: " + ex.Message;
+            }
+        }
+
+        private async void SaveNetworkButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                BackupSettings settings = _settingsService.Load();
+                settings.NetworkEnabled = NetworkEnabledCheckBox.IsChecked == true;
+                settings.NetworkPath = (NetworkPathTextBox.Text ?? string.Empty).Trim();
+                if (settings.NetworkEnabled) _backupService.TestNetworkPath(settings.NetworkPath);
+                _settingsService.Save(settings);
+                NetworkStatusText.Text = "Мережеві налаштування збережено. " + await Task.Run(() => _backupService.SyncPendingNetworkCopies());
+            }
+            catch (Exception ex)
+            {
+                NetworkStatusText.Text = "Налаштування не збережено: " + ex.Message;
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося зберегти мережеву папку.\n\n" + ex.Message, "Мережева папка", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private async void ImportGoogleCredentialsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog
+            {
+                Title = "Оберіть OAuth credentials.json (Desktop app)",
+                Filter = "JSON (*.json)|*.json|Усі файли (*.*)|*.*"
+            };
+            if (dialog.ShowDialog() != true) return;
+            try
+            {
+                _googleDrive.ImportCredentials(dialog.FileName);
+                await RefreshGoogleDriveStatusAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private async void ConnectGoogleButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                ConnectGoogleButton.IsEnabled = false;
+                GoogleDriveStatusText.Text = "Завершіть вхід Google у браузері…";
+                GoogleDriveBackupStatus status = await _googleDrive.ConnectAsync();
+                BackupSettings settings = _settingsService.Load();
+                settings.GoogleDriveEnabled = true;
+                _settingsService.Save(settings);
+                await RefreshGoogleDriveStatusAsync();
+                MessageBox.Show(Window.GetWindow(this), "Google Drive підключено" + (string.IsNullOrWhiteSpace(status.AccountEmail) ? "." : ": " + status.AccountEmail), "Google Drive", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                await RefreshGoogleDriveStatusAsync();
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося підключити Google Drive.\n\n" + ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                ConnectGoogleButton.IsEnabled = true;
+            }
+        }
+
+        private async void SyncGoogleButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                GoogleDriveStatusText.Text = "Відправлення копій у Google Drive…";
+                int transferred = await _backupService.SyncPendingGoogleDriveCopiesAsync();
+                await RefreshGoogleDriveStatusAsync();
+                StatusText.Text = transferred == 0 ? "Google Drive актуальний." : "Google Drive: передано " + transferred + ".";
+            }
+            catch (Exception ex)
+            {
+                await RefreshGoogleDriveStatusAsync();
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося відправити копії в Google Drive.\n\n" + ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private async void DownloadGoogleButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                StatusText.Text = "Завантаження найновішої копії з Google Drive…";
+                BackupInfo backup = await _backupService.DownloadLatestGoogleDriveBackupAsync();
+                RefreshBackups();
+                BackupsGrid.SelectedItem = Backups.FirstOrDefault(x => string.Equals(x.FilePath, backup.FilePath, StringComparison.OrdinalIgnoreCase));
+                StatusText.Text = "Завантажено й перевірено: " + backup.FileName + ". Щоб відновити з неї базу, залиште її вибраною у списку й натисніть «Відновити».";
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = "Копію з Google Drive не завантажено.";
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося завантажити копію з Google Drive.\n\n" + ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private async void OpenGoogleDriveButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                string url = await _googleDrive.GetFolderUrlAsync();
+                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private async void DisconnectGoogleButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Відключити Google Drive від NorvaFen?\n\nКопії, що вже є в Google Drive, залишаться там.", "Google Drive", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+            if (answer != MessageBoxResult.Yes) return;
+            try
+            {
+                await _googleDrive.DisconnectAsync();
+                BackupSettings settings = _settingsService.Load();
+                settings.GoogleDriveEnabled = false;
+                _settingsService.Save(settings);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            await RefreshGoogleDriveStatusAsync();
+        }
+        // Користувачі, очистка бази, міграція Client-Shop
+
+        private void UsersButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (_currentUser == null || !_currentUser.IsSuperAdmin) return;
+            new UsersWindow(_currentUser) { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
+        private void ResetDatabaseButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (_currentUser == null || !_currentUser.IsSuperAdmin) return;
+            MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Очистити робочу базу NorvaFen?\n\nТовари, продажі, закупівлі, борги та каса будуть видалені. Перед очисткою буде створено резервну копію PRE_RESET, з якої базу можна відновити.", "Очистка бази", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+            if (answer != MessageBoxResult.Yes) return;
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                BackupInfo backup = new DatabaseResetService().ResetToCleanDatabase(_currentUser);
+                RefreshBackups();
+                Mouse.OverrideCursor = null;
+                MessageBox.Show(Window.GetWindow(this), "Базу очищено.\n\nРезервна копія попередньої бази:\n" + backup.FilePath + "\n\nПовністю закрийте та знову запустіть NorvaFen.", "Очистка бази", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                Mouse.OverrideCursor = null;
+                MessageBox.Show(Window.GetWindow(this), ex.Message, "Очистка бази", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private void ClientShopImportButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!PermissionService.Has(_currentUser, "migration.clientshop") && (_currentUser == null || !_currentUser.IsSuperAdmin)) return;
+            new ClientShopImportWindow(_currentUser) { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
+        // Обслуговування
+
+        private async void CheckDatabaseHealthButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                CheckDatabaseHealthButton.IsEnabled = false;
+                DatabaseHealthStatusText.Text = "Перевірка бази…";
+                DatabaseHealthReport report = await Task.Run(() => _databaseHealthService.CheckWorkingDatabase(true));
+                DatabaseHealthStatusText.Text = report.ToDisplayText()
+                    + (string.IsNullOrWhiteSpace(report.ForeignKeySample) ? string.Empty : Environment.NewLine + report.ForeignKeySample);
+            }
+            catch (Exception ex)
+            {
+                DatabaseHealthStatusText.Text = "Не вдалося перевірити базу: " + ex.Message;
+            }
+            finally
+            {
+                CheckDatabaseHealthButton.IsEnabled = true;
+            }
+        }
+
+        private async void CheckBusinessLogicButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                CheckBusinessLogicButton.IsEnabled = false;
+                BusinessLogicAuditStatusText.Text = "Перевірка бізнес-логіки…";
+                BusinessLogicAuditReport report = await Task.Run(() => _businessLogicAuditService.CheckWorkingDatabase(true));
+                BusinessLogicAuditStatusText.Text = report.ToDisplayText()
+                    + string.Concat(report.Issues.Take(10).Select(x => Environment.NewLine + x))
+                    + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
+            }
+            catch (Exception ex)
+            {
+                BusinessLogicAuditStatusText.Text = "Не вдалося перевірити бізнес-логіку: " + ex.Message;
+            }
+            finally
+            {
+                CheckBusinessLogicButton.IsEnabled = true;
+            }
+        }
+
+        private async void RunAutomatedSelfTestButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                RunAutomatedSelfTestButton.IsEnabled = false;
+                AutomatedSelfTestStatusText.Text = "Self-test виконується в окремій тимчасовій базі…";
+                SelfTestReport report = await Task.Run(() => _selfTestService.Run());
+                AutomatedSelfTestStatusText.Text = report.ToDisplayText()
+                    + string.Concat(report.Cases.Where(x => !x.Passed).Select(x => Environment.NewLine + "FAIL · " + x.Name + " · " + x.Details))
+                    + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
+            }
+            catch (Exception ex)
+            {
+                AutomatedSelfTestStatusText.Text = "Self-test не виконано: " + ex.Message;
+            }
+            finally
+            {
+                LoadLicenseStatus();
+            }
+        }
+
+        private async void RepairAnomalousCostsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                RepairAnomalousCostsButton.IsEnabled = false;
+                CostIntegrityRepairStatusText.Text = "Аналіз собівартості…";
+                CostRepairAnalysis analysis = await Task.Run(() => _costIntegrityRepairService.Analyze());
+                CostIntegrityRepairStatusText.Text = analysis.ToShortText();
+                if (!analysis.HasRepairableValues) return;
+                string preview = string.Join(Environment.NewLine, analysis.PreviewRows.Take(15).Select(x => x.InternalCode + " · " + x.ProductName + ": " + x.CurrentCost.ToString("0.####") + " → " + x.SuggestedCost.ToString("0.####")));
+                MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), analysis.ToShortText() + Environment.NewLine + Environment.NewLine + preview + Environment.NewLine + Environment.NewLine + "Виправити собівартість? Перед виправленням буде створено резервну копію.", "Виправлення собівартості", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                if (answer != MessageBoxResult.Yes) return;
+                CostRepairResult result = await Task.Run(() => _costIntegrityRepairService.Repair(_currentUser.Id));
+                CostIntegrityRepairStatusText.Text = "Виправлено. Контроль історії продажів: " + (result.SalesHistoryVerified ? "PASS" : "FAIL")
+                    + (result.Backup == null ? string.Empty : Environment.NewLine + "Резервна копія: " + result.Backup.FilePath)
+                    + (string.IsNullOrWhiteSpace(result.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + result.ReportPath);
+                RefreshBackups();
+            }
+            catch (Exception ex)
+            {
+                CostIntegrityRepairStatusText.Text = "Не вдалося виправити собівартість: " + ex.Message;
+            }
+            finally
+            {
+                RepairAnomalousCostsButton.IsEnabled = true;
+            }
+        }
+
+        private async void RepairExtremeStockButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                DataRepairService repair = new DataRepairService();
+                int count = await Task.Run(() => repair.CountExtremeStockBalances());
+                if (count == 0)
+                {
+                    RepairStockStatusText.Text = "Аномальних залишків не знайдено.";
+                    return;
+                }
+                MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Знайдено товарів з аномальним залишком: " + count + ".\n\nВиправити? Перед виправленням буде створено резервну копію.", "Виправлення залишків", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                if (answer != MessageBoxResult.Yes) return;
+                StockRepairResult result = await Task.Run(() => repair.CapExtremeStockBalances(_currentUser.Id));
+                RepairStockStatusText.Text = "Виправлено товарів: " + result.CorrectedProducts
+                    + (result.Backup == null ? "." : ". Резервна копія: " + result.Backup.FilePath);
+                RefreshBackups();
+            }
+            catch (Exception ex)
+            {
+                RepairStockStatusText.Text = "Не вдалося виправити залишки: " + ex.Message;
+            }
+        }
+
+        private async void RunReleaseCandidateGateButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                RunReleaseCandidateGateButton.IsEnabled = false;
+                ReleaseCandidateStatusText.Text = "RC gate виконується…";
+                ReleaseCandidateReport report = await Task.Run(() => _releaseCandidateService.Run());
+                ReleaseCandidateStatusText.Text = report.ToDisplayText()
+                    + string.Concat(report.Checks.Where(x => x.SeverityText != "PASS").Select(x => Environment.NewLine + x.SeverityText + " · " + x.Name + " · " + x.Summary))
+                    + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
+            }
+            catch (Exception ex)
+            {
+                ReleaseCandidateStatusText.Text = "RC gate не виконано: " + ex.Message;
+            }
+            finally
+            {
+                LoadLicenseStatus();
+            }
+        }
+
+        // Пакет перенесення між касою і складом
+
+        private async void CreateTransferPackageButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!PermissionService.Has(_currentUser, "data.transfer_export")) return;
+            SaveFileDialog dialog = new SaveFileDialog
+            {
+                Title = "Зберегти пакет перенесення NorvaFen",
+                Filter = "Пакет NorvaFen (*.zip)|*.zip",
+                DefaultExt = ".zip",
+                AddExtension = true,
+                FileName = "NorvaFen_TRANSFER_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".zip"
+            };
+            if (dialog.ShowDialog() != true) return;
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                TransferPackageStatusText.Text = "Створення пакета…";
+                BackupInfo package = await Task.Run(() => _transferPackageService.CreatePackage(dialog.FileName));
+                TransferPackageStatusText.Text = "Пакет створено й перевірено: " + package.FilePath;
+            }
+            catch (Exception ex)
+            {
+                TransferPackageStatusText.Text = "Пакет не створено: " + ex.Message;
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        private async void ImportTransferPackageButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!PermissionService.Has(_currentUser, "data.transfer_restore")) return;
+            OpenFileDialog dialog = new OpenFileDialog
+            {
+                Title = "Відкрити пакет перенесення NorvaFen",
+                Filter = "Пакет NorvaFen (*.zip)|*.zip"
+            };
+            if (dialog.ShowDialog() != true) return;
+            MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Замінити робочу базу даними з пакета?\n\nПеред заміною буде створено страховочну копію поточної бази.", "Пакет перенесення", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+            if (answer != MessageBoxResult.Yes) return;
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                TransferPackageStatusText.Text = "Перевірка та імпорт пакета…";
+                BackupInfo safetyCopy = await Task.Run(() => _transferPackageService.ImportPackage(dialog.FileName));
+                RefreshBackups();
+                TransferPackageStatusText.Text = "Пакет імпортовано. Страховочна копія попередньої бази: " + safetyCopy.FilePath + ". Перезапустіть NorvaFen.";
+            }
+            catch (Exception ex)
+            {
+                TransferPackageStatusText.Text = "Пакет не імпортовано: " + ex.Message;
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
+        // Імпорт товарів з Excel
+
+        private async void ImportProductsExcelButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!RequirePermission("products.excel_import", "імпорт товарів з Excel")) return;
+
+            OpenFileDialog dialog = new OpenFileDialog
+            {
+                Title = "Імпорт товарів NorvaFen з Excel",
+                Filter = "Excel workbook (*.xlsx)|*.xlsx",
+                InitialDirectory = AppPaths.ExportDirectory
+            };
+            if (dialog.ShowDialog() != true) return;
+
+            try
+            {
+                ImportProductsExcelButton.IsEnabled = false;
+                Mouse.OverrideCursor = Cursors.Wait;
+                ProductExcelStatusText.Text = "Перевірка файлу…";
+                ProductExcelImportPreview preview = await System.Threading.Tasks.Task.Run(() => _productExcelService.PreviewImport(dialog.FileName));
+                Mouse.OverrideCursor = null;
+                string summary = "Рядків: " + preview.DataRowCount + "\nНових товарів: " + preview.Created + "\nЗмінених: " + preview.Updated
+                    + "\nБез змін: " + preview.Unchanged + "\nНових категорій: " + preview.NewCategories;
+                if (preview.ErrorCount > 0)
+                {
+                    ProductExcelStatusText.Text = "У файлі є помилки: " + preview.ErrorCount + ". Імпорт не виконано.";
+                    MessageBox.Show(Window.GetWindow(this), summary + "\nПомилок: " + preview.ErrorCount + "\n\n" + string.Join("\n", preview.Errors.Take(20))
+                        + "\n\nВиправте файл і спробуйте ще раз.", "Excel → Товари", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                if (preview.Created == 0 && preview.Updated == 0)
+                {
+                    ProductExcelStatusText.Text = "Файл не містить змін. Без змін: " + preview.Unchanged + ".";
+                    MessageBox.Show(Window.GetWindow(this), "Файл не містить змін.\n\n" + summary, "Excel → Товари", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+                if (MessageBox.Show(Window.GetWindow(this), summary + "\n\nЦіни існуючих товарів не змінюються. Перед імпортом буде створено резервну копію.\n\nІмпортувати?",
+                        "Excel → Товари", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                {
+                    ProductExcelStatusText.Text = "Імпорт скасовано.";
+                    return;
+                }
+
+                Mouse.OverrideCursor = Cursors.Wait;
+                ProductExcelStatusText.Text = "Імпорт товарів…";
+                ProductExcelImportResult result = await System.Threading.Tasks.Task.Run(() => _productExcelService.Import(dialog.FileName, _currentUser.Id));
+                ProductExcelStatusText.Text = "Імпортовано рядків: " + result.ImportedRows + ". Нових: " + result.Created + ", змінених: " + result.Updated
+                    + ", без змін: " + result.Unchanged + ". Резервна копія: " + result.BackupFilePath;
+                MessageBox.Show(Window.GetWindow(this), "Імпорт завершено.\n\nНових товарів: " + result.Created + "\nЗмінених: " + result.Updated
+                    + "\nБез змін: " + result.Unchanged + "\n\nРезервна копія:\n" + result.BackupFilePath, "Excel → Товари", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                ProductExcelStatusText.Text = "Помилка імпорту.";
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося імпортувати товари.\n\n" + ex.Message, "Excel → Товари", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+                ImportProductsExcelButton.IsEnabled = PermissionService.Has(_currentUser, "products.excel_import");
+            }
+        }
     }
 }
