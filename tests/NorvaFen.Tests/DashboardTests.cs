@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using NorvaFen.Data;
 using NorvaFen.Infrastructure;
 using NorvaFen.Models;
@@ -115,14 +114,12 @@ namespace NorvaFen.Tests
 
         internal static IDisposable AutomatedTestContext()
         {
-            return (IDisposable)typeof(Database)
-                .GetMethod("UseAutomatedTestDatabaseForCurrentContext", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { AppPaths.DatabasePath });
+            return Database.UseAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath);
         }
 
         private static void ResetModuleRuntime()
         {
-            typeof(ModuleRuntime).GetMethod("ResetForTests", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            ModuleRuntime.ResetForTests();
         }
 
         internal static long NewProduct(string code, decimal purchasePrice, decimal retailPrice, long? categoryId = null)
