@@ -123,6 +123,20 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
+        public void RegisterRefusingTheCashierPasswordLeavesTheSalePending()
+        {
+            using var data = new TestData();
+            using var register = StartRegister("--cashier-password 4321");
+            var service = PrepareRegister(out var bread);
+            var sale = PostSale(bread, 1m, 25.5m);
+
+            var result = service.FiscalizeSale(sale.Id, force: true);
+            Assert.True(result.Blocked, result.Message);
+            Assert.Contains("NAC1", result.Message);
+            Assert.Equal("Pending", new MiniT400Repository().GetForSale(sale.Id).Status);
+        }
+
+        [Fact]
         public void LinkLostForTheRestOfTheSaleLeavesItNeedsReviewAndReconcileRetriesItOnlyOnceTheCounterIsKnownUnchanged()
         {
             using var data = new TestData();
