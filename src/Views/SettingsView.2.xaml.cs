@@ -602,5 +602,47 @@ namespace NorvaFen.Views
                 LoadLicenseStatus();
             }
         }
+
+        // Діагностика системи та пакет для підтримки
+
+        private async void RunSystemDiagnosticsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                RunSystemDiagnosticsButton.IsEnabled = false;
+                SystemDiagnosticsStatusText.Text = "Діагностика виконується…";
+                SystemDiagnosticsReport report = await Task.Run(() => _systemDiagnosticsService.Run(true, true, true));
+                SystemDiagnosticsStatusText.Text = report.ToDisplayText()
+                    + string.Concat(report.Checks.Where(x => x.Severity != DiagnosticSeverity.Pass).Select(x => Environment.NewLine + x.SeverityText + " · " + x.Area + " · " + x.Summary))
+                    + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
+            }
+            catch (Exception ex)
+            {
+                SystemDiagnosticsStatusText.Text = "Діагностику не виконано: " + ex.Message;
+            }
+            finally
+            {
+                RunSystemDiagnosticsButton.IsEnabled = true;
+            }
+        }
+
+        private async void CreateSupportDiagnosticsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                CreateSupportDiagnosticsButton.IsEnabled = false;
+                SupportDiagnosticsStatusText.Text = "Створюю пакет діагностики…";
+                string path = await Task.Run(() => new DiagnosticsService().CreateSupportBundle());
+                SupportDiagnosticsStatusText.Text = "Пакет діагностики створено:" + Environment.NewLine + path;
+            }
+            catch (Exception ex)
+            {
+                SupportDiagnosticsStatusText.Text = "Не вдалося створити пакет діагностики: " + ex.Message;
+            }
+            finally
+            {
+                CreateSupportDiagnosticsButton.IsEnabled = true;
+            }
+        }
     }
 }
