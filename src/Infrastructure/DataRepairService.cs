@@ -23,7 +23,7 @@ SELECT COUNT(*) FROM (
     SELECT product_id, warehouse_id, SUM(CAST(quantity AS REAL)) AS balance
     FROM stock_movements
     GROUP BY product_id, warehouse_id
-    HAVING ABS(SUM(CAST(quantity AS REAL))) > @maximum
+    HAVING ABS(SUM(CAST(quantity AS REAL))) > CAST(@maximum AS REAL)
 );";
             command.Parameters.AddWithValue("@maximum", ToDb(maximumAbsoluteQuantity));
             return Convert.ToInt32(command.ExecuteScalar());
@@ -50,7 +50,7 @@ SELECT sm.product_id, sm.warehouse_id,
 FROM stock_movements sm
 JOIN products p ON p.id=sm.product_id
 GROUP BY sm.product_id, sm.warehouse_id
-HAVING ABS(SUM(CAST(sm.quantity AS REAL))) > @maximum
+HAVING ABS(SUM(CAST(sm.quantity AS REAL))) > CAST(@maximum AS REAL)
 ORDER BY ABS(balance) DESC;";
                     select.Parameters.AddWithValue("@maximum", ToDb(maximumAbsoluteQuantity));
                     using var reader = select.ExecuteReader();
