@@ -120,6 +120,21 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
+        public void SystemDiagnosticsPassOnAHealthyDatabaseAndFailOnABrokenReference()
+        {
+            using var data = new TestData();
+            var service = new SystemDiagnosticsService();
+            SystemDiagnosticsReport healthy = service.Run(true, true, true);
+            Assert.Equal(0, healthy.FailureCount);
+            Assert.True(File.Exists(healthy.ReportPath));
+
+            Exec("PRAGMA foreign_keys=OFF; INSERT INTO product_barcodes(product_id,barcode) VALUES(999999,'2000000000015');");
+            SystemDiagnosticsReport broken = service.Run(true, false, false);
+            Assert.Equal("FAIL", broken.Checks.Single(x => x.Code == "DATABASE").SeverityText);
+            Assert.False(broken.IsHealthy);
+        }
+
+        [Fact]
         public void SupportBundleOpensAndHoldsNoSecretFromSettings()
         {
             using var data = new TestData();
