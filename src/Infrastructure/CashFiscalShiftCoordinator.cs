@@ -167,7 +167,7 @@ namespace NorvaFen.Infrastructure
 
             try
             {
-                await _processor.ProcessPendingReceiptsAsync(50, allowInFlightRecovery: true).ConfigureAwait(false);
+                await _processor.ProcessPendingReceiptsAsync(50, force: true).ConfigureAwait(false);
             }
             catch
             {

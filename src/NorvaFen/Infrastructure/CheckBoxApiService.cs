@@ -370,7 +370,7 @@ namespace NorvaFen.Infrastructure
             var seconds = Math.Max(10, Math.Min(120, _settings.TimeoutSeconds));
             var client = new HttpClient
             {
-                BaseAddress = new Uri("https://api.checkbox.ua/api/v1/"),
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("NORVAFEN_CHECKBOX_API_URL") ?? "https://api.checkbox.ua/api/v1/"),
                 Timeout = TimeSpan.FromSeconds(seconds)
             };
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
