@@ -662,5 +662,211 @@ namespace NorvaFen.Views
                 Mouse.OverrideCursor = null;
             }
         }
+
+        // ПРРО / CheckBox
+
+        private void FiscalAuthModeComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            bool loginPassword = SelectedTag(FiscalAuthModeComboBox, "PinCode") == "LoginPassword";
+            FiscalPinLabel.Visibility = loginPassword ? Visibility.Collapsed : Visibility.Visible;
+            FiscalPinCodeBox.Visibility = FiscalPinLabel.Visibility;
+            FiscalLoginLabel.Visibility = loginPassword ? Visibility.Visible : Visibility.Collapsed;
+            FiscalCashierLoginBox.Visibility = FiscalLoginLabel.Visibility;
+            FiscalPasswordLabel.Visibility = FiscalLoginLabel.Visibility;
+            FiscalCashierPasswordBox.Visibility = FiscalLoginLabel.Visibility;
+        }
+
+        private CheckBoxSettings ReadFiscalSettingsFromControls()
+        {
+            CheckBoxSettings saved = _checkBoxSettingsService.Load();
+            return new CheckBoxSettings
+            {
+                Enabled = FiscalEnabledCheckBox.IsChecked == true,
+                Environment = SelectedTag(FiscalEnvironmentComboBox, saved.Environment),
+                AuthMode = SelectedTag(FiscalAuthModeComboBox, "PinCode"),
+                CashierLogin = (FiscalCashierLoginBox.Text ?? string.Empty).Trim(),
+                TimeoutSeconds = saved.TimeoutSeconds,
+                AutoFiscalizeSales = AutoFiscalizeSalesCheckBox.IsChecked == true,
+                RetryPendingSales = RetryPendingSalesCheckBox.IsChecked == true,
+                LinkCashAndFiscalShifts = LinkCashAndFiscalShiftsCheckBox.IsChecked == true
+            };
+        }
+
+        // Порожнє поле пароля/ключа залишає збережене значення: секрети не показуються у формі.
+        private CheckBoxSecrets ReadFiscalSecretsFromControls()
+        {
+            CheckBoxSecrets secrets = _checkBoxSettingsService.LoadSecrets();
+            if (FiscalLicenseKeyBox.Password.Length > 0) secrets.LicenseKey = FiscalLicenseKeyBox.Password.Trim();
+            if (FiscalAccessKeyBox.Password.Length > 0) secrets.AccessKey = FiscalAccessKeyBox.Password.Trim();
+            if (FiscalPinCodeBox.Password.Length > 0) secrets.CashierPinCode = FiscalPinCodeBox.Password.Trim();
+            if (FiscalCashierPasswordBox.Password.Length > 0) secrets.CashierPassword = FiscalCashierPasswordBox.Password;
+            return secrets;
+        }
+
+        private CheckBoxApiService CreateFiscalApi()
+        {
+            return new CheckBoxApiService(_checkBoxSettingsService.Load(), _checkBoxSettingsService.LoadSecrets());
+        }
+
+        private void ShowFiscalStatus(CheckBoxConnectionStatus status)
+        {
+            FiscalConnectionStatusText.Text = "✓ " + status.Message + " · касир: " + (string.IsNullOrWhiteSpace(status.CashierName) ? "—" : status.CashierName) + " · середовище: " + status.Environment + ".";
+            FiscalShiftStatusText.Text = string.IsNullOrWhiteSpace(status.ShiftId)
+                ? "Активної фіскальної зміни немає."
+                : "Зміна " + status.ShiftStatus + " · ID " + status.ShiftId + (string.IsNullOrWhiteSpace(status.CashRegisterFiscalNumber) ? "." : " · ФН ПРРО " + status.CashRegisterFiscalNumber + ".");
+        }
+
+        private void SaveFiscalSettingsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!RequirePermission("prro.manage", "зміна налаштувань ПРРО")) return;
+            try
+            {
+                CheckBoxSettings settings = ReadFiscalSettingsFromControls();
+                CheckBoxSecrets secrets = ReadFiscalSecretsFromControls();
+                _checkBoxSettingsService.Save(settings);
+                _checkBoxSettingsService.SaveSecrets(secrets);
+                FiscalLicenseKeyBox.Clear();
+                FiscalAccessKeyBox.Clear();
+                FiscalPinCodeBox.Clear();
+                FiscalCashierPasswordBox.Clear();
+                FiscalConnectionStatusText.Text = "Налаштування ПРРО збережено" + (settings.Enabled ? "." : "; інтеграцію вимкнено.") +
+                    (string.IsNullOrWhiteSpace(secrets.LicenseKey) ? " Ключ ліцензії каси ще не вказано." : string.Empty);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося зберегти налаштування ПРРО.\n\n" + ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private async void TestFiscalConnectionButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!RequirePermission("prro.manage", "перевірка підключення ПРРО")) return;
+            TestFiscalConnectionButton.IsEnabled = false;
+            FiscalConnectionStatusText.Text = "Перевіряю підключення до Checkbox…";
+            try
+            {
+                CheckBoxConnectionStatus status = await new CheckBoxApiService(ReadFiscalSettingsFromControls(), ReadFiscalSecretsFromControls()).TestConnectionAsync();
+                ShowFiscalStatus(status);
+            }
+            catch (Exception ex)
+            {
+                FiscalConnectionStatusText.Text = "✕ Підключення не вдалося: " + ex.Message;
+            }
+            finally
+            {
+                TestFiscalConnectionButton.IsEnabled = PermissionService.Has(_currentUser, "prro.manage");
+            }
+        }
+
+        private async void RefreshFiscalShiftButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            FiscalShiftStatusText.Text = "Отримую стан фіскальної зміни…";
+            try
+            {
+                ShowFiscalStatus(await CreateFiscalApi().GetStatusAsync());
+            }
+            catch (Exception ex)
+            {
+                FiscalShiftStatusText.Text = "Не вдалося отримати стан зміни: " + ex.Message;
+            }
+        }
+
+        private async void OpenFiscalShiftButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!RequirePermission("prro.manage", "відкриття фіскальної зміни")) return;
+            OpenFiscalShiftButton.IsEnabled = false;
+            try
+            {
+                CheckBoxConnectionStatus status = await CreateFiscalApi().OpenShiftAsync();
+                _fiscalRepository.UpsertShift(status);
+                _fiscalRepository.Audit(_currentUser?.Id, "PRRO_SHIFT_OPEN", status, "manual");
+                ShowFiscalStatus(status);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося відкрити фіскальну зміну.\n\n" + ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                OpenFiscalShiftButton.IsEnabled = PermissionService.Has(_currentUser, "prro.manage");
+            }
+        }
+
+        private async void CloseFiscalShiftButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!RequirePermission("prro.manage", "закриття фіскальної зміни")) return;
+            FiscalQueueStats stats = _fiscalRepository.GetQueueStats();
+            if (MessageBox.Show(Window.GetWindow(this), "Закрити фіскальну зміну Checkbox і сформувати Z-звіт?" +
+                    (stats.Pending > 0 ? "\n\nУ черзі ПРРО ще " + stats.Pending + " незавершених документів: після закриття зміни вони не зможуть бути фіскалізовані в ній." : string.Empty),
+                    "Z-звіт ПРРО", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+            CloseFiscalShiftButton.IsEnabled = false;
+            try
+            {
+                CheckBoxConnectionStatus status = await CreateFiscalApi().CloseShiftAsync();
+                _fiscalRepository.UpsertShift(status);
+                _fiscalRepository.Audit(_currentUser?.Id, "PRRO_SHIFT_CLOSE", status, "manual");
+                ShowFiscalStatus(status);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося закрити фіскальну зміну.\n\n" + ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                CloseFiscalShiftButton.IsEnabled = PermissionService.Has(_currentUser, "prro.manage");
+            }
+        }
+
+        private void RefreshFiscalQueueButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            RefreshFiscalQueueStatus();
+        }
+
+        private void RefreshFiscalQueueStatus()
+        {
+            try
+            {
+                FiscalQueueStats stats = _fiscalRepository.GetQueueStats();
+                FiscalQueueStatusText.Text = "Очікує: " + stats.Pending + " · фіскалізовано: " + stats.Done + " · помилки: " + stats.Errors + " · потрібна увага: " + stats.NeedsReview + "." +
+                    (stats.Errors + stats.NeedsReview > 0 ? " Помилки й NeedsReview перевірте в Recovery Center." : string.Empty);
+            }
+            catch (Exception ex)
+            {
+                FiscalQueueStatusText.Text = "Не вдалося прочитати чергу ПРРО: " + ex.Message;
+            }
+        }
+
+        private async void RetryFiscalQueueButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!RequirePermission("prro.manage", "повторна відправка черги ПРРО")) return;
+            RetryFiscalQueueButton.IsEnabled = false;
+            try
+            {
+                int processed = await _fiscalReceiptProcessor.ProcessPendingReceiptsAsync(50, force: true);
+                RefreshFiscalQueueStatus();
+                FiscalQueueStatusText.Text = "Оброблено документів: " + processed + ". " + FiscalQueueStatusText.Text;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося обробити чергу ПРРО.\n\n" + ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                RetryFiscalQueueButton.IsEnabled = PermissionService.Has(_currentUser, "prro.manage");
+            }
+        }
+
+        private void OpenFiscalRecoveryButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                new FiscalRecoveryWindow(_currentUser) { Owner = Window.GetWindow(this) }.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            RefreshFiscalQueueStatus();
+        }
     }
 }
