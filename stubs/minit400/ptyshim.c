@@ -3,7 +3,7 @@
  * and serial-info ioctls, which a pseudo-terminal refuses with ENOTTY on current kernels. For a pty only, this
  * library answers those ioctls: TIOCMGET/TIOCMSET/TIOCMBIS/TIOCMBIC keep the modem lines per descriptor, and
  * TIOCGSERIAL/TIOCSSERIAL report and accept a plain serial_struct. Every other call goes to the real ioctl.
- * Build: gcc -shared -fPIC -O2 -o ptyshim.so ptyshim.c -ldl  (or: make -C stubs/minit400) */
+ * Build: gcc -shared -fPIC -O2 -o stubs/minit400/ptyshim.so stubs/minit400/ptyshim.c -ldl (run-tests.sh does it). */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>

@@ -18,7 +18,7 @@ namespace NorvaFen.Tests
         {
             string preload = Environment.GetEnvironmentVariable("LD_PRELOAD") ?? string.Empty;
             if (!preload.Contains("ptyshim.so"))
-                throw new InvalidOperationException("Run the tests with LD_PRELOAD=stubs/minit400/ptyshim.so (make -C stubs/minit400), as run-tests.sh does.");
+                throw new InvalidOperationException("Run the tests with stubs/minit400/ptyshim.so built and in LD_PRELOAD, as run-tests.sh does.");
             var register = new StubProcess("stubs/minit400/minit400.py", arguments);
             new MiniT400SettingsService().Save(new MiniT400Settings
             {
