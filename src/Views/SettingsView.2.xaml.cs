@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -664,6 +665,212 @@ namespace NorvaFen.Views
             }
         }
 
+        // ПРРО / CheckBox
+
+        private void FiscalAuthModeComboBox_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            bool loginPassword = SelectedTag(FiscalAuthModeComboBox, "PinCode") == "LoginPassword";
+            FiscalPinLabel.Visibility = loginPassword ? Visibility.Collapsed : Visibility.Visible;
+            FiscalPinCodeBox.Visibility = FiscalPinLabel.Visibility;
+            FiscalLoginLabel.Visibility = loginPassword ? Visibility.Visible : Visibility.Collapsed;
+            FiscalCashierLoginBox.Visibility = FiscalLoginLabel.Visibility;
+            FiscalPasswordLabel.Visibility = FiscalLoginLabel.Visibility;
+            FiscalCashierPasswordBox.Visibility = FiscalLoginLabel.Visibility;
+        }
+
+        private CheckBoxSettings ReadFiscalSettingsFromControls()
+        {
+            CheckBoxSettings saved = _checkBoxSettingsService.Load();
+            return new CheckBoxSettings
+            {
+                Enabled = FiscalEnabledCheckBox.IsChecked == true,
+                Environment = SelectedTag(FiscalEnvironmentComboBox, saved.Environment),
+                AuthMode = SelectedTag(FiscalAuthModeComboBox, "PinCode"),
+                CashierLogin = (FiscalCashierLoginBox.Text ?? string.Empty).Trim(),
+                TimeoutSeconds = saved.TimeoutSeconds,
+                AutoFiscalizeSales = AutoFiscalizeSalesCheckBox.IsChecked == true,
+                RetryPendingSales = RetryPendingSalesCheckBox.IsChecked == true,
+                LinkCashAndFiscalShifts = LinkCashAndFiscalShiftsCheckBox.IsChecked == true
+            };
+        }
+
+        // Порожнє поле пароля/ключа залишає збережене значення: секрети не показуються у формі.
+        private CheckBoxSecrets ReadFiscalSecretsFromControls()
+        {
+            CheckBoxSecrets secrets = _checkBoxSettingsService.LoadSecrets();
+            if (FiscalLicenseKeyBox.Password.Length > 0) secrets.LicenseKey = FiscalLicenseKeyBox.Password.Trim();
+            if (FiscalAccessKeyBox.Password.Length > 0) secrets.AccessKey = FiscalAccessKeyBox.Password.Trim();
+            if (FiscalPinCodeBox.Password.Length > 0) secrets.CashierPinCode = FiscalPinCodeBox.Password.Trim();
+            if (FiscalCashierPasswordBox.Password.Length > 0) secrets.CashierPassword = FiscalCashierPasswordBox.Password;
+            return secrets;
+        }
+
+        private CheckBoxApiService CreateFiscalApi()
+        {
+            return new CheckBoxApiService(_checkBoxSettingsService.Load(), _checkBoxSettingsService.LoadSecrets());
+        }
+
+        private void ShowFiscalStatus(CheckBoxConnectionStatus status)
+        {
+            FiscalConnectionStatusText.Text = "✓ " + status.Message + " · касир: " + (string.IsNullOrWhiteSpace(status.CashierName) ? "—" : status.CashierName) + " · середовище: " + status.Environment + ".";
+            FiscalShiftStatusText.Text = string.IsNullOrWhiteSpace(status.ShiftId)
+                ? "Активної фіскальної зміни немає."
+                : "Зміна " + status.ShiftStatus + " · ID " + status.ShiftId + (string.IsNullOrWhiteSpace(status.CashRegisterFiscalNumber) ? "." : " · ФН ПРРО " + status.CashRegisterFiscalNumber + ".");
+        }
+
+        private void SaveFiscalSettingsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!RequirePermission("prro.manage", "зміна налаштувань ПРРО")) return;
+            try
+            {
+                CheckBoxSettings settings = ReadFiscalSettingsFromControls();
+                CheckBoxSecrets secrets = ReadFiscalSecretsFromControls();
+                _checkBoxSettingsService.Save(settings);
+                _checkBoxSettingsService.SaveSecrets(secrets);
+                FiscalLicenseKeyBox.Clear();
+                FiscalAccessKeyBox.Clear();
+                FiscalPinCodeBox.Clear();
+                FiscalCashierPasswordBox.Clear();
+                FiscalConnectionStatusText.Text = "Налаштування ПРРО збережено" + (settings.Enabled ? "." : "; інтеграцію вимкнено.") +
+                    (string.IsNullOrWhiteSpace(secrets.LicenseKey) ? " Ключ ліцензії каси ще не вказано." : string.Empty);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося зберегти налаштування ПРРО.\n\n" + ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private async void TestFiscalConnectionButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!RequirePermission("prro.manage", "перевірка підключення ПРРО")) return;
+            TestFiscalConnectionButton.IsEnabled = false;
+            FiscalConnectionStatusText.Text = "Перевіряю підключення до Checkbox…";
+            try
+            {
+                CheckBoxConnectionStatus status = await new CheckBoxApiService(ReadFiscalSettingsFromControls(), ReadFiscalSecretsFromControls()).TestConnectionAsync();
+                ShowFiscalStatus(status);
+            }
+            catch (Exception ex)
+            {
+                FiscalConnectionStatusText.Text = "✕ Підключення не вдалося: " + ex.Message;
+            }
+            finally
+            {
+                TestFiscalConnectionButton.IsEnabled = PermissionService.Has(_currentUser, "prro.manage");
+            }
+        }
+
+        private async void RefreshFiscalShiftButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            FiscalShiftStatusText.Text = "Отримую стан фіскальної зміни…";
+            try
+            {
+                ShowFiscalStatus(await CreateFiscalApi().GetStatusAsync());
+            }
+            catch (Exception ex)
+            {
+                FiscalShiftStatusText.Text = "Не вдалося отримати стан зміни: " + ex.Message;
+            }
+        }
+
+        private async void OpenFiscalShiftButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!RequirePermission("prro.manage", "відкриття фіскальної зміни")) return;
+            OpenFiscalShiftButton.IsEnabled = false;
+            try
+            {
+                CheckBoxConnectionStatus status = await CreateFiscalApi().OpenShiftAsync();
+                _fiscalRepository.UpsertShift(status);
+                _fiscalRepository.Audit(_currentUser?.Id, "PRRO_SHIFT_OPEN", status, "manual");
+                ShowFiscalStatus(status);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося відкрити фіскальну зміну.\n\n" + ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                OpenFiscalShiftButton.IsEnabled = PermissionService.Has(_currentUser, "prro.manage");
+            }
+        }
+
+        private async void CloseFiscalShiftButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!RequirePermission("prro.manage", "закриття фіскальної зміни")) return;
+            FiscalQueueStats stats = _fiscalRepository.GetQueueStats();
+            if (MessageBox.Show(Window.GetWindow(this), "Закрити фіскальну зміну Checkbox і сформувати Z-звіт?" +
+                    (stats.Pending > 0 ? "\n\nУ черзі ПРРО ще " + stats.Pending + " незавершених документів: після закриття зміни вони не зможуть бути фіскалізовані в ній." : string.Empty),
+                    "Z-звіт ПРРО", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+            CloseFiscalShiftButton.IsEnabled = false;
+            try
+            {
+                CheckBoxConnectionStatus status = await CreateFiscalApi().CloseShiftAsync();
+                _fiscalRepository.UpsertShift(status);
+                _fiscalRepository.Audit(_currentUser?.Id, "PRRO_SHIFT_CLOSE", status, "manual");
+                ShowFiscalStatus(status);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося закрити фіскальну зміну.\n\n" + ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                CloseFiscalShiftButton.IsEnabled = PermissionService.Has(_currentUser, "prro.manage");
+            }
+        }
+
+        private void RefreshFiscalQueueButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            RefreshFiscalQueueStatus();
+        }
+
+        private void RefreshFiscalQueueStatus()
+        {
+            try
+            {
+                FiscalQueueStats stats = _fiscalRepository.GetQueueStats();
+                FiscalQueueStatusText.Text = "Очікує: " + stats.Pending + " · фіскалізовано: " + stats.Done + " · помилки: " + stats.Errors + " · потрібна увага: " + stats.NeedsReview + "." +
+                    (stats.Errors + stats.NeedsReview > 0 ? " Помилки й NeedsReview перевірте в Recovery Center." : string.Empty);
+            }
+            catch (Exception ex)
+            {
+                FiscalQueueStatusText.Text = "Не вдалося прочитати чергу ПРРО: " + ex.Message;
+            }
+        }
+
+        private async void RetryFiscalQueueButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!RequirePermission("prro.manage", "повторна відправка черги ПРРО")) return;
+            RetryFiscalQueueButton.IsEnabled = false;
+            try
+            {
+                int processed = await _fiscalReceiptProcessor.ProcessPendingReceiptsAsync(50, force: true);
+                RefreshFiscalQueueStatus();
+                FiscalQueueStatusText.Text = "Оброблено документів: " + processed + ". " + FiscalQueueStatusText.Text;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося обробити чергу ПРРО.\n\n" + ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                RetryFiscalQueueButton.IsEnabled = PermissionService.Has(_currentUser, "prro.manage");
+            }
+        }
+
+        private void OpenFiscalRecoveryButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                new FiscalRecoveryWindow(_currentUser) { Owner = Window.GetWindow(this) }.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            RefreshFiscalQueueStatus();
+        }
+
         // Імпорт товарів з Excel
 
         private async void ImportProductsExcelButton_OnClick(object sender, RoutedEventArgs e)
@@ -724,6 +931,146 @@ namespace NorvaFen.Views
             {
                 Mouse.OverrideCursor = null;
                 ImportProductsExcelButton.IsEnabled = PermissionService.Has(_currentUser, "products.excel_import");
+            }
+        }
+
+        // РРО MINI-T400ME: порти, пошук пристрою, збереження налаштувань і перевірка зв’язку
+
+        private void RefreshMiniT400PortsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            string current = Convert.ToString(MiniT400PortComboBox.SelectedItem);
+            var ports = MiniT400ProtocolClient.GetPortNames().ToList();
+            if (!string.IsNullOrWhiteSpace(current) && !ports.Contains(current, StringComparer.OrdinalIgnoreCase)) ports.Add(current);
+            MiniT400PortComboBox.ItemsSource = ports;
+            MiniT400PortComboBox.SelectedItem = current;
+            MiniT400ConnectionStatusText.Text = ports.Count == 0
+                ? "COM-портів не знайдено. Підключіть MINI-T400ME або скористайтеся пошуком пристрою."
+                : "Знайдено COM-портів: " + ports.Count + ".";
+        }
+
+        private void FindMiniT400Button_OnClick(object sender, RoutedEventArgs e)
+        {
+            var wizard = new MiniT400ConnectionWizardWindow { Owner = Window.GetWindow(this) };
+            if (wizard.ShowDialog() != true || wizard.SelectedProbe == null) return;
+            var probe = wizard.SelectedProbe;
+            var ports = (MiniT400PortComboBox.ItemsSource as IEnumerable<string> ?? Enumerable.Empty<string>()).ToList();
+            if (!ports.Contains(probe.PortName, StringComparer.OrdinalIgnoreCase)) ports.Add(probe.PortName);
+            MiniT400PortComboBox.ItemsSource = ports;
+            MiniT400PortComboBox.SelectedItem = probe.PortName;
+            MiniT400BaudComboBox.SelectedItem = probe.BaudRate;
+            MiniT400ParityComboBox.SelectedItem = MiniT400SettingsService.NormalizeParity(probe.Parity);
+            MiniT400StopBitsComboBox.SelectedItem = probe.StopBits == 2 ? 2 : 1;
+            MiniT400EnabledCheckBox.IsChecked = true;
+            MiniT400ConnectionStatusText.Text = "Знайдено MINI-T400ME: " + probe.PortName + ", " + probe.BaudRate + " бод, " + probe.Parity + ", стоп-біти " + probe.StopBits +
+                ". Натисніть «Зберегти», щоб застосувати ці параметри.";
+        }
+
+        private void SaveMiniT400SettingsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var settings = _miniT400SettingsService.Load();
+                settings.Enabled = MiniT400EnabledCheckBox.IsChecked == true;
+                settings.FiscalizeSales = MiniT400FiscalizeSalesCheckBox.IsChecked == true;
+                settings.DisableRroQuantityAccounting = MiniT400DisableQuantityCheckBox.IsChecked == true;
+                settings.VerifyProductWrites = MiniT400VerifyProductWritesCheckBox.IsChecked == true;
+                settings.PortName = Convert.ToString(MiniT400PortComboBox.SelectedItem) ?? string.Empty;
+                settings.BaudRate = MiniT400BaudComboBox.SelectedItem is int baud ? baud : settings.BaudRate;
+                settings.Parity = Convert.ToString(MiniT400ParityComboBox.SelectedItem) ?? "None";
+                settings.StopBits = MiniT400StopBitsComboBox.SelectedItem is int stopBits ? stopBits : 1;
+                settings.TaxGroup = MiniT400TaxGroupComboBox.SelectedItem is int taxGroup ? taxGroup : settings.TaxGroup;
+                if (!int.TryParse(MiniT400CashierNumberBox.Text.Trim(), out int cashierNumber)) throw new InvalidOperationException("Номер касира MINI-T400ME повинен бути числом 1–8.");
+                if (!int.TryParse(MiniT400DepartmentBox.Text.Trim(), out int department)) throw new InvalidOperationException("Відділ MINI-T400ME повинен бути числом 0–63.");
+                settings.CashierNumber = cashierNumber;
+                settings.Department = department;
+                MiniT400SettingsService.Validate(settings);
+
+                // Порожнє поле пароля залишає збережений пароль без змін.
+                var secrets = _miniT400SettingsService.LoadSecrets();
+                if (MiniT400CashierPasswordBox.Password.Length > 0)
+                {
+                    if (!uint.TryParse(MiniT400CashierPasswordBox.Password.Trim(), out uint cashierPassword) || cashierPassword > 999999999)
+                        throw new InvalidOperationException("Пароль касира MINI-T400ME повинен бути числом 0–999999999.");
+                    secrets.CashierPassword = cashierPassword;
+                }
+                if (MiniT400ReportPasswordBox.Password.Length > 0)
+                {
+                    if (!uint.TryParse(MiniT400ReportPasswordBox.Password.Trim(), out uint reportPassword) || reportPassword > 999999999)
+                        throw new InvalidOperationException("Пароль X/Z-звіту MINI-T400ME повинен бути числом 0–999999999.");
+                    secrets.ReportPassword = reportPassword;
+                }
+
+                _miniT400SettingsService.Save(settings);
+                _miniT400SettingsService.SaveSecrets(secrets);
+                MiniT400CashierPasswordBox.Clear();
+                MiniT400ReportPasswordBox.Clear();
+                MiniT400ConnectionStatusText.Text = "Налаштування MINI-T400ME збережено" + (settings.Enabled ? ": " + settings.PortName + ", " + settings.BaudRate + " бод." : ". Інтеграцію вимкнено.");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Не вдалося зберегти налаштування MINI-T400ME.\n\n" + ex.Message, "MINI-T400ME", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private async void TestMiniT400Button_OnClick(object sender, RoutedEventArgs e)
+        {
+            TestMiniT400Button.IsEnabled = false;
+            MiniT400ConnectionStatusText.Text = "Перевіряю зв’язок із MINI-T400ME…";
+            try
+            {
+                var status = await Task.Run(() => _miniT400Service.TestConnection());
+                MiniT400ConnectionStatusText.Text = "✓ " + (status.Signature ?? "MINI-T400ME") + " · зміна " + (status.ShiftOpen ? "відкрита" : "закрита") +
+                    " · останній чек №" + status.LastClosedReceiptNumber + " · відповідь " + status.ResponseTimeMs + " мс. " + status.Message;
+            }
+            catch (Exception ex)
+            {
+                MiniT400ConnectionStatusText.Text = "✕ Немає зв’язку з MINI-T400ME: " + ex.Message;
+            }
+            finally
+            {
+                TestMiniT400Button.IsEnabled = true;
+            }
+        }
+
+        // Діагностика системи та пакет для підтримки
+
+        private async void RunSystemDiagnosticsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                RunSystemDiagnosticsButton.IsEnabled = false;
+                SystemDiagnosticsStatusText.Text = "Діагностика виконується…";
+                SystemDiagnosticsReport report = await Task.Run(() => _systemDiagnosticsService.Run(true, true, true));
+                SystemDiagnosticsStatusText.Text = report.ToDisplayText()
+                    + string.Concat(report.Checks.Where(x => x.Severity != DiagnosticSeverity.Pass).Select(x => Environment.NewLine + x.SeverityText + " · " + x.Area + " · " + x.Summary))
+                    + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
+            }
+            catch (Exception ex)
+            {
+                SystemDiagnosticsStatusText.Text = "Діагностику не виконано: " + ex.Message;
+            }
+            finally
+            {
+                RunSystemDiagnosticsButton.IsEnabled = true;
+            }
+        }
+
+        private async void CreateSupportDiagnosticsButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                CreateSupportDiagnosticsButton.IsEnabled = false;
+                SupportDiagnosticsStatusText.Text = "Створюю пакет діагностики…";
+                string path = await Task.Run(() => new DiagnosticsService().CreateSupportBundle());
+                SupportDiagnosticsStatusText.Text = "Пакет діагностики створено:" + Environment.NewLine + path;
+            }
+            catch (Exception ex)
+            {
+                SupportDiagnosticsStatusText.Text = "Не вдалося створити пакет діагностики: " + ex.Message;
+            }
+            finally
+            {
+                CreateSupportDiagnosticsButton.IsEnabled = true;
             }
         }
 
