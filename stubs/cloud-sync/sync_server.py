@@ -73,7 +73,8 @@ class Handler(BaseHTTPRequestHandler):
             with lock:
                 body = {"devices": [
                     {"deviceId": d["deviceId"], "storeGlobalId": d["storeGlobalId"],
-                     "snapshots": d["snapshots"], "events": d["events"]} for d in devices.values()],
+                     "snapshots": d["snapshots"], "events": d["events"],
+                     "lastDaily": (d["lastSnapshot"] or {}).get("Daily")} for d in devices.values()],
                     "snapshots": len(snapshots), "events": len(events), "batches": len(batches)}
             self.send_json(200, body)
         elif self.path in ("/", "/cabinet"):

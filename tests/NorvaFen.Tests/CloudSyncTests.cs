@@ -39,12 +39,12 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
-        public void SyncNow_SendsSnapshotAndOutboxOnce_AndMarksThemSent()
+        public void SyncNow_SendsSnapshotAndOutboxOnce_ThenOnlyTheNextSale()
         {
             using var data = new TestData();
             using var server = new StubProcess("stubs/cloud-sync/sync_server.py", "--port 0");
             CloudSyncService service = Enrol(server);
-            AddChange();
+            long productId = NewProduct();
             int pending = new SyncRepository().GetStats().Pending;
             Assert.True(pending > 0);
 
@@ -61,6 +61,21 @@ namespace NorvaFen.Tests
             Assert.Equal(pending, (int)summary["events"]);
             Assert.Equal(2, (int)summary["snapshots"]);
             Assert.NotNull(new NetworkIdentityService().GetSnapshot().LastPushAtUtc);
+
+            new SaleRepository().PostSale(new Sale
+            {
+                WarehouseId = 1,
+                CashRegisterId = 1,
+                Items = new List<SaleItem> { new SaleItem { ProductId = productId, InternalCode = "20001", ProductName = "Товар", UnitName = "шт", Quantity = 1, UnitPrice = 20m } },
+                Payments = new List<Payment> { new Payment { PaymentType = "Card", Amount = 20m } }
+            }, 1, false, false);
+            SyncRunResult third = service.RunOnceAsync(CancellationToken.None).Result;
+            Assert.True(third.Pushed > 0, third.Message);
+            Dictionary<string, object> after = Summary(server);
+            Assert.Equal(pending + third.Pushed, (int)after["events"]);
+            var daily = (Dictionary<string, object>)((Dictionary<string, object>)((System.Collections.IList)after["devices"])[0])["lastDaily"];
+            Assert.Equal(20m, System.Convert.ToDecimal(daily["SalesTotal"]));
+            Assert.Equal(0, new SyncRepository().GetStats().Pending);
         }
 
         [Fact]
@@ -70,7 +85,7 @@ namespace NorvaFen.Tests
             using var server = new StubProcess("stubs/cloud-sync/sync_server.py", "--port 0");
             CloudSyncService service = Enrol(server);
             new CloudSyncSettingsService().SaveSecrets(new CloudSyncSecrets { DeviceToken = "revoked-token" });
-            AddChange();
+            NewProduct();
             int pending = new SyncRepository().GetStats().Pending;
 
             SyncRunResult result = service.RunOnceAsync(CancellationToken.None).Result;
@@ -82,9 +97,9 @@ namespace NorvaFen.Tests
             Assert.Equal(0, (int)Summary(server)["events"]);
         }
 
-        private static void AddChange()
+        private static long NewProduct()
         {
-            new SyncRepository().Enqueue("Product", System.Guid.NewGuid().ToString(), "Created", 1, null, new NetworkIdentityService().EnsureDeviceIdentity().DeviceId);
+            return new ProductRepository().Save(new Product { InternalCode = "20001", Name = "Товар", UnitName = "шт", PurchasePrice = 10m, RetailPrice = 20m, IsActive = true }, 1, "Test");
         }
 
         private static CloudSyncService Enrol(StubProcess server)
