@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using NorvaFen.Data;
+using NorvaFen.Infrastructure;
+using NorvaFen.Models;
+using NorvaFen.Security;
+using Xunit;
+
+namespace NorvaFen.Tests
+{
+    public class SettingsCardsTests
+    {
+        [Fact]
+        public void CustomUserHasExactlyItsPermissionsAndDeactivatedUserCannotLogIn()
+        {
+            using var data = new TestData();
+            var auth = new AuthRepository();
+            User admin = auth.Authenticate("Адмін", "0000");
+            var users = new UserRepository();
+            long id = users.Save(new User { Login = "Оксана", DisplayName = "Оксана", RoleCode = "Custom", IsActive = true }, "4321", new[] { "sales.create", "debt.payment" }, admin.Id);
+
+            User cashier = auth.Authenticate("оксана", "4321");
+            Assert.Equal(id, cashier.Id);
+            Assert.True(PermissionService.Has(cashier, "sales.create"));
+            Assert.True(PermissionService.Has(cashier, "debt.payment"));
+            Assert.False(PermissionService.Has(cashier, "sales.discount"));
+            Assert.False(PermissionService.Has(cashier, "purchases.view"));
+
+            users.SetActive(id, false, admin.Id);
+            Assert.Null(auth.Authenticate("Оксана", "4321"));
+        }
+
+        [Fact]
+        public void ResetKeepsBackupAndSettingsAndLosesDocuments()
+        {
+            using var data = new TestData();
+            User admin = new AuthRepository().Authenticate("Адмін", "0000");
+            long productId = new ProductRepository().Save(new Product { InternalCode = "60001", Name = "До очистки", UnitName = "шт", RetailPrice = 3m, IsActive = true }, admin.Id, "Test");
+            new LanguageSettingsService().Save(new LanguageSettings { LanguageCode = "ru" });
+
+            BackupInfo backup = new DatabaseResetService().ResetToCleanDatabase(admin);
+
+            Assert.Null(new ProductRepository().GetById(productId));
+            Assert.Equal("ok", new BackupService().VerifyBackup(backup.FilePath));
+            Assert.Equal("ru", new LanguageSettingsService().Load().LanguageCode);
+            Assert.NotNull(new AuthRepository().Authenticate("Адмін", "0000"));
+            Assert.Throws<UnauthorizedAccessException>(() => new DatabaseResetService().ResetToCleanDatabase(new User { Id = 2, IsSuperAdmin = false }));
+        }
+
+        [Fact]
+        public void LanguageSavedAsEnglishIsLoadedAsEnglish()
+        {
+            using var data = new TestData(initialize: false);
+            new LanguageSettingsService().Save(new LanguageSettings { LanguageCode = "EN" });
+            Assert.Equal("en", new LanguageSettingsService().Load().LanguageCode);
+        }
+    }
+}

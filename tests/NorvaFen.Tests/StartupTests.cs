@@ -1,0 +1,100 @@
+using System;
+using System.IO;
+using Microsoft.Data.Sqlite;
+using NorvaFen.Data;
+using NorvaFen.Infrastructure;
+using NorvaFen.Models;
+using NorvaFen.Security;
+using Xunit;
+
+namespace NorvaFen.Tests
+{
+    public class StartupTests
+    {
+        [Fact]
+        public void SeededAdminLogsInAndWrongPinIsRefusedAndCounted()
+        {
+            using var data = new TestData();
+            var auth = new AuthRepository();
+
+            User admin = auth.Authenticate("адмін", "0000");
+            Assert.NotNull(admin);
+            Assert.True(admin.IsSuperAdmin);
+
+            Assert.Null(auth.Authenticate("Адмін", "1234"));
+            LoginFailureState failure = null;
+            for (int i = 0; i < 5; i++)
+            {
+                failure = LoginAttemptGuard.RecordFailure("Адмін");
+            }
+            Assert.Equal(5, failure.Failures);
+            Assert.True(failure.IsLocked);
+            Assert.False(LoginAttemptGuard.CanAttempt("Адмін", out _));
+            LoginAttemptGuard.Reset("Адмін");
+            Assert.True(LoginAttemptGuard.CanAttempt("Адмін", out _));
+
+            using var connection = Database.OpenConnection();
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT COUNT(*) FROM audit_log WHERE action='LoginFailure';";
+            Assert.Equal(5L, (long)command.ExecuteScalar());
+        }
+
+        [Fact]
+        public void DemandRefusesUserWithoutKeyAndAllowsSuperAdmin()
+        {
+            var cashier = new User { Id = 5, RoleCode = "Custom", IsActive = true, Permissions = new System.Collections.Generic.HashSet<string> { "sales.create" } };
+            var superAdmin = new User { Id = 1, RoleCode = "Custom", IsActive = true, IsSuperAdmin = true };
+
+            var error = Assert.Throws<UnauthorizedAccessException>(() => PermissionService.Demand(cashier, "purchases.post", "проведення закупівлі"));
+            Assert.Contains("проведення закупівлі", error.Message);
+            PermissionService.Demand(superAdmin, "purchases.post", "проведення закупівлі");
+            Assert.True(PermissionService.Has(cashier, "sales.view"));
+            Assert.False(PermissionService.Has(cashier, "purchases.view"));
+        }
+
+        [Fact]
+        public void UncleanSessionWithDamagedDatabaseIsRestoredFromNewestHealthyBackup()
+        {
+            using var data = new TestData();
+            var recovery = new StartupRecoveryService();
+            recovery.BeginSession();
+            new CustomerRepository().Save(new Customer { Name = "До аварії", IsActive = true }, 1);
+            new BackupService().CreateManualBackup();
+            SqliteConnection.ClearAllPools();
+            Database.CheckpointWalAndTruncate();
+            SqliteConnection.ClearAllPools();
+            using (var file = new FileStream(AppPaths.DatabasePath, FileMode.Open, FileAccess.Write))
+            {
+                file.Write(new byte[4096], 0, 100);
+            }
+
+            StartupRecoveryResult startup = recovery.InspectPreviousSession();
+            Assert.True(startup.PreviousSessionWasUnclean);
+            Assert.False(startup.DatabaseWasHealthy);
+
+            BackupInfo latest = recovery.FindLatestHealthyBackup();
+            Assert.NotNull(latest);
+            recovery.Restore(startup, latest);
+
+            Assert.True(startup.DatabaseWasRestored);
+            Assert.Contains(new CustomerRepository().Search("До аварії"), x => x.Name == "До аварії");
+        }
+
+        [Fact]
+        public void CleanShutdownStepsLeaveCleanPreviousSession()
+        {
+            using var data = new TestData();
+            var recovery = new StartupRecoveryService();
+            recovery.BeginSession();
+            Assert.True(recovery.PreviousSessionWasUnclean);
+
+            Database.CheckpointWalAndTruncate();
+            SqliteConnection.ClearAllPools();
+            recovery.EndSession();
+
+            StartupRecoveryResult next = recovery.InspectPreviousSession();
+            Assert.False(next.PreviousSessionWasUnclean);
+            Assert.True(next.DatabaseWasHealthy);
+        }
+    }
+}
