@@ -8,8 +8,8 @@ export LD_PRELOAD="$PWD/stubs/minit400/ptyshim.so${LD_PRELOAD:+:$LD_PRELOAD}"
 log=$(mktemp)
 dotnet test NorvaFen.sln -c Release --disable-build-servers --logger "console;verbosity=normal" 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
-passed=$(grep -Eo 'Passed: +[0-9]+' "$log" | grep -Eo '[0-9]+' | awk '{s+=$1} END{print s+0}')
-failed=$(grep -Eo 'Failed: +[0-9]+' "$log" | grep -Eo '[0-9]+' | awk '{s+=$1} END{print s+0}')
+passed=$(grep -E '^ +Passed: +[0-9]+ *$' "$log" | grep -Eo '[0-9]+' | awk '{s+=$1} END{print s+0}')
+failed=$(grep -E '^ +Failed: +[0-9]+ *$' "$log" | grep -Eo '[0-9]+' | awk '{s+=$1} END{print s+0}')
 rm -f "$log"
 if [ "$rc" -ne 0 ] && [ "$failed" -eq 0 ]; then failed=1; fi
 echo "$passed passed, $failed failed"
