@@ -137,7 +137,7 @@ namespace NorvaFen.Views
                     _fiscalRepository.ResetReturnForRetry(row.Id);
                 }
 
-                var result = await _processor.TryFiscalizeReturnAsync(row.Id, allowRetry: true);
+                var result = await _processor.TryFiscalizeReturnAsync(row.Id, force: true);
                 await ReloadAsync();
                 MessageBox.Show(result.Message, "ПРРО / CheckBox", MessageBoxButton.OK,
                     result.IsFiscalized ? MessageBoxImage.Information : result.NeedsReview ? MessageBoxImage.Warning : MessageBoxImage.Information);

@@ -1001,7 +1001,7 @@ namespace NorvaFen.Views
             if (prompt.ShowDialog() != true)
                 return false;
 
-            var customerPicker = new CustomerPickerWindow(_currentUser, creditSelectionMode: true) { Owner = Window.GetWindow(this) };
+            var customerPicker = new CustomerPickerWindow(_currentUser, creditOnly: true) { Owner = Window.GetWindow(this) };
             if (customerPicker.ShowDialog() != true || customerPicker.SelectedCustomer == null)
                 return false;
 
@@ -1085,7 +1085,7 @@ namespace NorvaFen.Views
 
             if (_selectedCustomer == null)
             {
-                var customerPicker = new CustomerPickerWindow(_currentUser, creditSelectionMode: true) { Owner = Window.GetWindow(this) };
+                var customerPicker = new CustomerPickerWindow(_currentUser, creditOnly: true) { Owner = Window.GetWindow(this) };
                 if (customerPicker.ShowDialog() != true)
                     return;
                 SetCustomer(customerPicker.SelectedCustomer);
@@ -1261,8 +1261,8 @@ namespace NorvaFen.Views
                         sale,
                         _currentUser.Id,
                         enqueueFiscal,
-                        enqueueReceiptEmail: false,
-                        stockAuthorization: stockAuthorization);
+                        enqueueMiniT400Receipt: offerMiniT400Receipt,
+                        negativeStockAuthorization: stockAuthorization);
                     localSaleCommitted = true;
                 }
                 catch (Exception ex)
