@@ -9,7 +9,6 @@ namespace NorvaFen.Infrastructure
     public sealed class CheckBoxSettingsService
     {
         private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("NorvaFen.CheckBox.v0.14");
-        private readonly System.Web.Script.Serialization.JavaScriptSerializer _json = new System.Web.Script.Serialization.JavaScriptSerializer();
 
         public CheckBoxSettings Load()
         {
@@ -61,34 +60,44 @@ namespace NorvaFen.Infrastructure
 
         public CheckBoxSecrets LoadSecrets()
         {
-            if (!File.Exists(AppPaths.CheckBoxSecretsPath)) return new CheckBoxSecrets();
-            try
-            {
-                byte[] protectedBytes = File.ReadAllBytes(AppPaths.CheckBoxSecretsPath);
-                byte[] clear = ProtectedData.Unprotect(protectedBytes, Entropy, DataProtectionScope.CurrentUser);
-                string json = Encoding.UTF8.GetString(clear);
-                Array.Clear(clear, 0, clear.Length);
-                return _json.Deserialize<CheckBoxSecrets>(json) ?? new CheckBoxSecrets();
-            }
-            catch
-            {
-                return new CheckBoxSecrets();
-            }
+            return LoadProtected<CheckBoxSecrets>(AppPaths.CheckBoxSecretsPath, Entropy);
         }
 
         public void SaveSecrets(CheckBoxSecrets secrets)
         {
             if (secrets == null) throw new ArgumentNullException("secrets");
+            SaveProtected(AppPaths.CheckBoxSecretsPath, Entropy, secrets);
+        }
+
+        internal static T LoadProtected<T>(string path, byte[] entropy) where T : class, new()
+        {
+            if (!File.Exists(path)) return new T();
+            try
+            {
+                byte[] protectedBytes = File.ReadAllBytes(path);
+                byte[] clear = ProtectedData.Unprotect(protectedBytes, entropy, DataProtectionScope.CurrentUser);
+                string json = Encoding.UTF8.GetString(clear);
+                Array.Clear(clear, 0, clear.Length);
+                return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<T>(json) ?? new T();
+            }
+            catch
+            {
+                return new T();
+            }
+        }
+
+        internal static void SaveProtected(string path, byte[] entropy, object secrets)
+        {
             Directory.CreateDirectory(AppPaths.SecretsDirectory);
-            string json = _json.Serialize(secrets);
+            string json = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(secrets);
             byte[] clear = Encoding.UTF8.GetBytes(json);
             byte[] protectedBytes = null;
             try
             {
-                protectedBytes = ProtectedData.Protect(clear, Entropy, DataProtectionScope.CurrentUser);
-                string tmp = AppPaths.CheckBoxSecretsPath + ".tmp";
+                protectedBytes = ProtectedData.Protect(clear, entropy, DataProtectionScope.CurrentUser);
+                string tmp = path + ".tmp";
                 File.WriteAllBytes(tmp, protectedBytes);
-                ReplaceFile(tmp, AppPaths.CheckBoxSecretsPath);
+                ReplaceFile(tmp, path);
             }
             finally
             {
@@ -107,7 +116,7 @@ namespace NorvaFen.Infrastructure
             return string.Equals(value, "LoginPassword", StringComparison.OrdinalIgnoreCase) ? "LoginPassword" : "PinCode";
         }
 
-        private static void ReplaceFile(string temp, string destination)
+        internal static void ReplaceFile(string temp, string destination)
         {
             if (File.Exists(destination)) File.Replace(temp, destination, null);
             else File.Move(temp, destination);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using NorvaFen.Models;
 
@@ -9,7 +8,6 @@ namespace NorvaFen.Infrastructure
     public sealed class CloudSyncSettingsService
     {
         private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("NorvaFen.CloudSync.v0.23");
-        private readonly System.Web.Script.Serialization.JavaScriptSerializer _json = new System.Web.Script.Serialization.JavaScriptSerializer();
 
         public CloudSyncSettings Load()
         {
@@ -47,7 +45,7 @@ namespace NorvaFen.Infrastructure
                 "Enabled=" + (settings.Enabled ? "true" : "false") + Environment.NewLine +
                 "ServiceUrl=" + url + Environment.NewLine,
                 Encoding.UTF8);
-            ReplaceFile(tmp, AppPaths.CloudSyncSettingsPath);
+            CheckBoxSettingsService.ReplaceFile(tmp, AppPaths.CloudSyncSettingsPath);
         }
 
         public bool IsEnrolled()
@@ -57,46 +55,12 @@ namespace NorvaFen.Infrastructure
 
         public CloudSyncSecrets LoadSecrets()
         {
-            if (!File.Exists(AppPaths.CloudSyncSecretsPath)) return new CloudSyncSecrets();
-            try
-            {
-                byte[] protectedBytes = File.ReadAllBytes(AppPaths.CloudSyncSecretsPath);
-                byte[] clear = ProtectedData.Unprotect(protectedBytes, Entropy, DataProtectionScope.CurrentUser);
-                string json = Encoding.UTF8.GetString(clear);
-                Array.Clear(clear, 0, clear.Length);
-                return _json.Deserialize<CloudSyncSecrets>(json) ?? new CloudSyncSecrets();
-            }
-            catch
-            {
-                return new CloudSyncSecrets();
-            }
+            return CheckBoxSettingsService.LoadProtected<CloudSyncSecrets>(AppPaths.CloudSyncSecretsPath, Entropy);
         }
 
         public void SaveSecrets(CloudSyncSecrets secrets)
         {
-            if (secrets == null) throw new ArgumentNullException("secrets");
-            Directory.CreateDirectory(AppPaths.SecretsDirectory);
-            string json = _json.Serialize(secrets);
-            byte[] clear = Encoding.UTF8.GetBytes(json);
-            byte[] protectedBytes = null;
-            try
-            {
-                protectedBytes = ProtectedData.Protect(clear, Entropy, DataProtectionScope.CurrentUser);
-                string tmp = AppPaths.CloudSyncSecretsPath + ".tmp";
-                File.WriteAllBytes(tmp, protectedBytes);
-                ReplaceFile(tmp, AppPaths.CloudSyncSecretsPath);
-            }
-            finally
-            {
-                Array.Clear(clear, 0, clear.Length);
-                if (protectedBytes != null) Array.Clear(protectedBytes, 0, protectedBytes.Length);
-            }
-        }
-
-        private static void ReplaceFile(string temp, string destination)
-        {
-            if (File.Exists(destination)) File.Replace(temp, destination, null);
-            else File.Move(temp, destination);
+            CheckBoxSettingsService.SaveProtected(AppPaths.CloudSyncSecretsPath, Entropy, secrets);
         }
     }
 }

@@ -150,7 +150,7 @@ namespace NorvaFen.Views
         {
             string value = (ScanBox.Text ?? string.Empty).Trim();
             if (value.Length == 0) return;
-            Product product = ResolveProduct(value);
+            Product product = ResolveProduct(this, _productRepository, value);
             if (product == null)
             {
                 SystemSounds.Beep.Play();
@@ -163,18 +163,18 @@ namespace NorvaFen.Views
             ScanBox.Focus();
         }
 
-        private Product ResolveProduct(string value)
+        internal static Product ResolveProduct(Window owner, ProductRepository productRepository, string value)
         {
-            Product byCode = _productRepository.GetByInternalCodeExact(value);
+            Product byCode = productRepository.GetByInternalCodeExact(value);
             if (byCode != null && byCode.IsActive) return byCode;
-            List<Product> products = _productRepository.GetProductsByBarcodeExact(value)
+            List<Product> products = productRepository.GetProductsByBarcodeExact(value)
                 .Where(x => x.IsActive).ToList();
             if (products.Count == 1) return products[0];
             if (products.Count > 1)
             {
                 ProductPickerWindow picker = new ProductPickerWindow(null, value, true)
                 {
-                    Owner = this
+                    Owner = owner
                 };
                 if (picker.ShowDialog() == true)
                     return picker.SelectedProduct;
@@ -244,7 +244,7 @@ namespace NorvaFen.Views
             Dispatcher.BeginInvoke((Action)UpdateStats);
         }
 
-        private static bool TryDecimal(string text, out decimal value)
+        internal static bool TryDecimal(string text, out decimal value)
         {
             return decimal.TryParse((text ?? string.Empty).Trim().Replace(" ", string.Empty).Replace(',', '.'),
                 NumberStyles.Number, CultureInfo.InvariantCulture, out value);

@@ -67,6 +67,25 @@ namespace NorvaFen.Views
             return "світла тема";
         }
 
+        // Кнопка вимкнена, поки звіт виконується у фоні; його текст або помилка — у рядку стану.
+        private async Task RunReportAsync(Button button, TextBlock status, string busyText, string failText, Func<string> report)
+        {
+            try
+            {
+                button.IsEnabled = false;
+                status.Text = busyText;
+                status.Text = await Task.Run(report);
+            }
+            catch (Exception ex)
+            {
+                status.Text = failText + ex.Message;
+            }
+            finally
+            {
+                button.IsEnabled = true;
+            }
+        }
+
         private void LoadBackupSettings()
         {
             BackupSettings settings = _settingsService.Load();
@@ -472,64 +491,35 @@ namespace NorvaFen.Views
 
         private async void CheckDatabaseHealthButton_OnClick(object sender, RoutedEventArgs e)
         {
-            try
+            await RunReportAsync(CheckDatabaseHealthButton, DatabaseHealthStatusText, "Перевірка бази…", "Не вдалося перевірити базу: ", () =>
             {
-                CheckDatabaseHealthButton.IsEnabled = false;
-                DatabaseHealthStatusText.Text = "Перевірка бази…";
-                DatabaseHealthReport report = await Task.Run(() => _databaseHealthService.CheckWorkingDatabase(true));
-                DatabaseHealthStatusText.Text = report.ToDisplayText()
+                DatabaseHealthReport report = _databaseHealthService.CheckWorkingDatabase(true);
+                return report.ToDisplayText()
                     + (string.IsNullOrWhiteSpace(report.ForeignKeySample) ? string.Empty : Environment.NewLine + report.ForeignKeySample);
-            }
-            catch (Exception ex)
-            {
-                DatabaseHealthStatusText.Text = "Не вдалося перевірити базу: " + ex.Message;
-            }
-            finally
-            {
-                CheckDatabaseHealthButton.IsEnabled = true;
-            }
+            });
         }
 
         private async void CheckBusinessLogicButton_OnClick(object sender, RoutedEventArgs e)
         {
-            try
+            await RunReportAsync(CheckBusinessLogicButton, BusinessLogicAuditStatusText, "Перевірка бізнес-логіки…", "Не вдалося перевірити бізнес-логіку: ", () =>
             {
-                CheckBusinessLogicButton.IsEnabled = false;
-                BusinessLogicAuditStatusText.Text = "Перевірка бізнес-логіки…";
-                BusinessLogicAuditReport report = await Task.Run(() => _businessLogicAuditService.CheckWorkingDatabase(true));
-                BusinessLogicAuditStatusText.Text = report.ToDisplayText()
+                BusinessLogicAuditReport report = _businessLogicAuditService.CheckWorkingDatabase(true);
+                return report.ToDisplayText()
                     + string.Concat(report.Issues.Take(10).Select(x => Environment.NewLine + x))
                     + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
-            }
-            catch (Exception ex)
-            {
-                BusinessLogicAuditStatusText.Text = "Не вдалося перевірити бізнес-логіку: " + ex.Message;
-            }
-            finally
-            {
-                CheckBusinessLogicButton.IsEnabled = true;
-            }
+            });
         }
 
         private async void RunAutomatedSelfTestButton_OnClick(object sender, RoutedEventArgs e)
         {
-            try
+            await RunReportAsync(RunAutomatedSelfTestButton, AutomatedSelfTestStatusText, "Self-test виконується в окремій тимчасовій базі…", "Self-test не виконано: ", () =>
             {
-                RunAutomatedSelfTestButton.IsEnabled = false;
-                AutomatedSelfTestStatusText.Text = "Self-test виконується в окремій тимчасовій базі…";
-                SelfTestReport report = await Task.Run(() => _selfTestService.Run());
-                AutomatedSelfTestStatusText.Text = report.ToDisplayText()
+                SelfTestReport report = _selfTestService.Run();
+                return report.ToDisplayText()
                     + string.Concat(report.Cases.Where(x => !x.Passed).Select(x => Environment.NewLine + "FAIL · " + x.Name + " · " + x.Details))
                     + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
-            }
-            catch (Exception ex)
-            {
-                AutomatedSelfTestStatusText.Text = "Self-test не виконано: " + ex.Message;
-            }
-            finally
-            {
-                LoadLicenseStatus();
-            }
+            });
+            LoadLicenseStatus();
         }
 
         private async void RepairAnomalousCostsButton_OnClick(object sender, RoutedEventArgs e)
@@ -586,23 +576,14 @@ namespace NorvaFen.Views
 
         private async void RunReleaseCandidateGateButton_OnClick(object sender, RoutedEventArgs e)
         {
-            try
+            await RunReportAsync(RunReleaseCandidateGateButton, ReleaseCandidateStatusText, "RC gate виконується…", "RC gate не виконано: ", () =>
             {
-                RunReleaseCandidateGateButton.IsEnabled = false;
-                ReleaseCandidateStatusText.Text = "RC gate виконується…";
-                ReleaseCandidateReport report = await Task.Run(() => _releaseCandidateService.Run());
-                ReleaseCandidateStatusText.Text = report.ToDisplayText()
+                ReleaseCandidateReport report = _releaseCandidateService.Run();
+                return report.ToDisplayText()
                     + string.Concat(report.Checks.Where(x => x.SeverityText != "PASS").Select(x => Environment.NewLine + x.SeverityText + " · " + x.Name + " · " + x.Summary))
                     + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
-            }
-            catch (Exception ex)
-            {
-                ReleaseCandidateStatusText.Text = "RC gate не виконано: " + ex.Message;
-            }
-            finally
-            {
-                LoadLicenseStatus();
-            }
+            });
+            LoadLicenseStatus();
         }
 
         // Пакет перенесення між касою і складом
@@ -1014,64 +995,31 @@ namespace NorvaFen.Views
 
         private async void TestMiniT400Button_OnClick(object sender, RoutedEventArgs e)
         {
-            TestMiniT400Button.IsEnabled = false;
-            MiniT400ConnectionStatusText.Text = "Перевіряю зв’язок із MINI-T400ME…";
-            try
+            await RunReportAsync(TestMiniT400Button, MiniT400ConnectionStatusText, "Перевіряю зв’язок із MINI-T400ME…", "✕ Немає зв’язку з MINI-T400ME: ", () =>
             {
-                var status = await Task.Run(() => _miniT400Service.TestConnection());
-                MiniT400ConnectionStatusText.Text = "✓ " + (status.Signature ?? "MINI-T400ME") + " · зміна " + (status.ShiftOpen ? "відкрита" : "закрита") +
+                var status = _miniT400Service.TestConnection();
+                return "✓ " + (status.Signature ?? "MINI-T400ME") + " · зміна " + (status.ShiftOpen ? "відкрита" : "закрита") +
                     " · останній чек №" + status.LastClosedReceiptNumber + " · відповідь " + status.ResponseTimeMs + " мс. " + status.Message;
-            }
-            catch (Exception ex)
-            {
-                MiniT400ConnectionStatusText.Text = "✕ Немає зв’язку з MINI-T400ME: " + ex.Message;
-            }
-            finally
-            {
-                TestMiniT400Button.IsEnabled = true;
-            }
+            });
         }
 
         // Діагностика системи та пакет для підтримки
 
         private async void RunSystemDiagnosticsButton_OnClick(object sender, RoutedEventArgs e)
         {
-            try
+            await RunReportAsync(RunSystemDiagnosticsButton, SystemDiagnosticsStatusText, "Діагностика виконується…", "Діагностику не виконано: ", () =>
             {
-                RunSystemDiagnosticsButton.IsEnabled = false;
-                SystemDiagnosticsStatusText.Text = "Діагностика виконується…";
-                SystemDiagnosticsReport report = await Task.Run(() => _systemDiagnosticsService.Run(true, true, true));
-                SystemDiagnosticsStatusText.Text = report.ToDisplayText()
+                SystemDiagnosticsReport report = _systemDiagnosticsService.Run(true, true, true);
+                return report.ToDisplayText()
                     + string.Concat(report.Checks.Where(x => x.Severity != DiagnosticSeverity.Pass).Select(x => Environment.NewLine + x.SeverityText + " · " + x.Area + " · " + x.Summary))
                     + (string.IsNullOrWhiteSpace(report.ReportPath) ? string.Empty : Environment.NewLine + "Звіт: " + report.ReportPath);
-            }
-            catch (Exception ex)
-            {
-                SystemDiagnosticsStatusText.Text = "Діагностику не виконано: " + ex.Message;
-            }
-            finally
-            {
-                RunSystemDiagnosticsButton.IsEnabled = true;
-            }
+            });
         }
 
         private async void CreateSupportDiagnosticsButton_OnClick(object sender, RoutedEventArgs e)
         {
-            try
-            {
-                CreateSupportDiagnosticsButton.IsEnabled = false;
-                SupportDiagnosticsStatusText.Text = "Створюю пакет діагностики…";
-                string path = await Task.Run(() => new DiagnosticsService().CreateSupportBundle());
-                SupportDiagnosticsStatusText.Text = "Пакет діагностики створено:" + Environment.NewLine + path;
-            }
-            catch (Exception ex)
-            {
-                SupportDiagnosticsStatusText.Text = "Не вдалося створити пакет діагностики: " + ex.Message;
-            }
-            finally
-            {
-                CreateSupportDiagnosticsButton.IsEnabled = true;
-            }
+            await RunReportAsync(CreateSupportDiagnosticsButton, SupportDiagnosticsStatusText, "Створюю пакет діагностики…", "Не вдалося створити пакет діагностики: ",
+                () => "Пакет діагностики створено:" + Environment.NewLine + new DiagnosticsService().CreateSupportBundle());
         }
 
         // --- Мережа: ідентичність магазину та хмарна синхронізація з кабінетом директора ---

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.Linq;
 using System.Media;
 using System.Windows;
@@ -138,7 +137,7 @@ namespace NorvaFen.Views
         {
             string value = (ScanBox.Text ?? string.Empty).Trim();
             if (value.Length == 0) return;
-            Product product = ResolveProduct(value);
+            Product product = InventoryCountWindow.ResolveProduct(this, _productRepository, value);
             if (product == null)
             {
                 SystemSounds.Beep.Play();
@@ -149,25 +148,6 @@ namespace NorvaFen.Views
             AddProduct(product);
             ScanBox.Clear();
             ScanBox.Focus();
-        }
-
-        private Product ResolveProduct(string value)
-        {
-            Product byCode = _productRepository.GetByInternalCodeExact(value);
-            if (byCode != null && byCode.IsActive) return byCode;
-            List<Product> products = _productRepository.GetProductsByBarcodeExact(value)
-                .Where(x => x.IsActive).ToList();
-            if (products.Count == 1) return products[0];
-            if (products.Count > 1)
-            {
-                ProductPickerWindow picker = new ProductPickerWindow(null, value, true)
-                {
-                    Owner = this
-                };
-                if (picker.ShowDialog() == true)
-                    return picker.SelectedProduct;
-            }
-            return null;
         }
 
         private void OpenProductSearch()
@@ -214,7 +194,7 @@ namespace NorvaFen.Views
             TextBox editor = e.EditingElement as TextBox;
             if (editor == null) return;
             decimal quantity;
-            if (!TryDecimal(editor.Text, out quantity) || !UnitRules.IsValidQuantity(item.UnitName, quantity))
+            if (!InventoryCountWindow.TryDecimal(editor.Text, out quantity) || !UnitRules.IsValidQuantity(item.UnitName, quantity))
             {
                 e.Cancel = true;
                 HintText.Text = "Кількість списання має бути числом більше 0.";
@@ -223,12 +203,6 @@ namespace NorvaFen.Views
             item.Quantity = quantity;
             HintText.Text = string.Empty;
             Dispatcher.BeginInvoke((Action)UpdateTotal);
-        }
-
-        private static bool TryDecimal(string text, out decimal value)
-        {
-            return decimal.TryParse((text ?? string.Empty).Trim().Replace(" ", string.Empty).Replace(',', '.'),
-                NumberStyles.Number, CultureInfo.InvariantCulture, out value);
         }
 
         private void RemoveItemButton_OnClick(object sender, RoutedEventArgs e)
