@@ -37,8 +37,6 @@ namespace NorvaFen.Infrastructure
         {
             if (settings == null) throw new ArgumentNullException("settings");
             string url = (settings.ServiceUrl ?? string.Empty).Trim().TrimEnd('/');
-            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
-                throw new ArgumentException("Адреса сервера синхронізації має бути повною адресою http(s)://…");
             Directory.CreateDirectory(AppPaths.DataDirectory);
             string tmp = AppPaths.CloudSyncSettingsPath + ".tmp";
             File.WriteAllText(tmp, "# NorvaFen director cloud sync settings (the device token is in Secrets, not here)" + Environment.NewLine +

@@ -337,11 +337,11 @@ def main():
     parser.add_argument("--fail-receipts", type=int, default=0)
     args = parser.parse_args()
 
-    for index, item in enumerate(args.register or ["test-license=4000000001"]):
+    for index, item in enumerate(args.register):
         key, _, fiscal = item.partition("=")
         STATE["registers"][key] = {"id": str(uuid.uuid4()), "fiscal_number": fiscal or str(4000000001 + index),
                                    "shift_id": None, "receipt_counter": 0, "shift_counter": 0}
-    for item in args.cashier or ["1234:cashier:secret:Тестовий касир"]:
+    for item in args.cashier:
         pin, login, password, name = (item.split(":", 3) + ["", "", "", ""])[:4]
         STATE["cashiers"].append({"id": str(uuid.uuid4()), "pin": pin, "login": login, "password": password,
                                   "full_name": name or "Касир"})

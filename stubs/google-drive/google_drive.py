@@ -14,12 +14,11 @@ Drive v3:      GET  /drive/v3/files?q=...&orderBy=createdTime desc&pageSize&page
                POST /upload/drive/v3/files?uploadType=multipart   multipart/related: JSON metadata + bytes
                GET  /drive/v3/files/<id>?alt=media  file bytes
                DELETE /drive/v3/files/<id>          204
-Files live in memory for the life of the process. Access tokens expire after --token-lifetime seconds.
+Files live in memory for the life of the process. Access tokens expire after an hour.
 
   --port N             port (0 picks a free one)
   --client ID          OAuth client_id accepted (repeatable; default: any)
   --refresh-token T    a refresh token already granted to the first --client (a stored sign-in)
-  --email E            the account's e-mail
 """
 import argparse
 import base64
@@ -38,7 +37,7 @@ SCOPES = "openid email https://www.googleapis.com/auth/drive.file"
 
 
 class State:
-    def __init__(self, clients, email, lifetime):
+    def __init__(self, clients, email="owner@example.test", lifetime=3600):
         self.lock = threading.Lock()
         self.clients = clients
         self.email = email
@@ -408,10 +407,8 @@ def main():
     parser.add_argument("--port", type=int, default=0)
     parser.add_argument("--client", action="append", default=[])
     parser.add_argument("--refresh-token", action="append", default=[])
-    parser.add_argument("--email", default="owner@example.test")
-    parser.add_argument("--token-lifetime", type=int, default=3600)
     args = parser.parse_args()
-    state = State(set(args.client), args.email, args.token_lifetime)
+    state = State(set(args.client))
     for token in args.refresh_token:
         state.refresh[token] = args.client[0] if args.client else "any"
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)

@@ -19,7 +19,6 @@ import os
 import pty
 import select
 import struct
-import sys
 import time
 import tty
 
@@ -50,8 +49,8 @@ class Refused(Exception):
 class Register:
     def __init__(self, args):
         self.cashier_password = args.cashier_password
-        self.report_password = args.report_password
-        self.goods_max = args.goods_max
+        self.report_password = 0
+        self.goods_max = 10000
         self.products = {}  # code -> dict(flags, department, price, barcode, name(bytes 48), qty)
         self.cashier = 0
         self.shift_open = False
@@ -185,7 +184,6 @@ class Register:
         if self.receipt["paid"] >= total:
             self.last_receipt += 1
             self.journal.append(("RETURN" if self.receipt["return"] else "SALE", self.last_receipt, total))
-            log("receipt %d closed (%s, %d kop)" % (self.last_receipt, self.journal[-1][0], total))
             self.receipt = None
         return b""
 
@@ -206,18 +204,9 @@ class Register:
         if self.monitor_mask:
             raise Refused(9)
         self.journal.append(("Z" if z else "X", self.shift_number, self.last_receipt))
-        log("%s report, shift %d" % (self.journal[-1][0], self.shift_number))
         if z:
             self.shift_open = False
         return b""
-
-
-VERBOSE = False
-
-
-def log(text):
-    if VERBOSE:
-        print(text, file=sys.stderr, flush=True)
 
 
 class Link:
@@ -259,7 +248,6 @@ class Link:
                 self.dropping = self.drop[2]
         if self.dropping:
             self.dropping -= 1
-            log("link down: lost %s %s" % (hex(ident), cmd))
             return
         if not crc_ok:
             self.send(NAC0, (body[:2] if len(body) >= 2 else b"\0\0") + b"\x01")
@@ -275,10 +263,8 @@ class Link:
         try:
             payload = self.register.execute(cmd, body[2:])
         except Refused as refused:
-            log("%s refused: %d" % (cmd, refused.code))
             self.send(NAC1, body[:2] + struct.pack("<H", refused.code))
             return
-        log("%s ok" % cmd)
         chunks = [payload[i:i + 3 * RECORD] for i in range(0, len(payload), 3 * RECORD)] or [b""]
         self.parts = [(body[:2], chunk) for chunk in chunks]
         self.answer_part()
@@ -294,16 +280,11 @@ def parse_drop(value):
 
 
 def main():
-    global VERBOSE
     parser = argparse.ArgumentParser(description="MINI-T400ME stand-in on a pseudo-terminal")
     parser.add_argument("--port", default="0", help="ignored (a pty is always used); kept for the stand-in convention")
     parser.add_argument("--cashier-password", type=int, default=0)
-    parser.add_argument("--report-password", type=int, default=0)
-    parser.add_argument("--goods-max", type=int, default=10000)
     parser.add_argument("--drop", type=parse_drop, default=None, metavar="CMD:N[:K]")
-    parser.add_argument("--verbose", action="store_true")
     args = parser.parse_args()
-    VERBOSE = args.verbose
     master, slave = pty.openpty()
     tty.setraw(slave)  # the stand-in keeps the slave open, so the master never sees EIO between connections
     path = os.ttyname(slave)
