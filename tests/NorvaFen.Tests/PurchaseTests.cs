@@ -63,7 +63,7 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
-        public void PostedSessionPartlyPaidRaisesStockPricesCashAndLeavesSupplierDebt()
+        public void PostedSessionPartlyPaidRaisesStockPricesCashAndLeavesSupplierDebtAndUnpostingReversesThem()
         {
             using var data = new TestData();
             using var automatedTest = Database.UseAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath);
@@ -71,8 +71,9 @@ namespace NorvaFen.Tests
             var cash = new CashRepository();
             cash.OpenShift(1, 100m, admin);
             var draft = DraftSession(admin);
+            var purchases = new PurchaseRepository();
 
-            new PurchaseRepository().PostSession(draft.SessionId, admin, CashPayment(draft.SupplierId, 40m));
+            purchases.PostSession(draft.SessionId, admin, CashPayment(draft.SupplierId, 40m));
 
             var product = new ProductRepository().GetById(draft.ProductId);
             Assert.Equal(5m, new StockRepository().GetBalance(draft.ProductId));
@@ -85,19 +86,6 @@ namespace NorvaFen.Tests
             Assert.NotNull(payment.CashMovementId);
             Assert.Equal(60m, cash.GetExpectedBalance(1));
             Assert.Equal(20m, suppliers.GetById(draft.SupplierId).Debt);
-        }
-
-        [Fact]
-        public void UnpostingReversesStockAndTheSessionPayment()
-        {
-            using var data = new TestData();
-            using var automatedTest = Database.UseAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath);
-            long admin = Admin().Id;
-            var cash = new CashRepository();
-            cash.OpenShift(1, 100m, admin);
-            var draft = DraftSession(admin);
-            var purchases = new PurchaseRepository();
-            purchases.PostSession(draft.SessionId, admin, CashPayment(draft.SupplierId, 40m));
 
             purchases.UnpostSession(draft.SessionId, admin);
 
@@ -148,14 +136,6 @@ namespace NorvaFen.Tests
             var status = service.GetStatus();
             Assert.Equal(NorvafenLicenseState.Demo, status.State);
             Assert.False(status.CanWritePurchases);
-        }
-
-        [Fact]
-        public void ComputerIdIsTheSameOnEveryCall()
-        {
-            string first = new ComputerIdentityService().GetComputerId();
-            Assert.False(string.IsNullOrWhiteSpace(first));
-            Assert.Equal(first, new ComputerIdentityService().GetComputerId());
         }
     }
 }

@@ -23,8 +23,10 @@ namespace NorvaFen.Tests
             Assert.Equal(id, cashier.Id);
             Assert.True(PermissionService.Has(cashier, "sales.create"));
             Assert.True(PermissionService.Has(cashier, "debt.payment"));
+            Assert.True(PermissionService.Has(cashier, "sales.view"));
             Assert.False(PermissionService.Has(cashier, "sales.discount"));
             Assert.False(PermissionService.Has(cashier, "purchases.view"));
+            Assert.Throws<UnauthorizedAccessException>(() => PermissionService.Demand(cashier, "purchases.post", "проведення закупівлі"));
 
             users.SetActive(id, false, admin.Id);
             Assert.Null(auth.Authenticate("Оксана", "4321"));

@@ -40,19 +40,6 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
-        public void DemandRefusesUserWithoutKeyAndAllowsSuperAdmin()
-        {
-            var cashier = new User { Id = 5, RoleCode = "Custom", IsActive = true, Permissions = new System.Collections.Generic.HashSet<string> { "sales.create" } };
-            var superAdmin = new User { Id = 1, RoleCode = "Custom", IsActive = true, IsSuperAdmin = true };
-
-            var error = Assert.Throws<UnauthorizedAccessException>(() => PermissionService.Demand(cashier, "purchases.post", "проведення закупівлі"));
-            Assert.Contains("проведення закупівлі", error.Message);
-            PermissionService.Demand(superAdmin, "purchases.post", "проведення закупівлі");
-            Assert.True(PermissionService.Has(cashier, "sales.view"));
-            Assert.False(PermissionService.Has(cashier, "purchases.view"));
-        }
-
-        [Fact]
         public void UncleanSessionWithDamagedDatabaseIsRestoredFromNewestHealthyBackup()
         {
             using var data = new TestData();

@@ -20,12 +20,16 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
-        public void WriteOffLowersStockAndIsListed()
+        public void WriteOffNeedsAReasonThenLowersStockAndIsListed()
         {
             using var data = new TestData();
             long admin = PosTestData.Admin();
             long product = PosTestData.Product("71001", 10m);
             var inventory = new InventoryRepository();
+            var document = Document(product, 3m);
+            document.Reason = " ";
+            Assert.Throws<InvalidOperationException>(() => inventory.PostWriteOff(document, admin));
+            Assert.Equal(10m, PosTestData.Stock(product));
 
             long id = inventory.PostWriteOff(Document(product, 3m), admin);
 
@@ -34,19 +38,6 @@ namespace NorvaFen.Tests
             Assert.Equal(1, listed.ItemCount);
             Assert.Equal(30m, listed.TotalCost);
             Assert.Equal("Пошкодження", listed.Reason);
-        }
-
-        [Fact]
-        public void WriteOffWithoutReasonIsRefused()
-        {
-            using var data = new TestData();
-            long admin = PosTestData.Admin();
-            long product = PosTestData.Product("71002", 10m);
-            var document = Document(product, 1m);
-            document.Reason = " ";
-
-            Assert.Throws<InvalidOperationException>(() => new InventoryRepository().PostWriteOff(document, admin));
-            Assert.Equal(10m, PosTestData.Stock(product));
         }
 
         [Fact]
