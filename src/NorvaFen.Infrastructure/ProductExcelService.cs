@@ -38,11 +38,6 @@ namespace NorvaFen.Infrastructure
 
         public ProductExcelExportResult Export(string filePath)
         {
-            if (string.IsNullOrWhiteSpace(filePath))
-            {
-                throw new ArgumentException("Не вказано файл для експорту.", nameof(filePath));
-            }
-
             var products = _repository.GetAllForExcelExport();
             using (var workbook = new XLWorkbook())
             {
@@ -72,11 +67,6 @@ namespace NorvaFen.Infrastructure
                 }
 
                 sheet.SheetView.FreezeRows(1);
-                var directory = Path.GetDirectoryName(Path.GetFullPath(filePath));
-                if (!string.IsNullOrEmpty(directory))
-                {
-                    Directory.CreateDirectory(directory);
-                }
                 workbook.SaveAs(filePath);
             }
 
