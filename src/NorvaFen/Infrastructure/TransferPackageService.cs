@@ -29,11 +29,6 @@ namespace NorvaFen.Infrastructure
 
         public BackupInfo ImportPackage(string packagePath)
         {
-            if (string.IsNullOrWhiteSpace(packagePath) || !File.Exists(packagePath))
-            {
-                throw new FileNotFoundException("Файл пакета не знайдено.", packagePath);
-            }
-
             string verification = _backupService.VerifyBackup(packagePath);
             if (!string.Equals(verification, "ok", StringComparison.OrdinalIgnoreCase))
             {
@@ -85,11 +80,6 @@ namespace NorvaFen.Infrastructure
 
         private static string DescribeUnconfirmedFiscalObligations()
         {
-            if (!File.Exists(Database.EffectiveDatabasePath))
-            {
-                return null;
-            }
-
             FiscalQueueStats checkBox = new FiscalRepository().GetQueueStats();
             MiniT400RecoverySummary mini = new MiniT400Repository().GetRecoverySummary();
             int checkBoxOpen = checkBox.Pending + checkBox.Errors + checkBox.NeedsReview;
