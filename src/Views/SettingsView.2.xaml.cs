@@ -86,6 +86,24 @@ namespace NorvaFen.Views
             }
         }
 
+        // Курсор очікування на час дії; помилку обробляє failed.
+        private async Task WithWaitCursorAsync(Func<Task> work, Action<Exception> failed)
+        {
+            try
+            {
+                Mouse.OverrideCursor = Cursors.Wait;
+                await work();
+            }
+            catch (Exception ex)
+            {
+                failed(ex);
+            }
+            finally
+            {
+                Mouse.OverrideCursor = null;
+            }
+        }
+
         private void LoadBackupSettings()
         {
             BackupSettings settings = _settingsService.Load();
@@ -184,23 +202,17 @@ namespace NorvaFen.Views
 
         private async void CreateBackupButton_OnClick(object sender, RoutedEventArgs e)
         {
-            try
+            await WithWaitCursorAsync(async () =>
             {
-                Mouse.OverrideCursor = Cursors.Wait;
                 StatusText.Text = "Створення резервної копії…";
                 BackupInfo backup = await Task.Run(() => _backupService.CreateManualBackup());
                 RefreshBackups();
                 StatusText.Text = "Резервну копію створено й перевірено: " + backup.FileName;
-            }
-            catch (Exception ex)
+            }, ex =>
             {
                 StatusText.Text = "Помилка резервного копіювання.";
                 MessageBox.Show(Window.GetWindow(this), "Не вдалося створити резервну копію.\n\n" + ex.Message, "Резервна копія", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-            finally
-            {
-                Mouse.OverrideCursor = null;
-            }
+            });
         }
 
         private async void SaveAsButton_OnClick(object sender, RoutedEventArgs e)
@@ -214,21 +226,15 @@ namespace NorvaFen.Views
                 FileName = "NorvaFen_MANUAL_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".zip"
             };
             if (dialog.ShowDialog() != true) return;
-            try
+            await WithWaitCursorAsync(async () =>
             {
-                Mouse.OverrideCursor = Cursors.Wait;
                 BackupInfo backup = await Task.Run(() => _backupService.CreateBackupAt(dialog.FileName));
                 RefreshBackups();
                 StatusText.Text = "Резервну копію збережено й перевірено: " + backup.FilePath;
-            }
-            catch (Exception ex)
+            }, ex =>
             {
                 MessageBox.Show(Window.GetWindow(this), "Не вдалося зберегти резервну копію.\n\n" + ex.Message, "Резервна копія", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-            finally
-            {
-                Mouse.OverrideCursor = null;
-            }
+            });
         }
 
         private async void VerifyButton_OnClick(object sender, RoutedEventArgs e)
@@ -239,24 +245,18 @@ namespace NorvaFen.Views
                 MessageBox.Show(Window.GetWindow(this), "Оберіть резервну копію у списку.", "Перевірка копії", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            try
+            await WithWaitCursorAsync(async () =>
             {
-                Mouse.OverrideCursor = Cursors.Wait;
                 string result = await Task.Run(() => _backupService.VerifyBackup(backup.FilePath));
                 bool ok = string.Equals(result, "ok", StringComparison.OrdinalIgnoreCase);
                 backup.IntegrityStatus = ok ? "Справна" : "Пошкоджена";
                 StatusText.Text = ok ? "Копія справна: " + backup.FileName : "Копія пошкоджена: " + backup.FileName + " · " + result;
                 MessageBox.Show(Window.GetWindow(this), ok ? "Копія справна.\n\n" + backup.FilePath : "Копія пошкоджена і не придатна для відновлення.\n\n" + result, "Перевірка копії", MessageBoxButton.OK, ok ? MessageBoxImage.Information : MessageBoxImage.Warning);
-            }
-            catch (Exception ex)
+            }, ex =>
             {
                 backup.IntegrityStatus = "Пошкоджена";
                 MessageBox.Show(Window.GetWindow(this), "Копію не вдалося перевірити.\n\n" + ex.Message, "Перевірка копії", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-            finally
-            {
-                Mouse.OverrideCursor = null;
-            }
+            });
         }
 
         private void RestoreSelectedButton_OnClick(object sender, RoutedEventArgs e)
@@ -286,24 +286,18 @@ namespace NorvaFen.Views
         {
             MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Відновити базу з копії?\n\n" + path + "\n\nПоточна база буде замінена. Перед цим NorvaFen створить її резервну копію. Після відновлення перезапустіть програму.", "Відновлення", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
             if (answer != MessageBoxResult.Yes) return;
-            try
+            await WithWaitCursorAsync(async () =>
             {
-                Mouse.OverrideCursor = Cursors.Wait;
                 StatusText.Text = "Відновлення…";
                 BackupInfo safety = await Task.Run(() => _backupService.Restore(path));
                 RefreshBackups();
                 StatusText.Text = "Базу відновлено. Копія попереднього стану: " + safety.FileName;
                 MessageBox.Show(Window.GetWindow(this), "Базу відновлено.\n\nКопія стану перед відновленням:\n" + safety.FilePath + "\n\nПовністю закрийте та знову запустіть NorvaFen.", "Відновлення", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
-            catch (Exception ex)
+            }, ex =>
             {
                 StatusText.Text = "Відновлення не виконано.";
                 MessageBox.Show(Window.GetWindow(this), "Не вдалося відновити базу.\n\n" + ex.Message, "Відновлення", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-            finally
-            {
-                Mouse.OverrideCursor = null;
-            }
+            });
         }
 
         private void TestNetworkButton_OnClick(object sender, RoutedEventArgs e)
@@ -403,24 +397,18 @@ namespace NorvaFen.Views
 
         private async void DownloadGoogleButton_OnClick(object sender, RoutedEventArgs e)
         {
-            try
+            await WithWaitCursorAsync(async () =>
             {
-                Mouse.OverrideCursor = Cursors.Wait;
                 StatusText.Text = "Завантаження найновішої копії з Google Drive…";
                 BackupInfo backup = await _backupService.DownloadLatestGoogleDriveBackupAsync();
                 RefreshBackups();
                 BackupsGrid.SelectedItem = Backups.FirstOrDefault(x => string.Equals(x.FilePath, backup.FilePath, StringComparison.OrdinalIgnoreCase));
                 StatusText.Text = "Завантажено й перевірено: " + backup.FileName + ". Щоб відновити з неї базу, залиште її вибраною у списку й натисніть «Відновити».";
-            }
-            catch (Exception ex)
+            }, ex =>
             {
                 StatusText.Text = "Копію з Google Drive не завантажено.";
                 MessageBox.Show(Window.GetWindow(this), "Не вдалося завантажити копію з Google Drive.\n\n" + ex.Message, "Google Drive", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-            finally
-            {
-                Mouse.OverrideCursor = null;
-            }
+            });
         }
 
         private async void OpenGoogleDriveButton_OnClick(object sender, RoutedEventArgs e)
@@ -600,21 +588,15 @@ namespace NorvaFen.Views
                 FileName = "NorvaFen_TRANSFER_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".zip"
             };
             if (dialog.ShowDialog() != true) return;
-            try
+            await WithWaitCursorAsync(async () =>
             {
-                Mouse.OverrideCursor = Cursors.Wait;
                 TransferPackageStatusText.Text = "Створення пакета…";
                 BackupInfo package = await Task.Run(() => _transferPackageService.CreatePackage(dialog.FileName));
                 TransferPackageStatusText.Text = "Пакет створено й перевірено: " + package.FilePath;
-            }
-            catch (Exception ex)
+            }, ex =>
             {
                 TransferPackageStatusText.Text = "Пакет не створено: " + ex.Message;
-            }
-            finally
-            {
-                Mouse.OverrideCursor = null;
-            }
+            });
         }
 
         private async void ImportTransferPackageButton_OnClick(object sender, RoutedEventArgs e)
@@ -628,22 +610,16 @@ namespace NorvaFen.Views
             if (dialog.ShowDialog() != true) return;
             MessageBoxResult answer = MessageBox.Show(Window.GetWindow(this), "Замінити робочу базу даними з пакета?\n\nПеред заміною буде створено страховочну копію поточної бази.", "Пакет перенесення", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
             if (answer != MessageBoxResult.Yes) return;
-            try
+            await WithWaitCursorAsync(async () =>
             {
-                Mouse.OverrideCursor = Cursors.Wait;
                 TransferPackageStatusText.Text = "Перевірка та імпорт пакета…";
                 BackupInfo safetyCopy = await Task.Run(() => _transferPackageService.ImportPackage(dialog.FileName));
                 RefreshBackups();
                 TransferPackageStatusText.Text = "Пакет імпортовано. Страховочна копія попередньої бази: " + safetyCopy.FilePath + ". Перезапустіть NorvaFen.";
-            }
-            catch (Exception ex)
+            }, ex =>
             {
                 TransferPackageStatusText.Text = "Пакет не імпортовано: " + ex.Message;
-            }
-            finally
-            {
-                Mouse.OverrideCursor = null;
-            }
+            });
         }
 
         // ПРРО / CheckBox
