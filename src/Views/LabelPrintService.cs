@@ -27,11 +27,6 @@ namespace NorvaFen.Infrastructure
 
         public bool Print(List<Product> products, int copies, Window owner)
         {
-            if (products == null || products.Count == 0)
-            {
-                throw new InvalidOperationException("Немає товарів для друку етикеток.");
-            }
-
             var dialog = new PrintDialog();
             if (dialog.ShowDialog() != true)
             {
@@ -42,7 +37,7 @@ namespace NorvaFen.Infrastructure
             document.DocumentPaginator.PageSize = new Size(LabelWidth, LabelHeight);
             foreach (var product in products)
             {
-                for (var i = 0; i < Math.Max(1, copies); i++)
+                for (var i = 0; i < copies; i++)
                 {
                     var page = BuildLabel(product);
                     var content = new PageContent();

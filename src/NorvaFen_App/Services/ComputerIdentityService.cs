@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Management;
 using System.Security.Cryptography;
@@ -11,7 +10,7 @@ namespace NorvaFen.Infrastructure
     /// <summary>
     /// Computer ID, до якого прив'язано ключ ліцензії: SHA-256 від апаратного/системного ідентифікатора машини.
     /// Windows: UUID плати (WMI Win32_ComputerSystemProduct), інакше MachineGuid з реєстру;
-    /// Linux/Mono: /etc/machine-id; останній варіант — ім'я комп'ютера. Ніколи не кидає виняток.
+    /// інакше ім'я комп'ютера. Ніколи не кидає виняток.
     /// </summary>
     public sealed class ComputerIdentityService
     {
@@ -30,9 +29,7 @@ namespace NorvaFen.Infrastructure
                 source = Try(() => "uuid:" + ReadWmiUuid());
                 if (source == null) source = Try(() => "guid:" + ReadMachineGuid());
             }
-            if (source == null) source = Try(() => "machine-id:" + ReadFirstLine("/etc/machine-id"));
-            if (source == null) source = Try(() => "machine-id:" + ReadFirstLine("/var/lib/dbus/machine-id"));
-            if (source == null) source = "name:" + (Try(() => Environment.MachineName) ?? "NorvaFen");
+            if (source == null) source = "name:" + Environment.MachineName;
 
             using (var sha = new SHA256CryptoServiceProvider())
             {
@@ -61,11 +58,6 @@ namespace NorvaFen.Infrastructure
         {
             using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\Cryptography", false))
                 return key?.GetValue("MachineGuid") as string;
-        }
-
-        private static string ReadFirstLine(string path)
-        {
-            return File.Exists(path) ? File.ReadLines(path).FirstOrDefault() : null;
         }
 
         private static string Try(Func<string> read)
