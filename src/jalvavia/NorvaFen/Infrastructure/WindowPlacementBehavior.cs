@@ -26,7 +26,9 @@ internal static class WindowPlacementBehavior
         if (window.SizeToContent == SizeToContent.Manual
             && (window.ResizeMode == ResizeMode.CanResize || window.ResizeMode == ResizeMode.CanResizeWithGrip))
         {
-            string key = window.GetType().FullName ?? window.GetType().Name;
+            // Вікно-обгортка без власного класу (new Window { Content = … }) зберігається під типом свого вмісту.
+            Type type = window.GetType() == typeof(Window) && window.Content != null ? window.Content.GetType() : window.GetType();
+            string key = type.FullName ?? type.Name;
             Restore(window, key);
             window.Closing += (_, _) => Save(window, key);
         }
