@@ -1,10 +1,10 @@
-using NorvaFen.Models;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using NorvaFen.Models;
 
 namespace NorvaFen.Infrastructure
 {
