@@ -44,7 +44,7 @@ namespace NorvaFen.Tests
             using var data = new TestData();
             using var server = new StubProcess("stubs/cloud-sync/sync_server.py", "--port 0");
             CloudSyncService service = Enrol(server);
-            long productId = NewProduct();
+            long productId = DashboardTests.NewProduct("20001", 10m, 20m);
             int pending = new SyncRepository().GetStats().Pending;
             Assert.True(pending > 0);
 
@@ -85,7 +85,7 @@ namespace NorvaFen.Tests
             using var server = new StubProcess("stubs/cloud-sync/sync_server.py", "--port 0");
             CloudSyncService service = Enrol(server);
             new CloudSyncSettingsService().SaveSecrets(new CloudSyncSecrets { DeviceToken = "revoked-token" });
-            NewProduct();
+            DashboardTests.NewProduct("20001", 10m, 20m);
             int pending = new SyncRepository().GetStats().Pending;
 
             SyncRunResult result = service.RunOnceAsync(CancellationToken.None).Result;
@@ -95,11 +95,6 @@ namespace NorvaFen.Tests
             Assert.Contains("401", new NetworkIdentityService().GetSnapshot().LastError);
             Assert.Contains("[push-error]", File.ReadAllText(AppPaths.NetworkSyncLogPath));
             Assert.Equal(0, (int)Summary(server)["events"]);
-        }
-
-        private static long NewProduct()
-        {
-            return new ProductRepository().Save(new Product { InternalCode = "20001", Name = "Товар", UnitName = "шт", PurchasePrice = 10m, RetailPrice = 20m, IsActive = true }, 1, "Test");
         }
 
         private static CloudSyncService Enrol(StubProcess server)

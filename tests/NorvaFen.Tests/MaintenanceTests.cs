@@ -8,6 +8,7 @@ using NorvaFen.Data;
 using NorvaFen.Infrastructure;
 using NorvaFen.Models;
 using Xunit;
+using static NorvaFen.Tests.DashboardTests;
 
 namespace NorvaFen.Tests
 {
@@ -29,27 +30,6 @@ namespace NorvaFen.Tests
             return Convert.ToDecimal(command.ExecuteScalar());
         }
 
-        private static long NewProduct(string code)
-        {
-            return new ProductRepository().Save(new Product { InternalCode = code, Name = "Товар " + code, UnitName = "шт", PurchasePrice = 10m, RetailPrice = 20m, IsActive = true }, 1, "Test");
-        }
-
-        private static long ProductWithPostedPurchase(string code)
-        {
-            long productId = NewProduct(code);
-            var purchases = new PurchaseRepository();
-            long documentId = purchases.CreatePurchase(new Purchase { SupplierName = "Постачальник", WarehouseId = 1, DocumentNumber = "P-" + code, DocumentDate = DateTime.Today }, 1);
-            long sessionId = purchases.CreateDraftSession(documentId, 1);
-            PurchaseSession session = purchases.GetSessionById(sessionId);
-            session.Items = new List<PurchaseItem>
-            {
-                new PurchaseItem { ProductId = productId, InternalCode = code, ProductName = "Товар " + code, UnitName = "шт", Quantity = 5m, UnitCost = 10m, CurrentRetailPrice = 20m, MarkupPercent = 100m, RetailPrice = 20m }
-            };
-            purchases.SaveDraftSession(session, 1);
-            purchases.PostSession(sessionId, 1);
-            return productId;
-        }
-
         [Fact]
         public void SelfTestPassesEveryCase()
         {
@@ -65,8 +45,10 @@ namespace NorvaFen.Tests
         {
             using var data = new TestData();
             using var automated = Database.UseAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath);
-            long broken = ProductWithPostedPurchase("50001");
-            long atFloor = ProductWithPostedPurchase("50002");
+            long broken = NewProduct("50001", 10m, 20m);
+            PostPurchase(broken, 5m, 10m);
+            long atFloor = NewProduct("50002", 10m, 20m);
+            PostPurchase(atFloor, 5m, 10m);
             // The rule: above 1000 and more than ten times the retail price. 1000 itself is not anomalous.
             Exec("UPDATE products SET purchase_price='25000' WHERE id=" + broken + "; UPDATE products SET purchase_price='1000' WHERE id=" + atFloor + ";");
 
@@ -100,9 +82,9 @@ namespace NorvaFen.Tests
         public void ExtremeStockBalancesAreCappedAfterBackup()
         {
             using var data = new TestData();
-            long huge = NewProduct("60001");
-            long negative = NewProduct("60002");
-            long normal = NewProduct("60003");
+            long huge = NewProduct("60001", 10m, 20m);
+            long negative = NewProduct("60002", 10m, 20m);
+            long normal = NewProduct("60003", 10m, 20m);
             Exec("INSERT INTO stock_movements(product_id,warehouse_id,movement_type,quantity,unit_cost,reference_type,reference_id,user_id,created_at) VALUES"
                 + "(" + huge + ",1,'Adjustment','3255649054955790','10','Test',NULL,1,'2025-01-01T00:00:00Z'),"
                 + "(" + negative + ",1,'Adjustment','-50000','10','Test',NULL,1,'2025-01-01T00:00:00Z'),"

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using NorvaFen.Data;
 using NorvaFen.Infrastructure;
 using NorvaFen.Models;
@@ -11,11 +10,6 @@ namespace NorvaFen.Tests
 {
     public class ReportTests
     {
-        // Purchases are written only in Database's automated-test context (the licence gate), as SelfTestService does.
-        private static IDisposable UseAutomatedTestDatabase() => (IDisposable)typeof(Database)
-            .GetMethod("UseAutomatedTestDatabaseForCurrentContext", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
-            .Invoke(null, new object[] { Database.EffectiveDatabasePath });
-
         private static Sale NewSale(Product product, decimal quantity, params Payment[] payments) => new Sale
         {
             WarehouseId = 1,
@@ -90,7 +84,7 @@ namespace NorvaFen.Tests
         public void DaySummaryEqualsTheSumsOfTheDocuments()
         {
             using var data = new TestData();
-            using var automated = UseAutomatedTestDatabase();
+            using var automated = DashboardTests.AutomatedTestContext();
             var shop = OpenShop();
             var reports = new ReportRepository();
             DateTime from = DateTime.Today, to = from.AddDays(1);
@@ -119,7 +113,7 @@ namespace NorvaFen.Tests
         public void DormantListsProductsUnsoldLongerThanTheChosenDays()
         {
             using var data = new TestData();
-            using var automated = UseAutomatedTestDatabase();
+            using var automated = DashboardTests.AutomatedTestContext();
             var shop = OpenShop();
             var reports = new ReportRepository();
             var asOf = DateTime.Today.AddDays(1);
@@ -134,7 +128,7 @@ namespace NorvaFen.Tests
         public void SupplierDebtIsPurchasesLessPayments()
         {
             using var data = new TestData();
-            using var automated = UseAutomatedTestDatabase();
+            using var automated = DashboardTests.AutomatedTestContext();
             var shop = OpenShop();
             new SupplierRepository().AddPayment(shop.SupplierId, 20m, "Card", "Частина боргу", shop.Admin.Id, 1, shop.SessionId);
 
