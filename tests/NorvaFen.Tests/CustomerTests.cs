@@ -10,8 +10,6 @@ namespace NorvaFen.Tests
 {
     public class CustomerTests
     {
-        private static User Admin() => new AuthRepository().Authenticate("Адмін", "0000");
-
         private static long NewCustomer(string name, long userId) =>
             new CustomerRepository().Save(new Customer { Name = name, CreditAllowed = true, CreditLimit = 1000m, IsActive = true }, userId);
 
@@ -33,7 +31,7 @@ namespace NorvaFen.Tests
         public void CashRepaymentLowersTheDebtAndGoesIntoTheTill()
         {
             using var data = new TestData();
-            long admin = Admin().Id;
+            long admin = PosTestData.Admin();
             long customer = NewCustomer("Іван Петренко", admin);
             SellOnCredit(customer, 50m, admin);
             var customers = new CustomerRepository();
@@ -56,7 +54,7 @@ namespace NorvaFen.Tests
         public void WriteOffNeedsAReasonAndThenClearsTheDebt()
         {
             using var data = new TestData();
-            long admin = Admin().Id;
+            long admin = PosTestData.Admin();
             long customer = NewCustomer("Іван Петренко", admin);
             SellOnCredit(customer, 50m, admin);
             var customers = new CustomerRepository();
@@ -74,7 +72,7 @@ namespace NorvaFen.Tests
         public void DebtOnlyAndDebtDateFiltersSelectTheDebtors()
         {
             using var data = new TestData();
-            long admin = Admin().Id;
+            long admin = PosTestData.Admin();
             long debtor = NewCustomer("Боржник", admin);
             long paidUp = NewCustomer("Розрахувався", admin);
             NewCustomer("Без боргу", admin);
@@ -95,7 +93,7 @@ namespace NorvaFen.Tests
         public void DeletingADebtorNeedsTheWriteOffAndLeavesNoOpenDebt()
         {
             using var data = new TestData();
-            long admin = Admin().Id;
+            long admin = PosTestData.Admin();
             long debtor = NewCustomer("Боржник", admin);
             SellOnCredit(debtor, 50m, admin);
             var customers = new CustomerRepository();

@@ -19,8 +19,6 @@ namespace NorvaFen.Tests
             public void Dispose() => Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", null);
         }
 
-        private static User Admin() => new AuthRepository().Authenticate("Адмін", "0000");
-
         // A supplier, a product (cost 10, retail 20) and a draft session of 5 × 12.00 грн with retail price 25.0.
         private static (long SupplierId, long ProductId, long SessionId) DraftSession(long userId)
         {
@@ -57,7 +55,7 @@ namespace NorvaFen.Tests
             Assert.Equal(NorvafenLicenseState.Demo, new LicenseService().GetStatus().State);
 
             var purchases = new PurchaseRepository();
-            var error = Assert.Throws<InvalidOperationException>(() => purchases.CreatePurchase(new Purchase { SupplierName = "ТОВ Зерно", WarehouseId = 1, DocumentNumber = "ПН-1" }, Admin().Id));
+            var error = Assert.Throws<InvalidOperationException>(() => purchases.CreatePurchase(new Purchase { SupplierName = "ТОВ Зерно", WarehouseId = 1, DocumentNumber = "ПН-1" }, PosTestData.Admin()));
             Assert.StartsWith("Запис закупівель недоступний у демонстраційному режимі.", error.Message);
             Assert.Empty(purchases.GetRecent());
         }
@@ -67,7 +65,7 @@ namespace NorvaFen.Tests
         {
             using var data = new TestData();
             using var automatedTest = Database.UseAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath);
-            long admin = Admin().Id;
+            long admin = PosTestData.Admin();
             var cash = new CashRepository();
             cash.OpenShift(1, 100m, admin);
             var draft = DraftSession(admin);
@@ -100,7 +98,7 @@ namespace NorvaFen.Tests
         {
             using var data = new TestData();
             using var automatedTest = Database.UseAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath);
-            long admin = Admin().Id;
+            long admin = PosTestData.Admin();
             new CashRepository().OpenShift(1, 100m, admin);
             var draft = DraftSession(admin);
             new PurchaseRepository().PostSession(draft.SessionId, admin, CashPayment(draft.SupplierId, 40m));
