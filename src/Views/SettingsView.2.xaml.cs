@@ -733,22 +733,7 @@ namespace NorvaFen.Views
         private async void OpenFiscalShiftButton_OnClick(object sender, RoutedEventArgs e)
         {
             if (!RequirePermission("prro.manage", "відкриття фіскальної зміни")) return;
-            OpenFiscalShiftButton.IsEnabled = false;
-            try
-            {
-                CheckBoxConnectionStatus status = await CreateFiscalApi().OpenShiftAsync();
-                _fiscalRepository.UpsertShift(status);
-                _fiscalRepository.Audit(_currentUser?.Id, "PRRO_SHIFT_OPEN", status, "manual");
-                ShowFiscalStatus(status);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(Window.GetWindow(this), "Не вдалося відкрити фіскальну зміну.\n\n" + ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-            finally
-            {
-                OpenFiscalShiftButton.IsEnabled = PermissionService.Has(_currentUser, "prro.manage");
-            }
+            await RunFiscalShiftAsync(OpenFiscalShiftButton, api => api.OpenShiftAsync(), "PRRO_SHIFT_OPEN", "Не вдалося відкрити фіскальну зміну.");
         }
 
         private async void CloseFiscalShiftButton_OnClick(object sender, RoutedEventArgs e)
@@ -758,21 +743,27 @@ namespace NorvaFen.Views
             if (MessageBox.Show(Window.GetWindow(this), "Закрити фіскальну зміну Checkbox і сформувати Z-звіт?" +
                     (stats.Pending > 0 ? "\n\nУ черзі ПРРО ще " + stats.Pending + " незавершених документів: після закриття зміни вони не зможуть бути фіскалізовані в ній." : string.Empty),
                     "Z-звіт ПРРО", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
-            CloseFiscalShiftButton.IsEnabled = false;
+            await RunFiscalShiftAsync(CloseFiscalShiftButton, api => api.CloseShiftAsync(), "PRRO_SHIFT_CLOSE", "Не вдалося закрити фіскальну зміну.");
+        }
+
+        // Зміна в Checkbox відкривається чи закривається вручну: її стан зберігається локально й потрапляє в журнал.
+        private async Task RunFiscalShiftAsync(Button button, Func<CheckBoxApiService, Task<CheckBoxConnectionStatus>> call, string auditAction, string failText)
+        {
+            button.IsEnabled = false;
             try
             {
-                CheckBoxConnectionStatus status = await CreateFiscalApi().CloseShiftAsync();
+                CheckBoxConnectionStatus status = await call(CreateFiscalApi());
                 _fiscalRepository.UpsertShift(status);
-                _fiscalRepository.Audit(_currentUser?.Id, "PRRO_SHIFT_CLOSE", status, "manual");
+                _fiscalRepository.Audit(_currentUser?.Id, auditAction, status, "manual");
                 ShowFiscalStatus(status);
             }
             catch (Exception ex)
             {
-                MessageBox.Show(Window.GetWindow(this), "Не вдалося закрити фіскальну зміну.\n\n" + ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(Window.GetWindow(this), failText + "\n\n" + ex.Message, "ПРРО / CheckBox", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
-                CloseFiscalShiftButton.IsEnabled = PermissionService.Has(_currentUser, "prro.manage");
+                button.IsEnabled = PermissionService.Has(_currentUser, "prro.manage");
             }
         }
 
