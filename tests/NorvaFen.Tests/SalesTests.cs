@@ -67,11 +67,14 @@ VALUES(@product,1,'Test',@quantity,@cost,'Test',NULL,1,@now);";
     public class SalesTests
     {
         [Fact]
-        public void MixedPaymentSalePostsItemsPaymentsStockAndCash()
+        public void MixedPaymentSaleNeedsAnOpenShiftThenPostsItemsPaymentsStockAndCash()
         {
             using var data = new TestData();
             long admin = PosTestData.Admin();
             long product = PosTestData.Product("70001", 10m);
+            Assert.ThrowsAny<Exception>(() => new SaleRepository().PostSale(
+                PosTestData.Sale(product, 1m, 20m, PosTestData.Pay("Cash", 20m)), admin, false, false, null));
+            Assert.Equal(10m, PosTestData.Stock(product));
             var cash = new CashRepository();
             cash.OpenShift(1, 100m, admin);
 
@@ -84,18 +87,6 @@ VALUES(@product,1,'Test',@quantity,@cost,'Test',NULL,1,@now);";
             Assert.Equal(new[] { "Card", "Cash" }, sale.Payments.Select(x => x.PaymentType).OrderBy(x => x));
             Assert.Equal(7m, PosTestData.Stock(product));
             Assert.Equal(125m, cash.GetExpectedBalance(1));
-        }
-
-        [Fact]
-        public void CashSaleWithoutOpenShiftIsRefused()
-        {
-            using var data = new TestData();
-            long admin = PosTestData.Admin();
-            long product = PosTestData.Product("70002", 10m);
-
-            Assert.ThrowsAny<Exception>(() => new SaleRepository().PostSale(
-                PosTestData.Sale(product, 1m, 20m, PosTestData.Pay("Cash", 20m)), admin, false, false, null));
-            Assert.Equal(10m, PosTestData.Stock(product));
         }
 
         [Fact]
