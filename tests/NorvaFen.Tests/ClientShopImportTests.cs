@@ -157,11 +157,12 @@ namespace NorvaFen.Tests
             Customer customer = new CustomerRepository().Search("Іван Петренко").Single();
             Assert.Equal(50m, new CustomerRepository().GetDebt(customer.Id));
 
-            decimal rows = Scalar("SELECT (SELECT COUNT(*) FROM products)+(SELECT COUNT(*) FROM product_barcodes)+(SELECT COUNT(*) FROM suppliers)+(SELECT COUNT(*) FROM customers)+(SELECT COUNT(*) FROM stock_movements)+(SELECT COUNT(*) FROM customer_debt_transactions)+(SELECT COUNT(*) FROM legacy_entity_map)");
+            const string countRows = "SELECT (SELECT COUNT(*) FROM products)+(SELECT COUNT(*) FROM product_barcodes)+(SELECT COUNT(*) FROM suppliers)+(SELECT COUNT(*) FROM customers)+(SELECT COUNT(*) FROM stock_movements)+(SELECT COUNT(*) FROM customer_debt_transactions)+(SELECT COUNT(*) FROM legacy_entity_map)";
+            decimal rows = Scalar(countRows);
             ClientShopImportPreview again = service.Analyze(backup, null, "SYSDBA", "masterkey");
             ClientShopImportResult second = service.Import(again, options, 1, "SYSDBA", "masterkey");
             Assert.Equal(0, second.ProductsCreated + second.SuppliersCreated + second.CustomersCreated + second.BarcodesAdded + second.StockAdjusted + second.PriceHistoryImported);
-            Assert.Equal(rows, Scalar("SELECT (SELECT COUNT(*) FROM products)+(SELECT COUNT(*) FROM product_barcodes)+(SELECT COUNT(*) FROM suppliers)+(SELECT COUNT(*) FROM customers)+(SELECT COUNT(*) FROM stock_movements)+(SELECT COUNT(*) FROM customer_debt_transactions)+(SELECT COUNT(*) FROM legacy_entity_map)"));
+            Assert.Equal(rows, Scalar(countRows));
             Assert.Equal(50m, new CustomerRepository().GetDebt(customer.Id));
         }
 
