@@ -134,6 +134,8 @@ namespace NorvaFen.Tests
             var status = service.GetStatus();
             Assert.Equal(NorvafenLicenseState.Demo, status.State);
             Assert.False(status.CanWritePurchases);
+            Assert.False(string.IsNullOrWhiteSpace(computerId));
+            Assert.Equal(computerId, status.ComputerId);
         }
     }
 }
