@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using NorvaFen.Data;
 using NorvaFen.Infrastructure;
 using NorvaFen.Models;
@@ -28,6 +29,10 @@ namespace NorvaFen.Tests
             Assert.False(PermissionService.Has(cashier, "purchases.view"));
             Assert.Throws<UnauthorizedAccessException>(() => PermissionService.Demand(cashier, "purchases.post", "проведення закупівлі"));
 
+            var guest = new User { RoleCode = "Guest", IsActive = true, Permissions = PermissionKeys.GuestPermissions() };
+            Assert.True(PermissionService.Has(guest, "reports.view"));
+            Assert.False(PermissionService.Has(guest, "sales.create"));
+
             users.SetActive(id, false, admin.Id);
             Assert.Null(auth.Authenticate("Оксана", "4321"));
         }
@@ -55,6 +60,31 @@ namespace NorvaFen.Tests
             using var data = new TestData(initialize: false);
             new LanguageSettingsService().Save(new LanguageSettings { LanguageCode = "EN" });
             Assert.Equal("en", new LanguageSettingsService().Load().LanguageCode);
+            Assert.Equal("Home", TranslateInSavedLanguage("Головна"));
+            new LanguageSettingsService().Save(new LanguageSettings { LanguageCode = "ru" });
+            Assert.Equal("Главная", TranslateInSavedLanguage("Головна"));
+        }
+
+        // App loads the saved pack with LocalizationService.Initialize, which also touches WPF's Application (not in
+        // Mono): the test loads the pack with the same LoadPack and puts it where Initialize does.
+        private static string TranslateInSavedLanguage(string text)
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
+            FieldInfo pack = typeof(LocalizationService).GetField("_pack", flags);
+            FieldInfo code = typeof(LocalizationService).GetField("_languageCode", flags);
+            object oldPack = pack.GetValue(null), oldCode = code.GetValue(null);
+            try
+            {
+                string language = new LanguageSettingsService().Load().LanguageCode;
+                pack.SetValue(null, typeof(LocalizationService).GetMethod("LoadPack", flags).Invoke(null, new object[] { language }));
+                code.SetValue(null, language);
+                return LocalizationService.T(text);
+            }
+            finally
+            {
+                pack.SetValue(null, oldPack);
+                code.SetValue(null, oldCode);
+            }
         }
     }
 }

@@ -76,7 +76,7 @@ namespace NorvaFen.Security
 
         public static HashSet<string> GuestPermissions()
         {
-            return new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "sales.view", "sales.create", "products.view", "customers.view" };
+            return new HashSet<string>(All.Select(x => x.Key).Where(x => x.EndsWith(".view", StringComparison.Ordinal) && x != "backups.view"), StringComparer.OrdinalIgnoreCase);
         }
 
         internal static string GroupOf(string key)
