@@ -4,6 +4,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using NorvaFen.Data;
 using NorvaFen.Models;
+using NorvaFen.Security;
 
 namespace NorvaFen.Views
 {
@@ -85,6 +86,11 @@ namespace NorvaFen.Views
 
         private void NewButton_OnClick(object sender, RoutedEventArgs e)
         {
+            if (!PermissionService.Has(_currentUser, "customers.edit"))
+            {
+                return;
+            }
+
             var editor = new CustomerEditWindow(_currentUser) { Owner = this };
             if (editor.ShowDialog().GetValueOrDefault())
             {

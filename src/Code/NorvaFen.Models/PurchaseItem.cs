@@ -1,9 +1,16 @@
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 namespace NorvaFen.Models
 {
-    public sealed class PurchaseItem
+    public sealed class PurchaseItem : INotifyPropertyChanged
     {
+        private decimal _quantity;
+        private decimal _unitCost;
+        private decimal _markupPercent;
+        private decimal _retailPrice;
+
         public long Id { get; set; }
 
         public long PurchaseId { get; set; }
@@ -30,15 +37,15 @@ namespace NorvaFen.Models
 
         public string UnitName { get; set; }
 
-        public decimal Quantity { get; set; }
+        public decimal Quantity { get => _quantity; set { _quantity = value; OnPropertyChanged(); OnPropertyChanged(nameof(LineTotal)); OnPropertyChanged(nameof(RetailLineTotal)); } }
 
-        public decimal UnitCost { get; set; }
+        public decimal UnitCost { get => _unitCost; set { _unitCost = value; OnPropertyChanged(); OnPropertyChanged(nameof(LineTotal)); } }
 
         public decimal CurrentRetailPrice { get; set; }
 
-        public decimal MarkupPercent { get; set; }
+        public decimal MarkupPercent { get => _markupPercent; set { _markupPercent = value; OnPropertyChanged(); } }
 
-        public decimal RetailPrice { get; set; }
+        public decimal RetailPrice { get => _retailPrice; set { _retailPrice = value; OnPropertyChanged(); OnPropertyChanged(nameof(RetailLineTotal)); } }
 
         public decimal? BookStockQuantity { get; set; }
 
@@ -57,5 +64,8 @@ namespace NorvaFen.Models
                     : 0m;
             }
         }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+        private void OnPropertyChanged([CallerMemberName] string name = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
 }

@@ -1261,7 +1261,7 @@ namespace NorvaFen.Views
                         sale,
                         _currentUser.Id,
                         enqueueFiscal,
-                        enqueueMiniT400Receipt: offerMiniT400Receipt,
+                        enqueueMiniT400Receipt: false,
                         negativeStockAuthorization: stockAuthorization);
                     localSaleCommitted = true;
                 }
