@@ -37,7 +37,7 @@ WITH eligible AS (
            c.credit_limit, c.is_active, c.created_at
     FROM customers c
     WHERE COALESCE(c.is_deleted,0)=0
-      AND (@q='' OR c.name LIKE @like COLLATE NOCASE OR COALESCE(c.phone,'') LIKE @like OR COALESCE(c.email,'') LIKE @like)
+      AND (@q='' OR contains_ci(c.name,@q)=1 OR COALESCE(c.phone,'') LIKE @like OR COALESCE(c.email,'') LIKE @like)
 ),
 debt_totals AS (
     -- v0.18 low-power optimization: aggregate debt only for customers that can
@@ -130,7 +130,7 @@ WITH eligible AS (
     WHERE COALESCE(c.is_deleted,0)=0
       AND c.is_active=1
       AND (@creditOnly=0 OR c.credit_allowed=1)
-      AND (@q='' OR c.name LIKE @like COLLATE NOCASE OR COALESCE(c.phone,'') LIKE @like OR COALESCE(c.email,'') LIKE @like)
+      AND (@q='' OR contains_ci(c.name,@q)=1 OR COALESCE(c.phone,'') LIKE @like OR COALESCE(c.email,'') LIKE @like)
 ), debt_totals AS (
     SELECT d.customer_id, SUM(CAST(d.amount AS REAL)) AS debt
     FROM customer_debt_transactions d
@@ -157,7 +157,7 @@ FROM customers c
 WHERE COALESCE(c.is_deleted,0)=0
   AND c.is_active=1
   AND (@creditOnly=0 OR c.credit_allowed=1)
-  AND (@q='' OR c.name LIKE @like COLLATE NOCASE OR COALESCE(c.phone,'') LIKE @like OR COALESCE(c.email,'') LIKE @like)
+  AND (@q='' OR contains_ci(c.name,@q)=1 OR COALESCE(c.phone,'') LIKE @like OR COALESCE(c.email,'') LIKE @like)
 ORDER BY c.name COLLATE NOCASE
 LIMIT CASE WHEN @limit<=0 THEN -1 ELSE @limit END;";
                 }

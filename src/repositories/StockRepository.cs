@@ -28,8 +28,8 @@ WITH candidates AS (
     FROM products p
     LEFT JOIN product_categories c ON c.id=p.category_id
     WHERE p.is_active=1
-      AND (@q='' OR p.name LIKE @like COLLATE NOCASE
-           OR COALESCE(p.sku, '') LIKE @like COLLATE NOCASE
+      AND (@q='' OR contains_ci(p.name,@q)=1
+           OR contains_ci(COALESCE(p.sku, ''),@q)=1
            OR EXISTS(SELECT 1 FROM product_barcodes pb WHERE pb.product_id=p.id AND pb.barcode LIKE @like))
     ORDER BY p.name COLLATE NOCASE, p.id
     LIMIT @limit

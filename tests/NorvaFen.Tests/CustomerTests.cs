@@ -82,6 +82,7 @@ namespace NorvaFen.Tests
             customers.RecordDebtPayment(paidUp, 30m, "Card", null, admin);
 
             Assert.Equal(3, customers.Search().Count);
+            Assert.Equal(new[] { debtor }, customers.Search("боржник").Select(x => x.Id));
             Assert.Equal(new[] { debtor }, customers.Search(debtOnly: true).Select(x => x.Id));
             Assert.Equal(50m, customers.Search(debtOnly: true).Single().CurrentDebt);
             Assert.Equal(new[] { debtor }, customers.Search(debtOnly: true, debtFrom: DateTime.Today, debtTo: DateTime.Today).Select(x => x.Id));

@@ -31,6 +31,7 @@ namespace NorvaFen.Tests
 
             Assert.Equal(new[] { id }, products.Search("моршинська").Select(x => x.Id));
             Assert.Equal(new[] { id }, products.Search("моршинска").Select(x => x.Id));
+            Assert.Equal(new[] { id }, new StockRepository().SearchBalances("вода").Select(x => x.ProductId));
             Assert.Equal(new[] { id }, products.Search("10001").Select(x => x.Id));
             foreach (var barcode in new[] { "4820000000011", "4820000000028" })
             {
