@@ -1,22 +1,19 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using NorvaFen.Data;
 using NorvaFen.Models;
 
 namespace NorvaFen.Infrastructure
 {
     /// <summary>
-    /// Комплексна діагностика: середовище виконання, тека даних і вільне місце, стан бази, журнали, бізнес-аудит.
+    /// Комплексна діагностика: SQLite, міграції, WAL, ролі (бізнес-аудит) і фіскальні зобов'язання.
     /// Текст для підтримки містить лише підсумки PASS/WARN/FAIL без шляхів, рядків даних і секретів.
     /// </summary>
     public sealed class SystemDiagnosticsService
     {
-        private const long MinimumFreeBytes = 500L * 1024L * 1024L;
-        private const long LargeLogBytes = 50L * 1024L * 1024L;
-
         public SystemDiagnosticsReport Run(bool fullIntegrityCheck, bool includeBusinessAudit, bool saveReport)
         {
             var report = new SystemDiagnosticsReport
@@ -25,9 +22,6 @@ namespace NorvaFen.Infrastructure
                 ApplicationVersion = ApplicationVersion()
             };
 
-            Check(report, "RUNTIME", "Середовище", () => CheckRuntime());
-            Check(report, "DATA", "Тека даних", () => CheckDataDirectory());
-            Check(report, "DISK", "Вільне місце", () => CheckFreeSpace());
             Check(report, "DATABASE", "База даних", () =>
             {
                 DatabaseHealthReport health = new DatabaseHealthService().CheckWorkingDatabase(fullIntegrityCheck);
@@ -44,7 +38,15 @@ namespace NorvaFen.Infrastructure
                     return Result(severity, audit.ToDisplayText(), string.Join(Environment.NewLine, audit.Issues.Select(x => x.ToString())));
                 });
             }
-            Check(report, "LOGS", "Журнали", () => CheckLogs());
+            Check(report, "FISCAL", "Фіскальні зобов'язання", () =>
+            {
+                FiscalQueueStats checkBox = new FiscalRepository().GetQueueStats();
+                MiniT400RecoverySummary mini = new MiniT400Repository().GetRecoverySummary();
+                int open = checkBox.Errors + checkBox.NeedsReview + mini.NeedsReviewTotal + checkBox.Pending + mini.PendingTotal;
+                return Result(open > 0 ? DiagnosticSeverity.Warning : DiagnosticSeverity.Pass, "Незавершених фіскальних операцій: " + open + ".",
+                    "CheckBox pending=" + checkBox.Pending + ", error=" + checkBox.Errors + ", needsReview=" + checkBox.NeedsReview +
+                    "; MINI pending=" + mini.PendingTotal + ", needsReview=" + mini.NeedsReviewTotal + ".");
+            });
 
             report.FinishedAt = DateTime.Now;
             if (saveReport)
@@ -70,58 +72,6 @@ namespace NorvaFen.Infrastructure
             }
 
             return text.ToString();
-        }
-
-        private static DiagnosticCheckResult CheckRuntime()
-        {
-            string details = "CLR=" + Environment.Version + "; OS=" + Environment.OSVersion + "; x64=" + Environment.Is64BitProcess +
-                             "; ProcessorCount=" + Environment.ProcessorCount;
-            return Result(DiagnosticSeverity.Pass, "Середовище виконання доступне.", details);
-        }
-
-        private static DiagnosticCheckResult CheckDataDirectory()
-        {
-            string directory = AppPaths.DataDirectory;
-            if (!Directory.Exists(directory))
-            {
-                return Result(DiagnosticSeverity.Failure, "Теку даних не знайдено.", directory);
-            }
-
-            string probe = Path.Combine(directory, ".write-probe-" + Guid.NewGuid().ToString("N"));
-            try
-            {
-                File.WriteAllText(probe, "ok");
-                File.Delete(probe);
-                return Result(DiagnosticSeverity.Pass, "Тека даних доступна для запису.", directory);
-            }
-            catch (Exception ex)
-            {
-                return Result(DiagnosticSeverity.Failure, "Тека даних недоступна для запису.", ex.Message);
-            }
-        }
-
-        private static DiagnosticCheckResult CheckFreeSpace()
-        {
-            string root = Path.GetPathRoot(Path.GetFullPath(AppPaths.DataDirectory));
-            var drive = new DriveInfo(root);
-            long free = drive.AvailableFreeSpace;
-            string summary = "Вільно " + (free / 1024 / 1024) + " МБ.";
-            return Result(free < MinimumFreeBytes ? DiagnosticSeverity.Warning : DiagnosticSeverity.Pass, summary, root);
-        }
-
-        private static DiagnosticCheckResult CheckLogs()
-        {
-            if (!Directory.Exists(AppPaths.LogDirectory))
-            {
-                return Result(DiagnosticSeverity.Pass, "Журналів ще немає.", AppPaths.LogDirectory);
-            }
-
-            List<FileInfo> logs = new DirectoryInfo(AppPaths.LogDirectory).GetFiles("*.log").ToList();
-            long total = logs.Sum(x => x.Length);
-            bool startupErrors = File.Exists(AppPaths.StartupErrorLogPath) && new FileInfo(AppPaths.StartupErrorLogPath).Length > 0;
-            DiagnosticSeverity severity = total > LargeLogBytes || startupErrors ? DiagnosticSeverity.Warning : DiagnosticSeverity.Pass;
-            string summary = "Журналів: " + logs.Count + ", " + (total / 1024) + " КБ" + (startupErrors ? "; є помилки запуску." : ".");
-            return Result(severity, summary, string.Join(", ", logs.Select(x => x.Name)));
         }
 
         private static void Check(SystemDiagnosticsReport report, string code, string area, Func<DiagnosticCheckResult> check)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
 using NorvaFen.Data;
@@ -139,14 +138,9 @@ namespace NorvaFen.Infrastructure
             };
         }
 
-        // Reads the workbook, fills the preview and returns the products to create or update.
+        // Читає книгу, заповнює попередній перегляд і повертає товари, які треба створити або оновити.
         private List<Product> ReadPlan(string filePath, bool compareWithCatalog, ProductExcelImportPreview preview)
         {
-            if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
-            {
-                throw new FileNotFoundException("Файл Excel не знайдено.", filePath);
-            }
-
             var changes = new List<Product>();
             Dictionary<string, Product> existing = null;
             HashSet<string> categories = null;

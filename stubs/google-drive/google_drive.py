@@ -63,93 +63,27 @@ class State:
         return datetime.fromtimestamp(now, timezone.utc).strftime("%Y-%m-%dT%H:%M:%S.%f")[:-3] + "Z"
 
 
-# --- Drive query language (the subset the client sends) ---------------------------------------
+# --- Drive queries: the two shapes the client sends (the backup folder by name, the files in one parent) ---
 
-TOKEN_RE = re.compile(r"\s*(?:(\()|(\))|('(?:\\.|[^'\\])*')|(=|!=)|([A-Za-z_]+))")
+QUOTED = r"'((?:\\.|[^'\\])*)'"
+FOLDER_QUERY = re.compile(r"\(name = %s or name = %s\) and mimeType = '%s' and trashed = false" % (QUOTED, QUOTED, re.escape(FOLDER_MIME)))
+PARENT_QUERY = re.compile(r"%s in parents and trashed = false" % QUOTED)
 
 
-def tokenize(text):
-    pos, out = 0, []
-    text = text.strip()
-    while pos < len(text):
-        m = TOKEN_RE.match(text, pos)
-        if not m:
-            raise ValueError("bad query near: " + text[pos:])
-        pos = m.end()
-        lpar, rpar, string, op, word = m.groups()
-        if lpar:
-            out.append(("(", None))
-        elif rpar:
-            out.append((")", None))
-        elif string is not None:
-            out.append(("str", re.sub(r"\\(.)", r"\1", string[1:-1])))
-        elif op:
-            out.append(("op", op))
-        else:
-            out.append(("word", word))
-    return out
+def unescape(value):
+    return re.sub(r"\\(.)", r"\1", value)
 
 
 def parse_query(text):
-    tokens = tokenize(text)
-    pos = [0]
-
-    def peek():
-        return tokens[pos[0]] if pos[0] < len(tokens) else (None, None)
-
-    def take():
-        tok = peek()
-        pos[0] += 1
-        return tok
-
-    def expr():
-        node = term()
-        while peek() == ("word", "or"):
-            take()
-            right = term()
-            node = (lambda a, b: lambda f: a(f) or b(f))(node, right)
-        return node
-
-    def term():
-        node = factor()
-        while peek() == ("word", "and"):
-            take()
-            right = factor()
-            node = (lambda a, b: lambda f: a(f) and b(f))(node, right)
-        return node
-
-    def factor():
-        kind, value = take()
-        if kind == "(":
-            node = expr()
-            if take()[0] != ")":
-                raise ValueError("missing )")
-            return node
-        if kind == "str":
-            if take() != ("word", "in") or take() != ("word", "parents"):
-                raise ValueError("expected 'in parents'")
-            return lambda f, v=value: v in f["parents"]
-        if kind == "word":
-            field = value
-            op = take()
-            if op[0] != "op":
-                raise ValueError("expected operator after " + field)
-            kind2, operand = take()
-            if kind2 == "word" and operand in ("true", "false"):
-                operand = operand == "true"
-            elif kind2 != "str":
-                raise ValueError("bad operand for " + field)
-            if field not in ("name", "mimeType", "trashed"):
-                raise ValueError("unsupported field " + field)
-            if op[1] == "=":
-                return lambda f, k=field, v=operand: f[k] == v
-            return lambda f, k=field, v=operand: f[k] != v
-        raise ValueError("unexpected token")
-
-    node = expr()
-    if pos[0] != len(tokens):
-        raise ValueError("trailing tokens in query")
-    return node
+    m = FOLDER_QUERY.fullmatch(text)
+    if m:
+        names = {unescape(m.group(1)), unescape(m.group(2))}
+        return lambda f: f["name"] in names and f["mimeType"] == FOLDER_MIME and not f["trashed"]
+    m = PARENT_QUERY.fullmatch(text)
+    if m:
+        parent = unescape(m.group(1))
+        return lambda f: parent in f["parents"] and not f["trashed"]
+    raise ValueError("unsupported query: " + text)
 
 
 def file_json(f):

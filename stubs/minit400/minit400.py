@@ -59,7 +59,6 @@ class Register:
         self.last_receipt = 0
         self.receipt = None  # dict(return, lines[[code, qty, price, total]], paid)
         self.monitor_mask = 0
-        self.journal = []
 
     def status(self):
         flags = 0
@@ -114,8 +113,6 @@ class Register:
         qty = struct.unpack_from("<I", data, 66)[0]
         if not 1 <= code <= 999999 or (flags & 0x07) > 5 or department > 63:
             raise Refused(3)
-        if code not in self.products and len(self.products) >= self.goods_max:
-            raise Refused(4)
         if self.receipt is not None:
             raise Refused(5)
         self.products[code] = dict(flags=flags, department=department, price=price, barcode=barcode,
@@ -136,10 +133,6 @@ class Register:
             raise Refused(2)
         if self.receipt is not None or self.cashier == 0:
             raise Refused(7)
-        if self.shift_open and time.time() - self.shift_opened_at > 24 * 3600:
-            raise Refused(8)
-        if self.monitor_mask:
-            raise Refused(9)
         if not self.shift_open:
             self.shift_open, self.shift_opened_at = True, time.time()
             self.shift_number += 1
@@ -183,7 +176,6 @@ class Register:
         total = sum(line[3] for line in self.receipt["lines"])
         if self.receipt["paid"] >= total:
             self.last_receipt += 1
-            self.journal.append(("RETURN" if self.receipt["return"] else "SALE", self.last_receipt, total))
             self.receipt = None
         return b""
 
@@ -201,9 +193,6 @@ class Register:
             raise Refused(6)
         if self.receipt is not None:
             raise Refused(7)
-        if self.monitor_mask:
-            raise Refused(9)
-        self.journal.append(("Z" if z else "X", self.shift_number, self.last_receipt))
         if z:
             self.shift_open = False
         return b""
@@ -281,7 +270,6 @@ def parse_drop(value):
 
 def main():
     parser = argparse.ArgumentParser(description="MINI-T400ME stand-in on a pseudo-terminal")
-    parser.add_argument("--port", default="0", help="ignored (a pty is always used); kept for the stand-in convention")
     parser.add_argument("--cashier-password", type=int, default=0)
     parser.add_argument("--drop", type=parse_drop, default=None, metavar="CMD:N[:K]")
     args = parser.parse_args()

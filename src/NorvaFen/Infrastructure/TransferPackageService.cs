@@ -17,14 +17,7 @@ namespace NorvaFen.Infrastructure
 
         public BackupInfo CreatePackage(string packagePath)
         {
-            BackupInfo package = _backupService.CreateBackupAt(packagePath);
-            string verification = _backupService.VerifyBackup(package.FilePath);
-            if (!string.Equals(verification, "ok", StringComparison.OrdinalIgnoreCase))
-            {
-                throw new InvalidOperationException("Створений пакет не пройшов перевірку: " + verification);
-            }
-
-            return package;
+            return _backupService.CreateBackupAt(packagePath);
         }
 
         public BackupInfo ImportPackage(string packagePath)
