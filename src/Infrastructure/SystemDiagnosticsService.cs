@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using NorvaFen.Data;
 using NorvaFen.Models;
 
 namespace NorvaFen.Infrastructure
@@ -40,12 +39,8 @@ namespace NorvaFen.Infrastructure
             }
             Check(report, "FISCAL", "Фіскальні зобов'язання", () =>
             {
-                FiscalQueueStats checkBox = new FiscalRepository().GetQueueStats();
-                MiniT400RecoverySummary mini = new MiniT400Repository().GetRecoverySummary();
-                int open = checkBox.Errors + checkBox.NeedsReview + mini.NeedsReviewTotal + checkBox.Pending + mini.PendingTotal;
-                return Result(open > 0 ? DiagnosticSeverity.Warning : DiagnosticSeverity.Pass, "Незавершених фіскальних операцій: " + open + ".",
-                    "CheckBox pending=" + checkBox.Pending + ", error=" + checkBox.Errors + ", needsReview=" + checkBox.NeedsReview +
-                    "; MINI pending=" + mini.PendingTotal + ", needsReview=" + mini.NeedsReviewTotal + ".");
+                ReleaseGateCheck fiscal = ReleaseCandidateService.CheckFiscalQueuesReadOnly();
+                return Result(fiscal.Severity == ReleaseGateSeverity.Passed ? DiagnosticSeverity.Pass : DiagnosticSeverity.Warning, fiscal.Summary, fiscal.Details);
             });
 
             report.FinishedAt = DateTime.Now;

@@ -210,7 +210,7 @@ namespace NorvaFen.Infrastructure
                 "System diagnostics report=" + OneLine(report.ReportPath));
         }
 
-        private static ReleaseGateCheck CheckFiscalQueuesReadOnly()
+        internal static ReleaseGateCheck CheckFiscalQueuesReadOnly()
         {
             FiscalQueueStats checkBox = new FiscalRepository().GetQueueStats();
             MiniT400RecoverySummary mini = new MiniT400Repository().GetRecoverySummary();
