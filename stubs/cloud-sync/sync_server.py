@@ -42,6 +42,8 @@ def token_hash(token):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def log_message(self, fmt, *args):
         sys.stderr.write("cloud-sync: " + (fmt % args) + "\n")
 
