@@ -266,10 +266,10 @@ namespace NorvaFen.Infrastructure
                                 devices.Add(new MiniT400WindowsDeviceInfo
                                 {
                                     DeviceId = hardwareId + "\\" + instanceName,
-                                    FriendlyName = Convert.ToString(instance.GetValue("FriendlyName"), CultureInfo.InvariantCulture) ?? Convert.ToString(instance.GetValue("DeviceDesc"), CultureInfo.InvariantCulture) ?? "MINI-T400ME",
+                                    FriendlyName = instance.GetValue("FriendlyName") as string ?? instance.GetValue("DeviceDesc") as string ?? "MINI-T400ME",
                                     PnpStatus = present ? "Present" : "Disconnected",
                                     ServiceName = service,
-                                    Manufacturer = Convert.ToString(instance.GetValue("Mfg"), CultureInfo.InvariantCulture) ?? provider,
+                                    Manufacturer = instance.GetValue("Mfg") as string ?? provider,
                                     ConfigManagerErrorCode = problem,
                                     Present = present,
                                     ComPort = port,
