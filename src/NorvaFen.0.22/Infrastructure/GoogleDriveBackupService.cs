@@ -140,10 +140,10 @@ namespace NorvaFen.Infrastructure
                     string requestLine = null;
                     using (var reader = new StreamReader(stream, System.Text.Encoding.ASCII, false, 4096, true))
                     {
-                        requestLine = await reader.ReadLineAsync().ConfigureAwait(false);
+                        requestLine = reader.ReadLine();
                         // Прочитать остальные заголовки, чтобы браузер не рвал соединение сразу.
                         string line;
-                        while (!string.IsNullOrEmpty(line = await reader.ReadLineAsync().ConfigureAwait(false))) { }
+                        while (!string.IsNullOrEmpty(line = reader.ReadLine())) { }
                     }
 
                     if (string.IsNullOrWhiteSpace(requestLine))
