@@ -22,6 +22,7 @@ namespace NorvaFen
         private bool _fatalException;
         private bool _localShutdownCompleted;
         private bool _remoteSyncAttempted;
+        private bool _sessionStarted;
 
         private void App_OnStartup(object sender, StartupEventArgs e)
         {
@@ -111,6 +112,7 @@ namespace NorvaFen
                 }
 
                 _recoveryService.BeginSession();
+                _sessionStarted = true;
                 if (startup.PreviousSessionWasUnclean && startup.DatabaseWasHealthy)
                 {
                     MessageBox.Show(
@@ -159,7 +161,7 @@ namespace NorvaFen
         {
             try { _cloudSyncCoordinator.Dispose(); } catch { }
 
-            if (!_fatalException)
+            if (!_fatalException && _sessionStarted)
             {
                 try { CompleteLocalShutdown(refreshEndOfDayBackup: false); } catch { }
                 if (!_remoteSyncAttempted)
