@@ -179,7 +179,7 @@ GROUP BY so.id ORDER BY so.id DESC LIMIT @limit;";cmd.Parameters.AddWithValue("@
             }
             using(var c=Database.OpenConnection()) using(var tx=Database.BeginWriteTransaction(c)){ string now=DateTime.UtcNow.ToString("o");
                 foreach(var x in remaining) using(var cmd=c.CreateCommand()){cmd.Transaction=tx;cmd.CommandText="UPDATE supplier_order_items SET received_quantity=ordered_quantity-rejected_quantity WHERE id=@id;";cmd.Parameters.AddWithValue("@id",x.Id);cmd.ExecuteNonQuery();}
-                using(var cmd=c.CreateCommand()){cmd.Transaction=tx;cmd.CommandText="UPDATE supplier_orders SET status='Closed',closed_at=@now WHERE id=@id;";cmd.Parameters.AddWithValue("@now",now);cmd.Parameters.AddWithValue("@id",orderId);cmd.ExecuteNonQuery();}
+                using(var cmd=c.CreateCommand()){cmd.Transaction=tx;cmd.CommandText="UPDATE supplier_orders SET status='Closed',closed_at=@now WHERE id=@id AND status IN ('Ordered','PartiallyReceived');";cmd.Parameters.AddWithValue("@now",now);cmd.Parameters.AddWithValue("@id",orderId);if(cmd.ExecuteNonQuery()!=1) throw new InvalidOperationException("Стан замовлення вже змінився. Оновіть список.");}
                 Audit(c,tx,userId,"SUPPLIER_ORDER_RECEIVED","SupplierOrder",orderId,order.Number+"; purchase_session="+sessionId,now); tx.Commit();
             }
             return sessionId;
