@@ -327,7 +327,7 @@ LIMIT 1;";
             catch (Exception ex)
             {
                 AppendLog("device-read-error", ex.Message);
-                return null;
+                throw;
             }
         }
 
