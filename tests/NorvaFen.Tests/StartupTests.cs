@@ -40,6 +40,26 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
+        public void DatabaseWhoseReceiptsPredateTheCashShiftColumnIsUpgraded()
+        {
+            using var data = new TestData(initialize: false);
+            using (var connection = Database.OpenConnection())
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "CREATE TABLE fiscal_receipts (id INTEGER PRIMARY KEY AUTOINCREMENT, provider TEXT NOT NULL DEFAULT 'Checkbox', document_type TEXT NOT NULL, sale_id INTEGER NULL, return_id INTEGER NULL, request_id TEXT NOT NULL, status TEXT NOT NULL DEFAULT 'Pending', created_at TEXT NOT NULL, updated_at TEXT NOT NULL);";
+                command.ExecuteNonQuery();
+            }
+
+            Database.Initialize();
+
+            // The schema script's statements after the receipts' indexes run too, the last one among them.
+            using var upgraded = Database.OpenConnection();
+            using var check = upgraded.CreateCommand();
+            check.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='index' AND name IN ('ix_fiscal_receipts_local_shift_status','ix_mini_t400_sync_log_product');";
+            Assert.Equal(2L, (long)check.ExecuteScalar());
+        }
+
+        [Fact]
         public void UncleanSessionWithDamagedDatabaseIsRestoredFromNewestHealthyBackup()
         {
             using var data = new TestData();

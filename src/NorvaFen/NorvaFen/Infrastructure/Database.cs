@@ -854,7 +854,6 @@ CREATE UNIQUE INDEX IF NOT EXISTS ux_fiscal_receipts_request_id ON fiscal_receip
 CREATE UNIQUE INDEX IF NOT EXISTS ux_fiscal_receipts_sale ON fiscal_receipts(provider, sale_id) WHERE sale_id IS NOT NULL;
 CREATE UNIQUE INDEX IF NOT EXISTS ux_fiscal_receipts_return ON fiscal_receipts(provider, return_id) WHERE return_id IS NOT NULL;
 CREATE INDEX IF NOT EXISTS ix_fiscal_receipts_status ON fiscal_receipts(status, updated_at);
-CREATE INDEX IF NOT EXISTS ix_fiscal_receipts_local_shift_status ON fiscal_receipts(local_cash_shift_id,status,updated_at);
 CREATE INDEX IF NOT EXISTS ix_purchase_draft_barcodes_item ON purchase_session_draft_barcodes(draft_item_id);
 CREATE INDEX IF NOT EXISTS ix_purchase_draft_barcodes_code ON purchase_session_draft_barcodes(barcode);
 CREATE INDEX IF NOT EXISTS ix_product_price_history_product_date ON product_price_history(product_id, changed_at);
