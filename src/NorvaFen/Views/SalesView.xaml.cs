@@ -166,6 +166,7 @@ namespace NorvaFen.Views
             _currentTab = state;
             CartGrid.ItemsSource = state.Cart;
             _selectedCustomer = state.Customer;
+            _selectedCustomerGroupId = _promotionsEnabled && state.Customer != null ? _optionalModules.GetCustomerGroupId(state.Customer.Id) : (long?)null;
             CashReceivedBox.Text = state.CashReceivedText ?? string.Empty;
             RenderCustomer();
             Recalculate();
@@ -1035,7 +1036,11 @@ namespace NorvaFen.Views
             }
 
             payments.Add(new Payment { PaymentType = "Debt", Amount = outstandingAmount });
-            SetCustomer(selectedCustomer);
+            _selectedCustomer = selectedCustomer;
+            if (_currentTab != null)
+                _currentTab.Customer = selectedCustomer;
+            _selectedCustomerGroupId = _promotionsEnabled ? _optionalModules.GetCustomerGroupId(selectedCustomer.Id) : (long?)null;
+            RenderCustomer();
             return true;
         }
 
