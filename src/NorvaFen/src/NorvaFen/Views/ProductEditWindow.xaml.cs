@@ -78,7 +78,7 @@ namespace NorvaFen.Views
                 return;
             }
             var existing = _repository.GetProductsByBarcodeExact(code).Where(x => x.Id != _product.Id).ToList();
-            if (existing.Count > 0)
+            if (clearInput && existing.Count > 0)
             {
                 string names = string.Join(", ", existing.Take(3).Select(x => "«" + x.Name + "»"));
                 // 0.19.1: дубль штрихкоду не вважається критичною помилкою. Він
