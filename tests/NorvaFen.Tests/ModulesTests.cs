@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using NorvaFen.Data;
+using NorvaFen.Infrastructure;
 using NorvaFen.Models;
 using Xunit;
 using static NorvaFen.Tests.DashboardTests;
@@ -88,6 +90,36 @@ namespace NorvaFen.Tests
             Assert.Equal(7m, optional.GetLoyaltyBalance(customerId));
             Assert.Throws<InvalidOperationException>(() => optional.AdjustLoyalty(customerId, -8m, "Забагато", 1));
             Assert.Equal(7m, optional.GetLoyaltyBalance(customerId));
+        }
+
+        [Fact]
+        public void ProductLastSoldFortyFiveDaysAgoIsNotMarkedWithoutSales()
+        {
+            using var data = new TestData();
+            long productId = NewProduct("10005", 10m, 20m);
+            using (AutomatedTestContext())
+                PostPurchase(productId, 10m, 10m);
+            var sale = new Sale
+            {
+                WarehouseId = 1,
+                CashRegisterId = 1,
+                Items = new List<SaleItem> { new SaleItem { ProductId = productId, InternalCode = "10005", ProductName = "Товар", UnitName = "шт", Quantity = 1, UnitPrice = 20m } },
+                Payments = new List<Payment> { new Payment { PaymentType = "Card", Amount = 20m } }
+            };
+            new SaleRepository().PostSale(sale, 1, false, false);
+            using (var connection = Database.OpenConnection())
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "UPDATE sales SET posted_at=@at WHERE id=@id;";
+                command.Parameters.AddWithValue("@at", DateTime.UtcNow.AddDays(-45).ToString("o"));
+                command.Parameters.AddWithValue("@id", sale.Id);
+                command.ExecuteNonQuery();
+            }
+
+            var row = new OptionalModulesRepository().GetProductInsights().Single(x => x.ProductId == productId);
+            Assert.InRange(row.DaysSinceLastSale, 44, 46);
+            Assert.Equal(0m, row.Sold30Days);
+            Assert.Equal("Норма", row.State);
         }
 
         private static decimal StockAt(StockTransferRepository transfers, long warehouseId, long productId)
