@@ -216,6 +216,7 @@ namespace NorvaFen.Views
         private void ItemsGrid_OnCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
             if (_inventory == null || string.Equals(_inventory.Status, "Posted", StringComparison.OrdinalIgnoreCase)) return;
+            if (e.EditAction != DataGridEditAction.Commit) return;
             InventoryItem item = e.Row.Item as InventoryItem;
             if (item == null) return;
             if (!string.Equals(Convert.ToString(e.Column.Header), "Фактично", StringComparison.Ordinal)) return;
