@@ -693,7 +693,7 @@ namespace NorvaFen.Views
         private static decimal Num(string text, string fieldName)
         {
             decimal value;
-            if (!decimal.TryParse((text ?? string.Empty).Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out value)
+            if (!decimal.TryParse((text ?? string.Empty).Trim(), NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
                 && !decimal.TryParse((text ?? string.Empty).Trim().Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out value))
                 throw new InvalidOperationException("Поле «" + fieldName + "» містить некоректне число.");
             return value;
