@@ -188,6 +188,7 @@ namespace NorvaFen.Views
 
         private void ItemsGrid_OnCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction != DataGridEditAction.Commit) return;
             WriteOffItem item = e.Row.Item as WriteOffItem;
             if (item == null) return;
             if (!string.Equals(Convert.ToString(e.Column.Header), "Кількість", StringComparison.Ordinal)) return;
