@@ -8,7 +8,7 @@ namespace NorvaFen.Infrastructure
     public sealed class SidebarLayoutSettings
     {
         public bool IsCollapsed { get; set; }
-        public double Width { get; set; } = 220;
+        public double Width { get; set; } = SidebarLayoutSettingsService.DefaultWidth;
     }
 
     /// <summary>
