@@ -26,7 +26,7 @@ namespace NorvaFen.Data
                     ? debtTo.Value.Date.AddDays(1).ToUniversalTime().ToString("o")
                     : null;
 
-                // v0.18 low-power optimization: debt is aggregated only for customers matching the search text.
+                // Low-power optimization: debt is aggregated only for customers matching the search text.
                 // Debt balances always cover the whole ledger; the period filter only selects debtors
                 // that had a debt increase between debtFromUtc and debtToUtc.
                 // This avoids making SQLite aggregate the whole historical ledger for every tiny letter typed.
@@ -107,7 +107,7 @@ ORDER BY l.debt DESC, l.name COLLATE NOCASE;";
         }
 
         /// <summary>
-        /// v0.16 cashier debt-payment lookup. Returns only active, non-deleted customers;
+        /// Cashier debt-payment lookup. Returns only active, non-deleted customers;
         /// with debtOnly set, only those with a POSITIVE current debt. Phone/name/email
         /// search is delegated to SQLite.
         /// </summary>
@@ -268,7 +268,7 @@ UPDATE customers SET name=@name, phone=@phone, email=@email, comment=@comment,
         }
 
         /// <summary>
-        /// v0.16 soft-deletes selected customers. Sales and debt history remain intact.
+        /// Soft-deletes selected customers. Sales and debt history remain intact.
         /// If a customer has debt, a reversing debt operation is written first so balances
         /// stay correct for reporting and customer selection.
         /// </summary>
@@ -601,7 +601,7 @@ ORDER BY created_at, id;";
                     if (debtBefore <= 0.004m) throw new InvalidOperationException("У клієнта немає боргу.");
                     if (-signedAmount > debtBefore + 0.004m) throw new InvalidOperationException("Сума операції перевищує поточний борг.");
 
-                    // v0.16: a cash debt payment is a real cash receipt and must sit in the open
+                    // A cash debt payment is a real cash receipt and must sit in the open
                     // shift’s cash drawer ledger. Do not silently post it off-shift: an accounting
                     // module must fail if its physical balance cannot be proven.
                     long? paymentShiftId = null;

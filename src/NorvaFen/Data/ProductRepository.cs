@@ -15,7 +15,7 @@ public sealed class ProductRepository
 {
     public List<Product> Search(string? query,int limit=500)
     {
-        // v0.11.9: quick header search uses the same fuzzy matching path as
+        // Quick header search uses the same fuzzy matching path as
         // advanced search, including barcodes, internal codes and product names.
         return SearchAdvanced(new ProductSearchCriteria{AnyText=query},limit,false);
     }
@@ -27,7 +27,7 @@ public sealed class ProductRepository
         using var conn=Database.OpenConnection();
         using var cmd=conn.CreateCommand();
 
-        // v0.18 low-power optimization: match the product projection first,
+        // Low-power optimization: match the product projection first,
         // evaluate SQLite numeric filters with CAST(... AS REAL), then
         // materialize stock and barcode details only for the result page.
         cmd.CommandText=@"

@@ -10,7 +10,7 @@ using Microsoft.Data.Sqlite;
 
 namespace NorvaFen.Infrastructure
 {
-    /// <summary>Local identity, outbox readiness, and protected transport readiness. v0.23.1</summary>
+    /// <summary>Local identity, outbox readiness, and protected transport readiness.</summary>
     public sealed class NetworkIdentityService
     {
         private static readonly object DeviceIdentityLock = new object();

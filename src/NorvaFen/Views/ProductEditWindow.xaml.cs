@@ -57,7 +57,7 @@ namespace NorvaFen.Views
 
         private void BarcodeInputBox_OnKeyDown(object sender, KeyEventArgs e)
         {
-            // 0.23.1: штрихсканер введення не входить у поле назви товару.
+            // Штрихсканер введення не входить у поле назви товару.
             // Завершальний Enter після штрихкоду саме додає код у список, а не
             // переміщує курсор у поле назви.
             if (e.Key != Key.Return) return;
@@ -81,7 +81,7 @@ namespace NorvaFen.Views
             if (clearInput && existing.Count > 0)
             {
                 string names = string.Join(", ", existing.Take(3).Select(x => "«" + x.Name + "»"));
-                // 0.19.1: дубль штрихкоду не вважається критичною помилкою. Він
+                // Дубль штрихкоду не вважається критичною помилкою. Він
                 // дозволений, але попередження знижує ризик помилкового введення.
                 MessageBoxResult answer = MessageBox.Show("Такий штрихкод є у іншого товару, ви впевнені, що хочете його додати?\n\n" + names,
                     "Дубль штрихкоду", MessageBoxButton.YesNo, MessageBoxImage.Warning);
@@ -93,7 +93,7 @@ namespace NorvaFen.Views
             }
             _barcodes.Add(code);
             ErrorText.Text = string.Empty;
-            // 0.17.0: після скану або Enter штрихкод очевидно потрапляє у список.
+            // Після скану або Enter штрихкод очевидно потрапляє у список.
             // Поле одразу очищується й повертає фокус, щоб можна було додати наступний код.
             if (clearInput) { BarcodeInputBox.Clear(); BarcodeInputBox.Focus(); }
         }
@@ -102,7 +102,7 @@ namespace NorvaFen.Views
 
         private void RemoveBarcodeMenuItem_OnClick(object sender, RoutedEventArgs e) => RemoveSelectedBarcode();
 
-        // 0.19.1: видалення вибраного штрихкоду з клавіатури клавішею Delete.
+        // Видалення вибраного штрихкоду з клавіатури клавішею Delete.
         private void BarcodesGrid_OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Delete) return;
@@ -119,7 +119,7 @@ namespace NorvaFen.Views
         private void SaveButton_OnClick(object sender, RoutedEventArgs e)
         {
             ErrorText.Text = string.Empty;
-            // 0.19.1: штрихкод, що залишився в полі вводу, спершу додається до
+            // Штрихкод, що залишився в полі вводу, спершу додається до
             // списку, замість того щоб його проігнорувати.
             if (!string.IsNullOrWhiteSpace(BarcodeInputBox.Text))
             {
