@@ -864,14 +864,15 @@ namespace NorvaFen.Views
             BarcodeBox.Focus();
         }
 
-        private void SetCustomer(Customer customer)
+        private void SetCustomer(Customer customer, bool recalculate = true)
         {
             _selectedCustomer = customer;
             if (_currentTab != null)
                 _currentTab.Customer = customer;
             _selectedCustomerGroupId = _promotionsEnabled && customer != null ? _optionalModules.GetCustomerGroupId(customer.Id) : (long?)null;
             RenderCustomer();
-            Recalculate();
+            if (recalculate)
+                Recalculate();
         }
 
         private void RenderCustomer()
@@ -1036,11 +1037,8 @@ namespace NorvaFen.Views
             }
 
             payments.Add(new Payment { PaymentType = "Debt", Amount = outstandingAmount });
-            _selectedCustomer = selectedCustomer;
-            if (_currentTab != null)
-                _currentTab.Customer = selectedCustomer;
-            _selectedCustomerGroupId = _promotionsEnabled ? _optionalModules.GetCustomerGroupId(selectedCustomer.Id) : (long?)null;
-            RenderCustomer();
+            // The payments are already computed: the cart is not recalculated for the debtor's group promotions.
+            SetCustomer(selectedCustomer, recalculate: false);
             return true;
         }
 
