@@ -77,8 +77,8 @@ namespace NorvaFen.Views
                 if (clearInput) { BarcodeInputBox.SelectAll(); BarcodeInputBox.Focus(); }
                 return;
             }
-            var existing = _repository.GetProductsByBarcodeExact(code).Where(x => x.Id != _product.Id).ToList();
-            if (clearInput && existing.Count > 0)
+            var existing = clearInput ? _repository.GetProductsByBarcodeExact(code).Where(x => x.Id != _product.Id).ToList() : new List<Product>();
+            if (existing.Count > 0)
             {
                 string names = string.Join(", ", existing.Take(3).Select(x => "«" + x.Name + "»"));
                 // Дубль штрихкоду не вважається критичною помилкою. Він
