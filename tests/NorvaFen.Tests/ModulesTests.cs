@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using NorvaFen.Data;
 using NorvaFen.Infrastructure;
@@ -99,13 +98,7 @@ namespace NorvaFen.Tests
             long productId = NewProduct("10005", 10m, 20m);
             using (AutomatedTestContext())
                 PostPurchase(productId, 10m, 10m);
-            var sale = new Sale
-            {
-                WarehouseId = 1,
-                CashRegisterId = 1,
-                Items = new List<SaleItem> { new SaleItem { ProductId = productId, InternalCode = "10005", ProductName = "Товар", UnitName = "шт", Quantity = 1, UnitPrice = 20m } },
-                Payments = new List<Payment> { new Payment { PaymentType = "Card", Amount = 20m } }
-            };
+            var sale = PosTestData.Sale(productId, 1m, 20m, new Payment { PaymentType = "Card", Amount = 20m });
             new SaleRepository().PostSale(sale, 1, false, false);
             using (var connection = Database.OpenConnection())
             using (var command = connection.CreateCommand())
