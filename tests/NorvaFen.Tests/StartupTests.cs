@@ -40,6 +40,25 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
+        public void LegacyAdminMovesToTheNewLoginWithHisOwnPin()
+        {
+            using var data = new TestData();
+            using (var connection = Database.OpenConnection())
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "UPDATE users SET login='admin', password_hash=@hash;";
+                command.Parameters.AddWithValue("@hash", PasswordHasher.Hash("4321"));
+                command.ExecuteNonQuery();
+            }
+
+            Database.Initialize();
+
+            var auth = new AuthRepository();
+            Assert.NotNull(auth.Authenticate("Адмін", "4321"));
+            Assert.Null(auth.Authenticate("Адмін", "0000"));
+        }
+
+        [Fact]
         public void DatabaseWhoseReceiptsPredateTheCashShiftColumnIsUpgraded()
         {
             using var data = new TestData(initialize: false);

@@ -1695,8 +1695,7 @@ SET total_cost=COALESCE((SELECT SUM(CAST(ps.total_cost AS REAL)) FROM purchase_s
                 ScalarLong(connection, tx, "SELECT COUNT(*) FROM users WHERE login='admin' AND display_name='Адміністратор';") == 1)
             {
                 Execute(connection, tx,
-                    "UPDATE users SET login='Адмін', password_hash=@hash, role_id=1, is_super_admin=1 WHERE login='admin';",
-                    ("@hash", NorvaFen.Security.PasswordHasher.Hash("0000")));
+                    "UPDATE users SET login='Адмін', role_id=1, is_super_admin=1 WHERE login='admin';");
             }
             else if (ScalarLong(connection, tx, "SELECT COUNT(*) FROM users WHERE is_super_admin=1;") == 0)
             {
